@@ -1,0 +1,11 @@
+namespace Ixronex;
+
+public partial class MainWindow
+{
+    private enum LayoutMode
+    {
+        Wide,
+        Narrow,
+        Compact,
+    }
+}

@@ -1,0 +1,5 @@
+namespace Ixronex.Services;
+
+public partial class TerminalMonitorService : IDisposable
+{
+}
