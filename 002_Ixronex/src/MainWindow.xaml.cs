@@ -42,9 +42,6 @@ public partial class MainWindow : HandyControl.Controls.Window
     private readonly System.Collections.Generic.Dictionary<string, Grid>
         _docContentGrids = new(StringComparer.OrdinalIgnoreCase);
     private DispatcherTimer? _mdSaveStatusClearTimer;
-    private bool _tiledMinRelaxed = false;
-    private double _tiledOrigMinWidth = double.NaN;
-    private double _tiledOrigMinHeight = double.NaN;
     private GridLength _savedLeftWidth = new(250);
 
     /// <summary>

@@ -342,31 +342,4 @@ public partial class TerminalMonitorService : IDisposable
     private bool _settledFired = true;                         // 本轮"最近变化"是否已触发过一次显式 refresh（per-change 一次性）
 
     private IReadOnlyList<TerminalTab> _lastTabs = Array.Empty<TerminalTab>();  // 上一次所见的快照，用于判"tabs 是否有变"
-
-    // 单个 tab 在一轮扫描中的诊断快照
-    private readonly partial record struct AgentScanDiag(
-        string Repo,
-        string TabId,
-        string Kind,
-        string DeskName,
-        Guid DeskId,
-        bool DeskActive,
-        int WtPid,
-        int PsPid,
-        int ToolPid,
-        string ProcessSource,
-        string ProcessState,
-        string HwndHex,
-        string MatchSource,
-        string TitleSource,
-        bool UiaConsumed,
-        int DeskWindows,
-        int DeskProcWindows,
-        int DeskUiaWindows,
-        int DeskUiaTabs,
-        int DeskMarkers,
-        ClaudeTabState RawState,
-        ClaudeTabState FinalState,
-        string TabTitle,
-        string StateKey);
 }

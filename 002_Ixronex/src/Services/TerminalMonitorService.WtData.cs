@@ -1,4 +1,4 @@
-using UIAutomationClient;
+using Interop.UIAutomationClient;
 
 namespace Ixronex.Services;
 

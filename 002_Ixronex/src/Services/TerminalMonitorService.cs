@@ -230,7 +230,6 @@ public partial class TerminalMonitorService : IDisposable
     // ── 탭별 마지막 알려진 터미널 텍스트 캐시 ──
     // 배경/순차 스캔 중 좌표 클릭 없이 '스냅샷(ReadBuffer)'만 읽어
     // 표시 텍스트에서 Claude 상태를 추론하기 위해 보관한다.
-    private record struct TailCacheEntry(string Content, DateTime UsedUtc);
     private const int MaxTailCacheEntries = 128;
     private const int MaxStateCacheEntries = 512;
 

@@ -810,9 +810,6 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
         _extApp.OpenProjectInVSCode(SelectedProject.Name, SelectedProject.RepoPaths);
     }
 
-    private bool CanOpenProjectInVSCode(object a) =>
-        SelectedProject is not null && SelectedProject != AllProjectsSentinel;
-
     private void ExecuteOpenSettings(object a) => OpenSettings();
 
     #endregion

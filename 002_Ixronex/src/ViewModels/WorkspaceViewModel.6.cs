@@ -70,10 +70,10 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
             // Absent means the server list was fetched and has no such name. Unknown means the
             // list could not be fetched, so absence from the server is not proven.
             var lookup = matched != null
-                ? Ixronex.Views.Dialogs.ServerRepoLookup.Present
+                ? Ixronex.Views.Dialogs.ServerRepoLookup.Found
                 : serverListed
-                    ? Ixronex.Views.Dialogs.ServerRepoLookup.Absent
-                    : Ixronex.Views.Dialogs.ServerRepoLookup.Unknown;
+                    ? Ixronex.Views.Dialogs.ServerRepoLookup.NotOnServer
+                    : Ixronex.Views.Dialogs.ServerRepoLookup.LookupFailed;
             repoRequests.Add(new Ixronex.Views.Dialogs.InstallRepoRequest(oldPath, repoName, matched?.CloneUrl ?? "", lookup));
             LogService.Log("RepoInstall", $"op={operationId} plan repo={repoName} oldPath={oldPath} urlMatched={matched != null} lookup={lookup}");
         }

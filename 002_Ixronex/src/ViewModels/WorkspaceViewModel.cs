@@ -20,7 +20,6 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
     private readonly GitService _git;
     private readonly GitCoordinator _coordinator;
     private readonly RepoMonitorService _monitor;
-    private readonly string? _windowKey;
     private readonly ExternalAppService _extApp;
     private readonly WindowArrangerService _arranger;
     private readonly IxronexFileService _ixronexFileSvc;

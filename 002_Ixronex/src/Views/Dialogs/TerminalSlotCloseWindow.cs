@@ -1,3 +1,5 @@
+using System.Windows;
+using System.Windows.Controls;
 using Ixronex.Models;
 using Ixronex.Services;
 using WButton = System.Windows.Controls.Button;

@@ -5,7 +5,7 @@ namespace Ixronex.Services;
 /// <summary>
 /// WT 탭 기동 직전 기록하는 메타.
 /// </summary>
-internal record TabMeta(
+internal record IxronexTabMeta(
     [property: JsonPropertyName("repo")] string? Repo,
     [property: JsonPropertyName("psPid")] int PsPid,
     [property: JsonPropertyName("createdAt")] string? CreatedAt,

@@ -1,0 +1,6 @@
+namespace Ixronex.Models;
+
+public class GitIxronexUser
+{
+    public string Username { get; set; } = "";
+}

@@ -1,0 +1,10 @@
+namespace Ixronex.Services;
+
+/// <summary>Result of placing one window.</summary>
+public enum WindowPlacementResult
+{
+    Applied,
+    AlreadyAligned,
+    Skipped,
+    Failed
+}
