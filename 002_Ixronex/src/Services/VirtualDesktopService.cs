@@ -37,7 +37,7 @@ public partial class VirtualDesktopService
     {
         // If creating or casting the COM object fails, _mgr stays null and every window method
         // returns its failure value.
-        try { _mgr = (IVirtualDesktopManager)new VirtualDesktopManagerImpl(); }
+        try { _mgr = (IVirtualDesktopManager)new VirtualDesktopManagerClass(); }
         catch { _mgr = null; }
     }
 
