@@ -899,7 +899,7 @@ public partial class App : Application
 
         // The live set is read once, so a desktop removed during a restore that yields only fails
         // its move and is discarded.
-        var liveDesktops = Vd.GetAllDesktops().Select(d => d.desktopId).ToHashSet();
+        var liveDesktops = Vd.GetAllDesktops().Select(d => d.Id).ToHashSet();
         LogService.Log("Restore", "liveDesktops=[" + string.Join(",", liveDesktops.Select(g => g.ToString("B"))) + "]");
 
         var created = 0;
@@ -1137,8 +1137,8 @@ public partial class App : Application
         var sw = Stopwatch.StartNew();
         // 다른 가상 데스크톱 창은 초기화 시 현재 데스크톱으로 오인하지 않도록 desktopId를 넘긴다.
         win = new MainWindow(
-            desktopId: isForeignDesktop && desktopId != Guid.Empty ? desktopId : null,
-            journalDesktopId: desktopId != Guid.Empty ? desktopId : null);
+            targetDesktopId: isForeignDesktop && desktopId != Guid.Empty ? desktopId : null,
+            resolveHint: desktopId != Guid.Empty ? desktopId : null);
         var ctor = sw.ElapsedMilliseconds;
         // The first window created becomes Application.MainWindow, which the no-desktop branch of
         // ShowMainWindowOnDesktop falls back to.
@@ -1396,7 +1396,7 @@ public partial class App : Application
             var store = ServiceProvider?.GetService<AllTerminalStore>();
             // 접속됐지만 프롬프트 대기(Idle)인 터미널은 방관으로 취급한다.
             // 작업 중(Working)일 때만 늦춘다.
-            var workingCount = store?.Current.Count(t => t.Lifecycle == TerminalLifecycle.Connected && t.Activity == ClaudeActivity.Working) ?? 0;
+            var workingCount = store?.Current.Count(t => t.Lifecycle == TerminalLifecycle.Running && t.Activity == ClaudeActivity.Working) ?? 0;
             var terminalActive = workingCount > 0;
             // The update gate is evaluated before the sync option check. Updates can apply even
             // when leave-sync is off, and syncPending holds the update back while a sync is still
@@ -1415,7 +1415,7 @@ public partial class App : Application
             {
                 LogIdleSyncSkip(!terminalActive
                     ? $"유휴 부족 {(int)idle.TotalMinutes}m < {idleMinutes}m"
-                    : $"터미널 작업 중({store?.Current.Count(t => t.Lifecycle == TerminalLifecycle.Connected && t.Activity == ClaudeActivity.Working) ?? 0}개)");
+                    : $"터미널 작업 중({store?.Current.Count(t => t.Lifecycle == TerminalLifecycle.Running && t.Activity == ClaudeActivity.Working) ?? 0}개)");
                 // Any activity or a Working terminal re-arms the flag, so each new quiet period
                 // gets exactly one sync.
                 _idleSyncArmed = true; // 사용자가 돌아오면 다시 무장(새 조용한 구간에 대비)
@@ -1698,7 +1698,7 @@ public partial class App : Application
             const string placeholder = "(프로젝트 없음)";
             // GetDesktops 순서 우선, 그 외 창
             var desktopIdOrder = Vd.GetAllDesktops()
-                .Select(d => d.desktopId)
+                .Select(d => d.Id)
                 .Where(_windowsByDesktop.ContainsKey)
                 .ToList();
             foreach (var key in _windowsByDesktop.Keys)

@@ -62,7 +62,7 @@ namespace Ixronex
                 // anything smaller falls back to Minimal.
                 LayoutMode tier = budget >= wideNeeded ? LayoutMode.Wide
                                 : budget >= narrowNeeded ? LayoutMode.Narrow
-                                : LayoutMode.Minimal;
+                                : LayoutMode.Compact;
 
                 ApplyTitleTier(tier);
             }
@@ -88,7 +88,7 @@ namespace Ixronex
             TitleOverflowButton.Visibility = V(tier == LayoutMode.Narrow);
         }
 
-        private void ApplyCompactMode(bool compact) => ApplyLayoutMode(compact ? LayoutMode.Minimal : LayoutMode.Wide);
+        private void ApplyCompactMode(bool compact) => ApplyLayoutMode(compact ? LayoutMode.Compact : LayoutMode.Wide);
 
         // ==============================================================
         // CHROMELESS DRAWER

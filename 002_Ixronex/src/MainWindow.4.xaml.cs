@@ -332,6 +332,146 @@ public partial class MainWindow : HandyControl.Controls.Window
 
         // Attached after _OnCloseBtnClick, so it runs second on every close.
         closeBtn.Click += (_, _) => _DisposeMdWatcher(capturedPath);
+
+        // Shows the editor with the file's current text; the load itself is not an edit.
+        void _EnableEditMode()
+        {
+            if (isEditMode) return;
+            isEditMode = true;
+            var raw = File.Exists(capturedPath) ? File.ReadAllText(capturedPath) : "";
+            if (editor.Text != raw)
+                editor.Text = raw;
+            autosaveTimer.Stop();
+            isDirty = false;
+            if (dirtyDot != null) dirtyDot.Visibility = Visibility.Collapsed;
+            webView.Visibility = Visibility.Collapsed;
+            editor.Visibility  = Visibility.Visible;
+            editor.Focus();
+        }
+
+        // Saves, then returns to the preview rendered from the editor's text. A failed save keeps
+        // the editor up, so unsaved text is never hidden.
+        void _DisableEditMode()
+        {
+            if (!isEditMode) return;
+            autosaveTimer.Stop();
+            _FlushAutosave();
+            if (isDirty) return;
+            isEditMode = false;
+            editor.Visibility  = Visibility.Collapsed;
+            webView.Visibility = Visibility.Visible;
+            try { webView.NavigateToString(Services.MarkdownRenderer.ToHtml(editor.Text)); }
+            catch { /* WebView2 may not be initialized yet */ }
+        }
+
+        // Writes pending edits to the file. On failure the text goes to the draft file instead and
+        // stays dirty, so the next flush retries.
+        void _FlushAutosave()
+        {
+            if (!isDirty) return;
+            // Outside edit mode the editor only mirrors the file (watcher), so nothing is written.
+            if (!isEditMode)
+            {
+                isDirty = false;
+                if (dirtyDot != null) dirtyDot.Visibility = Visibility.Collapsed;
+                return;
+            }
+            try
+            {
+                File.WriteAllText(capturedPath, editor.Text, Encoding.UTF8);
+                try { if (File.Exists(draftPath)) File.Delete(draftPath); } catch { /* offered again later */ }
+                isDirty = false;
+                if (dirtyDot != null) dirtyDot.Visibility = Visibility.Collapsed;
+                _ShowMdSaveStatus("✔ Saved " + tabTitle);
+            }
+            catch (Exception ex)
+            {
+                LogService.Error("MdTab.Save", ex);
+                bool recovered;
+                try
+                {
+                    File.WriteAllText(draftPath, editor.Text, Encoding.UTF8);
+                    recovered = true;
+                }
+                catch { recovered = false; }
+                _ShowMdSaveStatus(recovered
+                    ? "⚠ 저장 실패 · 복구 파일에 보존됨: " + tabTitle
+                    : "⚠ 문서·복구 파일 저장 실패: " + tabTitle);
+            }
+        }
+
+        // Success messages clear after three seconds; error messages stay until the next save.
+        void _ShowMdSaveStatus(string status)
+        {
+            _vm.MdSaveStatus = status;
+            _mdSaveStatusClearTimer?.Stop();
+            if (!status.StartsWith("✔")) return;
+            var clearTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
+            clearTimer.Tick += (_, _) =>
+            {
+                clearTimer.Stop();
+                if (_vm.MdSaveStatus == status)
+                    _vm.MdSaveStatus = "";
+            };
+            _mdSaveStatusClearTimer = clearTimer;
+            clearTimer.Start();
+        }
+
+        // Saves what is pending, then removes the tab, its hooks, its content grid and its WebView2.
+        void _OnCloseBtnClick(object sender, RoutedEventArgs e)
+        {
+            autosaveTimer.Stop();
+            _FlushAutosave();
+            _tabQuickNoteActions.Remove(capturedPath);
+            _tabNavigateToLineActions.Remove(capturedPath);
+            _tabForceSaveActions.Remove(capturedPath);
+            if (_docContentGrids.Remove(capturedPath))
+                ResolveDocContentHost()?.Children.Remove(contentGrid);
+            try { webView.Dispose(); } catch { /* best-effort */ }
+            MainTabControl.Items.Remove(tabItem);
+            UpdateDocContentVisibility();
+        }
+
+        // Rebuilt on every open, so the send items follow the current selection.
+        void _OnEditorContextMenuOpened(ContextMenu menu, TextBox box)
+        {
+            menu.Items.Clear();
+            var repos = _vm.RepoItems.Select(r => r.Repo).ToList();
+            var extApp = (System.Windows.Application.Current as App)
+                             ?.ServiceProvider?.GetService(typeof(ExternalAppService)) as ExternalAppService;
+            if (box.SelectionLength > 0 && repos.Count > 0 && extApp != null)
+            {
+                var sendRoot = new MenuItem { Header = "클로드로 보내기" };
+                foreach (var repo in repos)
+                {
+                    var repoCapture = repo;
+                    var item = new MenuItem { Header = repo.Name };
+                    item.Click += (_, _) =>
+                    {
+                        var text = box.SelectedText;
+                        if (string.IsNullOrWhiteSpace(text)) return;
+                        // Removing the sent text is an edit, so it is autosaved like any other.
+                        box.SelectedText = "";
+                        extApp.DispatchToClaudeInWT(repoCapture.Path, text);
+                    };
+                    sendRoot.Items.Add(item);
+                }
+                menu.Items.Add(sendRoot);
+                menu.Items.Add(new Separator());
+            }
+            menu.Items.Add(new MenuItem { Header = "잘라내기 (Ctrl+X)", Command = ApplicationCommands.Cut, CommandTarget = box });
+            menu.Items.Add(new MenuItem { Header = "복사 (Ctrl+C)", Command = ApplicationCommands.Copy, CommandTarget = box });
+            menu.Items.Add(new MenuItem { Header = "붙여넣기 (Ctrl+V)", Command = ApplicationCommands.Paste, CommandTarget = box });
+            menu.Items.Add(new Separator());
+            menu.Items.Add(new MenuItem { Header = "전체 선택 (Ctrl+A)", Command = ApplicationCommands.SelectAll, CommandTarget = box });
+        }
+
+        // Stops and drops the file watcher of a closed tab.
+        void _DisposeMdWatcher(string path)
+        {
+            if (!_mdWatchers.Remove(path, out var watcher)) return;
+            try { watcher.EnableRaisingEvents = false; watcher.Dispose(); } catch { /* best-effort */ }
+        }
     }
 
     public void OpenEditableFileTab(string filePath)

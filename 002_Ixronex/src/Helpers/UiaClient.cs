@@ -17,7 +17,7 @@ internal sealed record UiaTerminalWindow(
 /// accessibility tree. Conditions, cache requests, and the client object are
 /// built once.
 /// </summary>
-internal static class UiaClient
+internal static partial class UiaClient
 {
     private const int UIA_ProcessIdPropertyId = 30002;
     private const int UIA_ControlTypePropertyId = 30003;

@@ -40,4 +40,10 @@ public class AppSettings
 
     /// <summary>Enables background desktop- and project-owned auto-capture.</summary>
     public bool DesktopOwnedAutoCaptureEnabled { get; set; } = true;
+
+    /// <summary>Edited per-session close-out prompt; null means the built-in one.</summary>
+    public string? SessionCloseTemplate { get; set; }
+
+    /// <summary>Edited manager close-out prompt; null means the built-in one.</summary>
+    public string? SessionCloseManagerTemplate { get; set; }
 }

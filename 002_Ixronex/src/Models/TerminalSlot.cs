@@ -12,19 +12,19 @@ public sealed record TerminalSlot
     public TerminalSlotKind Kind { get; init; }
     public int Order { get; init; }
     public string WorkingDirectoryRelative { get; init; } = "";
-    public string WorktreeBranch { get; init; } = "";
+    public string? WorktreeBranch { get; init; }
     public string DesktopId { get; init; } = "";
     public string WindowGroup { get; init; } = "";
-    public string ClaudeSessionId { get; init; } = "";
+    public string? ClaudeSessionId { get; init; }
     public string CodexSessionId { get; init; } = "";
     public string CellDevSessionId { get; init; } = "";
-    public string HandoffPath { get; init; } = "";
-    public string HandoffSessionId { get; init; } = "";
+    public string? HandoffPath { get; init; }
+    public string? HandoffSessionId { get; init; }
 
     public TerminalSlotState State { get; init; }
     public DateTime? LastObservedUtc { get; init; }
     public DateTime? StartRequestedUtc { get; init; }
-    public string LaunchAttemptId { get; init; } = "";
+    public string? LaunchAttemptId { get; init; }
     public TerminalSlotStartMode StartMode { get; init; }
     public string RequestedSessionId { get; init; } = "";
     public bool SessionVerificationPending { get; init; }
@@ -32,8 +32,8 @@ public sealed record TerminalSlot
     public TerminalSlotInterruption Interruption { get; init; }
 
     public DateTime? CloseIntentUtc { get; init; }
-    public string CloseOperationId { get; init; } = "";
-    public string LastCloseId { get; init; } = "";
+    public string? CloseOperationId { get; init; }
+    public string? LastCloseId { get; init; }
     public TerminalSlotClosePhase ClosePhase { get; init; }
     public bool CloseDocumented { get; init; }
     public DateTime? CloseCompletedUtc { get; init; }
@@ -45,7 +45,7 @@ public sealed record TerminalSlot
     public int ToolPid { get; init; }
     public DateTime? ToolStartedUtc { get; init; }
 
-    public string Error { get; init; } = "";
+    public string? Error { get; init; }
 
     /// <summary>
     /// The U+001F separator keeps the two parts apart, so different project/key pairs only produce
@@ -72,9 +72,10 @@ public static class TerminalSlotTransitions
             ? slot.State
             : TerminalSlotState.Running;
 
-        // Opening and Closing never change just because the slot is not observed.
+        // Opening, Closing and Stopped never change just because the slot is not observed.
         switch (slot.State)
         {
+            case TerminalSlotState.Stopped:
             case TerminalSlotState.Opening:
             case TerminalSlotState.Closing:
                 return slot.State;

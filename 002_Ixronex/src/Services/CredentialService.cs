@@ -52,7 +52,7 @@ public static class CredentialService
     public static void SaveDeviceKey(string username, string deviceKey) =>
         WriteCredential(DeviceKeyTarget, username, deviceKey);
 
-    public static (string? username, string? deviceKey) LoadDeviceKey() =>
+    public static (string? username, string? key) LoadDeviceKey() =>
         ReadCredential(DeviceKeyTarget);
 
     public static void DeleteDeviceKey() => DeleteCredential(DeviceKeyTarget);

@@ -335,7 +335,7 @@ public class ExternalAppService
     public static string BuildGitSyncScript(bool automatic = false) =>
         "$automaticSync = $" + (automatic ? "true" : "false") + "\n" +
         "$ErrorActionPreference = 'Stop'\r\n" +
-        "chcp.com 65001 | Out-Null\r\n" +
+        "if ($env:OS -eq 'Windows_NT') { chcp.com 65001 | Out-Null }\r\n" +
         "$OutputEncoding = [Console]::InputEncoding = [Console]::OutputEncoding = [System.Text.Encoding]::UTF8\r\n" +
         "\r\n" +
         "function Invoke-Git {\r\n" +
@@ -440,7 +440,7 @@ public class ExternalAppService
         "        $originOnly = [int]$countParts[1]\r\n" +
         "        Write-Host \"Remote difference: ixronex-only=$ixronexOnly, origin-only=$originOnly\" -ForegroundColor DarkGray\r\n" +
         "        if ($originOnly -gt 0) {\r\n" +
-        "            throw \"origin에 GitOky에 없는 커밋이 $originOnly개 있습니다. 자동 병합하지 않고 중단합니다.\"\r\n" +
+        "            throw \"origin에 GitOky에 없는 커밋이 $($originOnly)개 있습니다. 자동 병합하지 않고 중단합니다.\"\r\n" +
         "        }\r\n" +
         "    }\r\n" +
         "\r\n" +
@@ -825,7 +825,7 @@ public class ExternalAppService
         }
         // The pause applies only to PowerShell scripts run in a terminal. It fires when the last
         // native command exited non-zero or the last statement failed.
-        if (script.OnExit == OnExit.AskOnError && script.ExecMode == ExecMode.Terminal && script.Shell == ShellType.PowerShell)
+        if (script.OnExit == OnExit.Auto && script.ExecMode == ExecMode.Terminal && script.Shell == ShellType.PowerShell)
         {
             cmd += "; if ($LASTEXITCODE -ne 0 -or -not $?) { Write-Host 'Press any key to close...' -ForegroundColor Red; $null = $Host.UI.RawUI.ReadKey('NoEcho,IncludeKeyDown') }";
         }

@@ -166,7 +166,7 @@ public class GitIxronexService
     /// 소유자가 승인하면 새 세션을 받아 토큰을 통째로 바꾼다.
     /// 요청은 서버에 남고(감사), 승인은 소유자만 할 수 있다.
     /// </summary>
-    public async Task<(bool ok, string? error)> RequestScopeChangeAsync(Action<string> openBrowser, CancellationToken ct)
+    public async Task<(bool ok, string? error)> RequestScopeChangeAsync(Action<string> openBrowser, CancellationToken ct = default)
     {
         // If no server is configured, requests go to the default address.
         var serverUrl = _cfg.ServerUrl ?? "https://devhub.example";
@@ -702,6 +702,19 @@ public class GitIxronexService
 
     public Task<ApiResult<List<DeviceStatusDto>>> GetDevicesStatusAsync()
         => GetAsync<List<DeviceStatusDto>>(Url("/api/v1/devices/status"));
+
+    /// <summary>
+    /// Asks the server for the device-management page path that points at this computer. The
+    /// answer is {"path": "/settings/computers?..."}.
+    /// </summary>
+    public Task<ApiResult<Dictionary<string, string>>> GetComputerManagePathAsync()
+        => GetAsync<Dictionary<string, string>>(Url("/api/v1/devices/manage-path?device_id=" + Uri.EscapeDataString(MachineDeviceId())));
+
+    /// <summary>
+    /// Asks the server how many new-login notices are still unread. The answer is {"count": n}.
+    /// </summary>
+    public Task<ApiResult<Dictionary<string, int>>> GetLoginNoticeCountAsync()
+        => GetAsync<Dictionary<string, int>>(Url("/api/v1/devices/login-notices/count"));
 
     public Task<ApiResult<List<GitIxronexBranch>>> ListBranchesAsync(string owner, string repo)
         => GetAsync<List<GitIxronexBranch>>(Url($"/api/v1/repos/{owner}/{repo}/branches"));

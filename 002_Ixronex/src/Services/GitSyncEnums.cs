@@ -7,7 +7,6 @@ public enum GitSyncAction
     RunInTerminal,
     ResolveWithAgent,
     ReauthGitIxronex,
-    OpenAuthSettings,
     ShowOutput,
     Clear
 }

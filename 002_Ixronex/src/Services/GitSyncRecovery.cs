@@ -48,7 +48,7 @@ public static class GitSyncRecovery
             GitSyncFailureKind.Diverged => GitSyncAction.ResolveWithAgent,
             GitSyncFailureKind.RebaseConflict => GitSyncAction.ResolveWithAgent,
             GitSyncFailureKind.Verify => GitSyncAction.Retry,
-            GitSyncFailureKind.Auth => result.FailedRemote == "ixronex" ? GitSyncAction.OpenAuthSettings : GitSyncAction.RunInTerminal,
+            GitSyncFailureKind.Auth => result.FailedRemote == "ixronex" ? GitSyncAction.ReauthGitIxronex : GitSyncAction.RunInTerminal,
             _ => GitSyncAction.Retry,
         };
     }

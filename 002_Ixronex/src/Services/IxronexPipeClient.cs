@@ -43,7 +43,7 @@ internal static class IxronexPipeClient
             using var cts = new CancellationTokenSource(timeoutMs);
             await pipe.ConnectAsync(timeoutMs, cts.Token);
             // With no desktop id, params is sent as an empty object.
-            var resp = await CallAsync(pipe, "ShowMainWindow", requestedDesktopId != null ? new { requestedDesktopId } : null, cts.Token);
+            var resp = await CallAsync(pipe, "ShowMainWindow", requestedDesktopId != null ? new { desktopId = requestedDesktopId } : null, cts.Token);
             return resp.TryGetProperty("result", out _);
         }
         catch

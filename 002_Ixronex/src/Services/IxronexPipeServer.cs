@@ -250,7 +250,7 @@ public sealed class IxronexPipeServer : IDisposable
     private async Task<object> GetAllTerminalsAsync()
     {
         // 先撈再算 now,避免 await 期間 state 已掉出 StateGrace 導致 summary 算不到 working 但 item 還在
-        var infos = await TerminalMonitorService.GetDesktopTerminals();
+        var infos = await TerminalMonitorService.GetDesktopTerminalsSafe();
         var now = DateTime.UtcNow;
 
         var desktops = infos
@@ -304,7 +304,7 @@ public sealed class IxronexPipeServer : IDisposable
 
     private async Task<object> GetDesktopsAsync()
     {
-        var infos = await TerminalMonitorService.GetDesktopTerminals();
+        var infos = await TerminalMonitorService.GetDesktopTerminalsSafe();
         return new
         {
             desktops = infos

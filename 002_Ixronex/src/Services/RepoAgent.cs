@@ -64,6 +64,18 @@ public sealed class RepoAgent : IAsyncDisposable
         InitWatchers();
     }
 
+    /// <summary>
+    /// Queues a command unless one of the same kind is already waiting to be taken, so a burst of
+    /// requests runs once. After disposal the write fails and the command is dropped.
+    /// </summary>
+    public void Enqueue(RepoCommandKind kind)
+    {
+        ref int pending = ref kind == RepoCommandKind.FetchAndRefresh ? ref _fetchPending : ref _refreshPending;
+        if (Interlocked.Exchange(ref pending, 1) == 1) return;
+        if (!_queue.Writer.TryWrite(new RepoCommand(kind)))
+            Interlocked.Exchange(ref pending, 0);
+    }
+
     private void InitWatchers()
     {
         string gitDir = Path.Combine(RepoPath, ".git");

@@ -44,7 +44,8 @@ public sealed class RepoGitSyncRunner
         {
             var startInfo = new ProcessStartInfo
             {
-                FileName = "powershell.exe",
+                // Windows PowerShell on Windows (GitSyncScriptOutput allows for its 5.1 quirks); pwsh elsewhere.
+                FileName = OperatingSystem.IsWindows() ? "powershell.exe" : "pwsh",
                 Arguments = "-NoProfile -NonInteractive -ExecutionPolicy Bypass -File \"" + scriptPath + "\"",
                 WorkingDirectory = repoPath,
                 UseShellExecute = false,
@@ -115,6 +116,11 @@ public sealed class RepoGitSyncRunner
             // The live progress is not passed on; Classify rebuilds the state from the captured
             // text.
             return GitSyncScriptOutput.Classify(proc.ExitCode, captured, remoteLabel);
+        }
+        catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 2)
+        {
+            // The PowerShell executable is not installed: the repo is skipped, not failed.
+            return GitSyncRunResult.Skipped(GitSyncOutcome.SkippedNoPwsh, "PowerShell 없음 — 건너뜀");
         }
         catch (Exception ex)
         {

@@ -212,10 +212,10 @@ public sealed class RepoMonitorService : IDisposable
     public IReadOnlyList<RepoMonitorSnapshot> GetCurrentSnapshots()
     {
         return _coordinator.WatchedRepoPaths.Select(path => new RepoMonitorSnapshot(
-            path: path,
-            cached: _coordinator.GetCachedState(path),
-            isRefreshing: _coordinator.IsRefreshing(path),
-            priority: GetEffectivePriority(path)
+            Path: path,
+            State: _coordinator.GetCachedState(path),
+            IsRefreshing: _coordinator.IsRefreshing(path),
+            EffectivePriority: GetEffectivePriority(path)
         )).ToList();
     }
 
@@ -226,6 +226,12 @@ public sealed class RepoMonitorService : IDisposable
     public void RefreshLocal(string path) => _coordinator.RefreshLocal(path);
     public Task<RepoGitStatus> GetStatusAsync(string repoPath, bool fetch = false, int timeoutMs = 30_000)
         => _coordinator.GetStatusAsync(repoPath, fetch, timeoutMs);
+    /// <summary>
+    /// Reads one repo's local status now, blocking: a watched repo through its agent, any other
+    /// repo straight from git.
+    /// </summary>
+    public RepoGitStatus GetStatus(string repoPath)
+        => _coordinator.GetStatusAsync(repoPath).GetAwaiter().GetResult() ?? new GitService().GetRepoStatus(repoPath);
 
     // MARK: - Start / Stop
 
@@ -330,7 +336,7 @@ public sealed class RepoMonitorService : IDisposable
         }
     }
 
-    private void OnSsePushJob(SsePushJobEvent _)
+    private void OnSsePushJob(SsePushJobEvent evt)
     {
         // A push-job event only nudges the poller to claim now; when no poller exists the call is
         // skipped.

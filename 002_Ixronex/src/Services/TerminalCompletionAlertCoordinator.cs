@@ -158,7 +158,7 @@ public sealed class TerminalCompletionAlertCoordinator : IDisposable
         activity is ClaudeActivity.Working or ClaudeActivity.Compacting;
 
     private static bool IsFinished(ClaudeActivity activity) =>
-        activity is ClaudeActivity.Idle or ClaudeActivity.WaitingInput;
+        activity is ClaudeActivity.Idle or ClaudeActivity.Done;
 
     public void Dispose()
     {

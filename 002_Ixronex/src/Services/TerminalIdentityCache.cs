@@ -180,6 +180,28 @@ public static class TerminalIdentityCache
         catch (Exception ex) { LogService.Error("TerminalIdentityCache.Remember", ex); }
     }
 
+    /// <summary>
+    /// Drops what is remembered for a tab id, so a tab relaunched under the same id is not paired
+    /// with its old window. Writes at once.
+    /// </summary>
+    public static void Forget(string tabId)
+    {
+        if (string.IsNullOrEmpty(tabId)) return;
+        try
+        {
+            lock (s_lock)
+            {
+                var entries = Load();
+                if (!entries.Remove(KeyFor(tabId, ""))) return;
+                Directory.CreateDirectory(CacheDir);
+                File.WriteAllText(CacheFile, JsonSerializer.Serialize(entries.Values.ToList(), s_jso));
+                s_lastSaveUtc = DateTime.UtcNow;
+                s_dirty = false;
+            }
+        }
+        catch (Exception ex) { LogService.Error("TerminalIdentityCache.Forget", ex); }
+    }
+
     public static (nint Hwnd, string DesktopId, string? TabTitle, string? TabTitleSource)? Lookup(string? tabId, string? baseTitle)
     {
         try

@@ -182,7 +182,7 @@ public partial class TerminalMonitorService : IDisposable
     public static string GetBaseTitle(string title)
     {
         if (string.IsNullOrEmpty(title)) return title;
-        if (GetClaudeState(title) == ClaudeTabState.Unknown) return title;
+        if (GetClaudeState(title) == ClaudeTabState.None) return title;
         // When a state is recognised, the first character is treated as the state mark and dropped
         // along with the whitespace after it. For example, "⟳ build" gives "build". Titles with no
         // recognised state come back unchanged.

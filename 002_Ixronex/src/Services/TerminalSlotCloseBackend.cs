@@ -30,7 +30,7 @@ public sealed class TerminalSlotCloseBackend : ITerminalSlotCloseBackend
                 try
                 {
                     token.ThrowIfCancellationRequested();
-                    if (slot.Kind != TerminalSlotKind.Tool)
+                    if (slot.Kind != TerminalSlotKind.Claude)
                         throw new InvalidOperationException("자동 문서화·종료는 Claude만 지원합니다.");
                     // A non-null CloseOperationId means the slot is already reserved for a close.
                     if (slot.State != TerminalSlotState.Running || slot.CloseOperationId != null)
@@ -116,7 +116,7 @@ public sealed class TerminalSlotCloseBackend : ITerminalSlotCloseBackend
                     // Idle requires both the agent status and the terminal activity. A missing
                     // terminal always yields not idle.
                     bool idle = agent.Status.Equals("idle", StringComparison.OrdinalIgnoreCase) && terminal != null
-                        ? terminal.Activity != ClaudeActivity.Working && terminal.Activity != ClaudeActivity.WaitingForUser && terminal.Activity != ClaudeActivity.WaitingForApproval
+                        ? terminal.Activity != ClaudeActivity.Working && terminal.Activity != ClaudeActivity.Asking
                         : false;
                     bool inputReady = idle && terminal?.HasBackgroundShell != true;
                     result[target.Slot.Id] = new TerminalSlotCloseReadiness(
@@ -146,8 +146,7 @@ public sealed class TerminalSlotCloseBackend : ITerminalSlotCloseBackend
             // readiness check.
             if (!current.Status.Equals("idle", StringComparison.OrdinalIgnoreCase) || terminal == null ||
                 terminal.Activity == ClaudeActivity.Working ||
-                terminal.Activity == ClaudeActivity.WaitingForUser ||
-                terminal.Activity == ClaudeActivity.WaitingForApproval ||
+                terminal.Activity == ClaudeActivity.Asking ||
                 terminal.HasBackgroundShell)
                 return "종료 직전 Claude가 작업을 재개하여 세션을 남겼습니다.";
             using var runtime = new NativeExitRuntime(target, token);

@@ -29,7 +29,7 @@ public sealed class TerminalSlotRestoreService
             // If the inspector returned no entry for this slot, fall back to an issue.
             var s = item.s; var e = evidence.GetValueOrDefault(s.Id) ?? new(null, null, false, null, "복원 환경을 확인하지 못했습니다.", null);
             var blocked = !_slots.CanWrite ? _slots.Error ?? "자리 저장을 사용할 수 없습니다."
-                : s.Kind != TerminalSlotKind.Conversation ? (s.Kind == TerminalSlotKind.ClaudeRc ? "RC는 정확한 대화 재개를 지원하지 않습니다. 새 대화로 열기를 사용하세요." : "이 종류는 정확한 복원을 아직 지원하지 않습니다.")
+                : s.Kind != TerminalSlotKind.Claude ? (s.Kind == TerminalSlotKind.ClaudeRc ? "RC는 정확한 대화 재개를 지원하지 않습니다. 새 대화로 열기를 사용하세요." : "이 종류는 정확한 복원을 아직 지원하지 않습니다.")
                 : s.LaunchAttemptId != null || s.CloseOperationId != null ? "이미 처리 중인 자리입니다."
                 : s.State is TerminalSlotState.Starting or TerminalSlotState.Creating or TerminalSlotState.Attached or TerminalSlotState.Detached or TerminalSlotState.Closing || _source.Current.Any(t => t.TabId == s.Id && t.IsRunning) && !(s.State == TerminalSlotState.Stopped && _slots.ProcessEvidence(s) == SlotProcessEvidence.Dead) ? "실행 중이거나 생존 확인 중입니다. 추가 생성하지 않습니다." : _slots.ProcessEvidence(s) == SlotProcessEvidence.Dead ? e.Issue : "이전 프로세스의 종료를 확인하지 못했습니다.";
             // Resume needs a GUID session id and an existing transcript file. This is also why the

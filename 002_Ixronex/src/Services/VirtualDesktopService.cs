@@ -137,8 +137,8 @@ public partial class VirtualDesktopService
         // If the current desktop is unknown, no keys are sent.
         if (currentId == Guid.Empty) return false;
 
-        var currentIndex = desktops.FindIndex(item => item.DesktopId == currentId);
-        var targetIndex = desktops.FindIndex(item => item.DesktopId == targetDesktopId);
+        var currentIndex = desktops.FindIndex(item => item.Id == currentId);
+        var targetIndex = desktops.FindIndex(item => item.Id == targetDesktopId);
         if (currentIndex < 0 || targetIndex < 0) return false;
         // The same desktop counts as success with no input sent.
         if (currentIndex == targetIndex) return true;
@@ -183,7 +183,7 @@ public partial class VirtualDesktopService
     }
 
     /// <summary>모든 가상 데스크톱 ID와 이름을 레지스트리 순서대로 반환. 이름은 번호 폴백을 위해 null일 수 있다.</summary>
-    public List<(Guid DesktopId, string? Name)> GetAllDesktops()
+    public List<(Guid Id, string? Name)> GetAllDesktops()
     {
         var result = new List<(Guid, string?)>();
         try

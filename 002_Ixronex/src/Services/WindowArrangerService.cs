@@ -24,8 +24,9 @@ public class WindowArrangerService
     /// excludeHandles: 제외할 창 핸들 집합.
     /// includeCloaked: true면 다른 가상 데스크톱에 있는 창(DWM cloaked)도 포함합니다(스냅샷 저장용).
     /// 정렬 시에는 false를 유지해 현재 데스크톱의 창만 정렬합니다.
+    /// includeZoomed: false면 최대화된 창을 제외합니다(배치 캡처용).
     /// </summary>
-    public List<WindowInfo> GetVisibleWindows(IReadOnlySet<nint>? excludeHandles = null, bool includeCloaked = false)
+    public List<WindowInfo> GetVisibleWindows(IReadOnlySet<nint>? excludeHandles = null, bool includeCloaked = false, bool includeZoomed = true)
     {
         var result = new List<WindowInfo>();
         var hShell = Win32Api.GetShellWindow();
@@ -51,6 +52,7 @@ public class WindowArrangerService
 
                 bool isCloaked = Win32Api.IsWindowCloaked(hWnd);
                 if (isCloaked && !includeCloaked) return true;
+                if (!includeZoomed && Win32Api.IsZoomed(hWnd)) return true;
 
                 string exePath = string.Empty;
                 string processName = "Unknown";
@@ -718,6 +720,18 @@ public class WindowArrangerService
             }
         }
         return null;
+    }
+
+    /// <summary>
+    /// A cell counts as occupied when a live window (not minimized, not zoomed) was matched to a
+    /// span whose top-left cell is (monitorIdx, col, row) by the last layout capture.
+    /// </summary>
+    public static bool HasLiveCellOccupant(int monitorIdx, int col, int row,
+        IReadOnlyList<WindowInfo> windows, Func<nint, bool> isZoomed)
+    {
+        return windows.Any(w => w.Cell is { } c
+            && c.MonitorIdx == monitorIdx && c.Col == col && c.Row == row
+            && !w.IsMinimized && !isZoomed(w.Handle));
     }
 
     /// <summary>

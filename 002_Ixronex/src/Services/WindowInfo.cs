@@ -21,6 +21,11 @@ public class WindowInfo
     /// New windows start selected.
     /// </summary>
     public bool IsSelected { get; set; } = true;
+    /// <summary>
+    /// Grid cell the window's frame was matched to by the last layout capture; null when it fits
+    /// none or was not measured.
+    /// </summary>
+    public Models.CellSpan? Cell { get; set; }
 
     /// <summary>
     /// Reads as "process: title", e.g. "notepad: notes.txt".

@@ -60,7 +60,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
             ? _cachedOwnDesktopId
             : _explicitDesktopOverride ?? Guid.Empty;
 
-        var targetSlots = ResolveWindowSlots(state, selectedProjectName, signature, ownDesktopForSlots, migrateGuidToTitle: true);
+        var targetSlots = ResolveWindowSlots(state, selectedProjectName, signature, ownDesktopForSlots, allowGlobalFallback: true);
         // The grid list is padded so every current monitor has an entry, even when fewer grids
         // were saved.
         var targetGrids = PadGridsToMonitorCount(_layoutState.ResolveProjectGrids(state, selectedProjectName, signature, monitors), monitors);
@@ -172,7 +172,8 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
         {
             // DWM 프레임 좌표를 기준으로 하고, 비교용으로 GetWindowRect 값(현재 DPI 컨텍스트 / PMv2)도 함께 기록한다.
             var monitors = _arranger.GetAllMonitors();
-            foreach (var window in CollectOwnDesktopWindows(out var ownActive))
+            var ownWindows = CollectOwnDesktopWindows(out var ownActive);
+            foreach (var window in ownWindows)
             {
                 Win32Api.GetWindowRect(window.Handle, out var rawRect);
 
@@ -317,7 +318,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
         var active = ownDesktop == Guid.Empty || current == Guid.Empty || ownDesktop == current;
         ownDesktopActive = active;
 
-        return _arranger.GetVisibleWindows(excludedProcessNames: null, excludeOtherDesktops: true)
+        return _arranger.GetVisibleWindows(null, includeCloaked: true)
             .Where(w =>
             {
                 // With no own desktop known, every uncloaked visible window is included.

@@ -203,7 +203,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
                     $"match={MatchLabel(matchEvidence[ti])} placement={result}");
                 // Any result other than Moved or AlreadyAligned counts as failed, the same as a
                 // thrown exception.
-                if (result == WindowPlacementResult.Moved) moved++;
+                if (result == WindowPlacementResult.Applied) moved++;
                 else if (result == WindowPlacementResult.AlreadyAligned) aligned++;
                 else failed++;
             }

@@ -153,6 +153,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
             if (w.IsMinimized) continue;
             var matched = TryMatchFrameToCell(Win32Api.GetFrameBoundsUnaware(w.Handle), monitors, grids);
             if (matched is not { } cell) continue;
+            w.Cell = cell;
             observed.Add(new WindowSlot
             {
                 ProcessName = w.ProcessName,

@@ -13,7 +13,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
 {
     #region Child ViewModels
 
-    public static readonly (string Name, string Title)[] SectionCatalog =
+    public static readonly (string Id, string Title)[] SectionCatalog =
     {
         ("Repo", "레포"),
         ("Scripts", "스크립트"),
@@ -558,7 +558,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
         ExecuteOnSelectedOrParam(param, repo =>
         {
             RememberRepoAgent("Claude");
-            _extApp.OpenClaudeInWT(repo.Path, resume: true);
+            _extApp.OpenClaudeInWT(repo.Path);
         });
     }
 

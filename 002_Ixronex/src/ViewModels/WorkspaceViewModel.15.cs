@@ -9,8 +9,12 @@ namespace Ixronex.ViewModels;
 
 public partial class WorkspaceViewModel : BaseViewModel, IDisposable
 {
-    private readonly partial struct PlacementSummary : IEquatable<PlacementSummary>
+    private readonly partial struct PlacementSummary(int applied, int alreadyAligned, int skipped, int failed) : IEquatable<PlacementSummary>
     {
+        public int Applied { get; } = applied;
+        public int AlreadyAligned { get; } = alreadyAligned;
+        public int Skipped { get; } = skipped;
+        public int Failed { get; } = failed;
         public bool Equals(PlacementSummary other) =>
             Applied == other.Applied &&
             AlreadyAligned == other.AlreadyAligned &&

@@ -354,7 +354,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
         set => SetProperty(ref _mdSaveStatus, value);
     }
 
-    public SyncLogViewModel SyncLog { get; }
+    public SyncLogViewModel SyncLog { get; } = new();
 
     public bool IsDarkTheme
     {

@@ -152,7 +152,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
                 // Unlike the plain Claude command, this path records the agent and opens Claude
                 // with openChrome set, instead of going through RememberRepoAgentAndOpen.
                 RememberRepoAgent("Claude");
-                _extApp.OpenClaudeInWT(repo.Path, openChrome: true);
+                _extApp.OpenClaudeInWT(repo.Path, chrome: true);
             }));
 
         OpenCodexInWTCommand = new RelayCommand(param =>

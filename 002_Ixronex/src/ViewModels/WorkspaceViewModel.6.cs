@@ -599,7 +599,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
             Memo        = script.Memo,
             Shell       = ResolveProjectScriptShell(script),
             ExecMode    = string.Equals(script.ExecMode, "background", StringComparison.OrdinalIgnoreCase)
-                ? ExecMode.Background : ExecMode.Foreground,
+                ? ExecMode.Background : ExecMode.Terminal,
             OnExit      = script.OnExit?.ToLowerInvariant() switch
             {
                 "keep"  => OnExit.Keep,

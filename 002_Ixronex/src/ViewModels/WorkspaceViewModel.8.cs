@@ -70,7 +70,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
         // with this run's progress.
         foreach (var r in repos) r.ClearSyncResult();
 
-        var script = ExternalAppService.BuildGitSyncScript(autoMode: true);
+        var script = ExternalAppService.BuildGitSyncScript(automatic: true);
         var ok = 0;
         var skipped = 0;
         var failed = 0;
@@ -98,7 +98,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
                     else if (committedNow.Outcome == AutoCommitService.Outcome.Failed)
                     {
                         vm.SetSyncResult(new GitSyncRunResult(GitSyncOutcome.Failed,
-                            "자동 커밋 실패 — " + committedNow.Reason) { IsAutomatic = true });
+                            "자동 커밋 실패 — " + committedNow.Reason, "", 0) { IsAutomatic = true });
                         failed++;
                         // A failed commit counts only as failed, never also as skipped, so each
                         // repo adds to exactly one of ok, skipped or failed.
@@ -117,7 +117,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
 
                 // Repos whose path is missing or that are installing still reach the sync call
                 // here; its outcome decides the count.
-                var result = await RunOneRepoSyncAsync(vm, script, isAutomatic: true);
+                var result = await RunOneRepoSyncAsync(vm, script, automatic: true);
                 if (result.Outcome == GitSyncOutcome.Success) ok++;
                 else if (result.IsSkipped) skipped++;
                 else failed++;

@@ -37,7 +37,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
 
     public void SaveDevEndpoints() => SaveProjectsSelf();
 
-    private readonly TerminalPositionService _termPos = new();
+    private readonly TerminalPositionService _termPos;
     private readonly TerminalMonitorService _terminalMonitor;
     private readonly TerminalSessionHistoryService _sessionHistory;
     private readonly AllTerminalStore _allTerminalStore;
@@ -135,7 +135,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
     private int _docVisibleCount;
     private string? _docSearchText;
     private string? _soloSection;
-    private (bool, bool, bool, bool, bool)? _soloSnapshot;
+    private (bool Repo, bool Links, bool Scripts, bool Docs, bool Explorer)? _soloSnapshot;
     private bool _isNarrowMode;
     private string? _statusText;
     private string? _backgroundStatus;
@@ -216,7 +216,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
         LogService.Log("RepoSync", $"시작: {repos.Count}개 레포 (project={projectKey})");
         Dashboard.OnSyncStarted(repos.Select(r => r.Name));
 
-        string script = ExternalAppService.BuildGitSyncScript(keepCommitted: false);
+        string script = ExternalAppService.BuildGitSyncScript(automatic: false);
         int ok = 0, skipped = 0, failed = 0;
         var sw = System.Diagnostics.Stopwatch.StartNew();
 
@@ -306,7 +306,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
                         {
                             vm.ApplySyncProgress(snap);
                         })),
-                    remote: vm.SyncRemoteLabel);
+                    remoteLabel: vm.SyncRemoteLabel);
             }
             catch (Exception ex) { result = new GitSyncRunResult(GitSyncOutcome.Failed, $"실행 실패: {ex.Message}", "", -1); }
             // 결과 요약만 로그에 남기고 스크립트 출력 전문은 남기지 않는다.
@@ -337,7 +337,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
         var t = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         t.Tick += (_, _) => { foreach (var r in repos) r.TickSyncElapsed(); };
         t.Start();
-        return new ActionDisposable(t.Stop);
+        return new Helpers.ActionDisposable(t.Stop);
     }
 
     /// <summary>배지 컨텍스트 메뉴 조치의 메뉴 라벨.</summary>
@@ -374,10 +374,29 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
                 await Task.Run(() => GitIxronexAuthService.SyncCredentialOnStartup(_config));
                 await RetryRepoSyncAsync(repo);
                 break;
+            case GitSyncAction.ShowOutput:
+                ShowRepoSyncOutput(repo, r);
+                break;
             case GitSyncAction.Clear:
                 repo.ClearSyncResult();
                 break;
         }
+    }
+
+    /// <summary>
+    /// The "show full output" action: opens the sync-log panel with this repo's last script output
+    /// and its result line.
+    /// </summary>
+    private void ShowRepoSyncOutput(RepoItemViewModel repo, GitSyncRunResult? result)
+    {
+        if (result is null) return;
+        SyncLog.Open();
+        SyncLog.Append(repo.Name, $"{repo.Name} — 동기화 출력", SyncLogKind.Info);
+        foreach (var line in result.Output.TrimEnd().Split('\n'))
+            SyncLog.Append(repo.Name, line.TrimEnd('\r'), SyncLogKind.Output);
+        SyncLog.Append(repo.Name, result.Reason,
+            result.Outcome == GitSyncOutcome.Success ? SyncLogKind.Success : SyncLogKind.Error);
+        SyncLog.Finish();
     }
 
     /// <summary>이 레포만 다시 동기화(전체 재실행 없이).</summary>
@@ -392,7 +411,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
             // The ticker covers only this one repository, so other badges' elapsed times stay
             // frozen.
             using var tick = StartRepoSyncTicker(new[] { repo });
-            var res = await RunOneRepoSyncAsync(repo, ExternalAppService.BuildGitSyncScript(keepCommitted: false));
+            var res = await RunOneRepoSyncAsync(repo, ExternalAppService.BuildGitSyncScript(automatic: false));
             if (res.Outcome == GitSyncOutcome.Success) { repo.ClearSyncResult(); StatusText = $"{repo.Name} 동기화 완료"; }
             else StatusText = $"{repo.Name} 동기화 — {res.Reason}";
         }

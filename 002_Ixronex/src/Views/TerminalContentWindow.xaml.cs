@@ -77,7 +77,7 @@ public partial class TerminalContentWindow : Window
             if (targetDesktopId != Guid.Empty && originalDesktopId != Guid.Empty && targetDesktopId != originalDesktopId)
             {
                 SummaryText.Text = $"{selectedDesktop?.DisplayName}으로 이동하는 중…";
-                var switched = vd.SwitchToDesktop(targetDesktopId);
+                var switched = vd.SwitchToDesktop(targetDesktopId, null);
                 if (!switched) throw new InvalidOperationException("선택한 가상 데스크톱으로 이동하지 못했습니다.");
                 switchedDesktop = true;
                 // Gives the shell time to finish the desktop switch before terminals are
@@ -115,7 +115,7 @@ public partial class TerminalContentWindow : Window
                         .Where(t => string.Equals(t.WtHwndHex, vt.WtHwndHex, StringComparison.OrdinalIgnoreCase))
                         .OrderByDescending(t => t.IxronexOwned)
                         .FirstOrDefault(t => string.Equals(t.BaseTitle, baseTitle, StringComparison.OrdinalIgnoreCase))
-                        ?? new DesktopTerminalInfo(vt.WtHwndHex, vt.WtPid, true, "", currentIdText, "", vt.TabTitle, baseTitle, ClaudeTabState.None);
+                        ?? new DesktopTerminalInfo(vt.WtHwndHex, vt.WtPid, true, "", currentIdText, "", vt.TabTitle, baseTitle, ClaudeTabState.None, "", 0, 0, "", false);
                     // Keeps the live tab title from the visible scan even when the matched entry
                     // carries an older one.
                     item = item with { TabTitle = vt.TabTitle, BaseTitle = baseTitle };

@@ -117,7 +117,7 @@ public partial class TerminalSlotsPanel : UserControl
             // This condition must match InterruptedIds. Slots it accepts go to the restore window
             // instead of getting a fresh launch.
             if (slot.State == TerminalSlotState.Interrupted ||
-                (slot.State == TerminalSlotState.Failed && slot.StartMode != TerminalSlotStartMode.New))
+                (slot.State == TerminalSlotState.Failed && slot.StartMode != TerminalSlotStartMode.NewConversation))
             {
                 OpenRestore([slot.Id], TerminalSlotStartMode.Resume);
                 StatusText.Text = ""; // 복원 창이 이후에 이어받는다
@@ -313,7 +313,7 @@ public partial class TerminalSlotsPanel : UserControl
         // A set keeps the membership test constant-time per stored slot.
         var wanted = ids.ToHashSet();
         return TerminalSlotStore.Shared.Current.Where(s => wanted.Contains(s.Id)
-            && (s.State == TerminalSlotState.Interrupted || (s.State == TerminalSlotState.Failed && s.StartMode != TerminalSlotStartMode.New)))
+            && (s.State == TerminalSlotState.Interrupted || (s.State == TerminalSlotState.Failed && s.StartMode != TerminalSlotStartMode.NewConversation)))
             .Select(s => s.Id);
     }
     private void RestoreNotice_Click(object sender, RoutedEventArgs e)

@@ -1791,10 +1791,11 @@ public partial class WindowArrangerDialog : HandyControl.Controls.Window
     // ------------------------------------------------------------------ hidden legacy controls (replaced by canvas dividers)
     private void Handle_MouseMove(object sender, MouseEventArgs e) { }
     private void Handle_MouseUp(object sender, MouseEventArgs e) { }
-    private void AddCol_Click(object sender, RoutedEventArgs e) { }
-    private void RemoveCol_Click(object sender, RoutedEventArgs e) { }
-    private void AddRow_Click(object sender, RoutedEventArgs e) { }
-    private void RemoveRow_Click(object sender, RoutedEventArgs e) { }
+    // The footer buttons change the first monitor's grid, the one the single-monitor state mirrors.
+    private void AddCol_Click(object sender, RoutedEventArgs e) => ChangeGrid(0, +1, 0);
+    private void RemoveCol_Click(object sender, RoutedEventArgs e) => ChangeGrid(0, -1, 0);
+    private void AddRow_Click(object sender, RoutedEventArgs e) => ChangeGrid(0, 0, +1);
+    private void RemoveRow_Click(object sender, RoutedEventArgs e) => ChangeGrid(0, 0, -1);
 
     private void AutoMap_Click(object sender, RoutedEventArgs e)
     {
