@@ -316,7 +316,7 @@ public class ConfigService
             Save(InstanceFileName, state);
             if (mapChanged)
             {
-                LogService.Log(nameof(ProjectMemory),
+                LogService.Log("ProjectMemory",
                     $"save caller={Path.GetFileName(callerFile)}:{callerLine}/{caller} " +
                     $"thread={Environment.CurrentManagedThreadId} staleOverwrite={staleOverwrite} " +
                     $"lastProject='{current?.LastProjectName ?? "(null)"}'→'{state.LastProjectName ?? "(null)"}' " +

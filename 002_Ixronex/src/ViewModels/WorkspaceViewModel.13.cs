@@ -466,9 +466,9 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
         if (SelectedProject == AllProjectsSentinel)
         {
             // Home: only global scripts
-            var globalGroup = new ScriptGroupViewModel("Global", null, isReadOnly: true);
+            var globalGroup = new ScriptGroupViewModel("Global", null);
             foreach (var s in _globalScripts)
-                globalGroup.Scripts.Add(new ScriptItemViewModel(s, isReadOnly: false));
+                globalGroup.Scripts.Add(new ScriptItemViewModel(s) { IsReadOnly = false });
             if (globalGroup.Scripts.Count > 0)
                 ScriptGroups.Add(globalGroup);
         }
@@ -721,12 +721,12 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
                     DocItems.Clear();
                     foreach (var item in items) DocItems.Add(item);
                     // IsDocSearching is set on the UI thread before UpdateDocDisplay reads it.
-                    IsDocSearching = DocSearch.Length > 0;
+                    OnPropertyChanged(nameof(IsDocSearching));
                     UpdateDocDisplay();
                 });
             }
             catch (OperationCanceledException) { }
-            catch (Exception ex) { LogService.LogFile("Doc", "ApplyDocSearch error: " + ex.Message); }
+            catch (Exception ex) { LogService.Log("Doc", "ApplyDocSearch error: " + ex.Message); }
         });
     }
 

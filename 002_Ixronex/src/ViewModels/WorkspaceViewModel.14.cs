@@ -58,8 +58,8 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
         // project edits do not change it mid-scan.
         Task.Run(() =>
         {
-            MemoDocScanner.SearchDocIndex(
-                repoPaths, take, _docExcludeDirs, search, searching);
+            LoadDocs(
+                repoPaths, search, searching, take);
         });
     }
 

@@ -97,6 +97,9 @@ public partial class WorkspaceViewModel
                 }
             }
 
+            // The doc search ranks every scanned document, not only the listed ones.
+            var index = searching ? null : ordered.Select(f => mdFiles.FirstOrDefault(m => m.FilePath == f.FullName) ?? ToItem(f)).ToList();
+
             // DocItems is bound to the UI, so it is replaced on the dispatcher. Without an
             // Application the list stays unchanged.
             Application.Current?.Dispatcher.Invoke(() =>
@@ -104,6 +107,7 @@ public partial class WorkspaceViewModel
                 DocItems.Clear();
                 foreach (var item in mdFiles)
                     DocItems.Add(item);
+                if (index != null) DocItemsAll = index;
             });
         }
         catch (Exception ex)

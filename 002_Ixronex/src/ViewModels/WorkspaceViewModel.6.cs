@@ -570,7 +570,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
         script.ProjectName = targetProject.Name;
         targetProject.Scripts.Add(script);
         SaveProjectsSelf();
-        Scripts.Add(new ScriptItemViewModel(script, false));
+        RefreshScripts();
         StatusText = "Added script: " + script.Name;
     }
 

@@ -400,6 +400,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
         // Saves and drops just this item instead of running a full RefreshScripts.
         SaveProjectsSelf();
         Scripts.Remove(vm);
+        foreach (var group in ScriptGroups) group.Scripts.Remove(vm);
         StatusText = $"Deleted script: {vm.Name}";
     }
 

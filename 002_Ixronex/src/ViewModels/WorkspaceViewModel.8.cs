@@ -561,7 +561,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
                 if (currentSig != prevSig)
                 {
                     LogService.Log("Arranger", $"배열창 오픈: 모니터 서명 변경 감지 ({prevSig} → {currentSig}), 즉시 재배치");
-                    RearrangeWindowsAfterDisplayChange(delayMs: 0);
+                    RearrangeWindowsAfterDisplayChange(Interlocked.Increment(ref _displayChangeSeq));
                 }
             }
         }
