@@ -3,7 +3,6 @@ namespace Ixronex.Models;
 /// <summary>Whether this device is signed in to the server and its key is accepted.</summary>
 public enum GitIxronexAuthState
 {
-    None,
     SignedOut,
     Connected,
     Rejected

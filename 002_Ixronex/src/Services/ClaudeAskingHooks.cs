@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text;
 using System.Text.Json;
 
@@ -13,46 +12,10 @@ namespace Ixronex.Services;
 /// </summary>
 public static class ClaudeAskingHooks
 {
-    /// <summary>Without a tool start time to compare with, an older file is not trusted.</summary>
-    private static readonly TimeSpan MaxUnverifiedAge = TimeSpan.FromHours(12);
-
     private static readonly string HooksDir = Path.Combine(ConfigService.AppDataPath, "hooks");
     private static readonly string SettingsPath = Path.Combine(HooksDir, "claude-asking-settings.json");
     private static readonly string ScriptPath = Path.Combine(HooksDir, "claude-asking-hook.ps1");
     private static readonly object s_lock = new();
-
-    /// <summary>What Claude is waiting on: the hook that wrote the file, and the question text.</summary>
-    public sealed record AskingState(string Source, string Question);
-
-    /// <summary>
-    /// Reads {tabId}.asking. Null when there is none, when it was written before the current tool
-    /// process started (a leftover of an earlier run), or when no start time is known and the file
-    /// is older than MaxUnverifiedAge.
-    /// </summary>
-    public static AskingState? TryRead(string tabsDir, string tabId, DateTime? toolStartedUtc, DateTime nowUtc)
-    {
-        if (string.IsNullOrEmpty(tabId)) return null;
-        var path = Path.Combine(tabsDir, tabId + ".asking");
-        try
-        {
-            if (!File.Exists(path)) return null;
-            using var doc = JsonDocument.Parse(File.ReadAllText(path, Encoding.UTF8));
-            var root = doc.RootElement;
-            var writtenAt = root.TryGetProperty("at", out var at) && at.ValueKind == JsonValueKind.String
-                && DateTime.TryParse(at.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var parsed)
-                ? parsed.ToUniversalTime()
-                : File.GetLastWriteTimeUtc(path);
-            if (toolStartedUtc is { } started ? writtenAt < started.ToUniversalTime() : nowUtc - writtenAt > MaxUnverifiedAge)
-                return null;
-            var source = root.TryGetProperty("source", out var s) && s.ValueKind == JsonValueKind.String ? s.GetString() ?? "" : "";
-            var question = root.TryGetProperty("question", out var q) && q.ValueKind == JsonValueKind.String ? q.GetString() ?? "" : "";
-            return new AskingState(source, question);
-        }
-        catch
-        {
-            return null;
-        }
-    }
 
     /// <summary>
     /// Writes the hook script and the settings file when their content differs from what is on

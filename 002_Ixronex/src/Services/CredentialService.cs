@@ -67,6 +67,7 @@ public static class CredentialService
 
     private static void WriteCredential(string target, string username, string secret)
     {
+        if (!OperatingSystem.IsWindows()) { WriteCredentialFile(target, username, secret); return; }
         // The blob is raw UTF-8 without a terminator, so its length is the byte count, not the
         // character count.
         var blob = Encoding.UTF8.GetBytes(secret);
@@ -96,6 +97,7 @@ public static class CredentialService
 
     private static (string? username, string? secret) ReadCredential(string target)
     {
+        if (!OperatingSystem.IsWindows()) return ReadCredentialFile(target);
         // Any read failure, including a missing entry, is reported as (null, null) with no error.
         if (!CredRead(target, CRED_TYPE_GENERIC, 0, out var ptr))
             return (null, null);
@@ -121,6 +123,40 @@ public static class CredentialService
     /// <summary>
     /// The result is ignored, so deleting an entry that does not exist is not an error.
     /// </summary>
-    private static void DeleteCredential(string target) =>
+    private static void DeleteCredential(string target)
+    {
+        if (!OperatingSystem.IsWindows()) { File.Delete(CredentialFile(target)); return; }
         CredDelete(target, CRED_TYPE_GENERIC, 0);
+    }
+
+    // ---------- Elsewhere than Windows (no Credential Manager, e.g. test runs on Linux) ----------
+
+    /// <summary>One entry as a file in the config folder, e.g. GitIxronex-DeviceKey.cred.</summary>
+    private static string CredentialFile(string target) =>
+        Path.Combine(ConfigService.AppDataPath, target.Replace(':', '-') + ".cred");
+
+    /// <summary>Writes the username and the secret on two lines; only the owner may read the file.</summary>
+    [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
+    private static void WriteCredentialFile(string target, string username, string secret)
+    {
+        Directory.CreateDirectory(ConfigService.AppDataPath);
+        using var file = new FileStream(CredentialFile(target), new FileStreamOptions
+        {
+            Mode = FileMode.Create,
+            Access = FileAccess.Write,
+            UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite,
+        });
+        file.Write(Encoding.UTF8.GetBytes(username + "\n" + secret));
+    }
+
+    /// <summary>The same answers as the Credential Manager read: (null, null) when missing, a null secret when empty.</summary>
+    private static (string? username, string? secret) ReadCredentialFile(string target)
+    {
+        var path = CredentialFile(target);
+        if (!File.Exists(path)) return (null, null);
+        var text = File.ReadAllText(path, Encoding.UTF8);
+        var newline = text.IndexOf('\n');
+        var secret = newline < 0 ? "" : text[(newline + 1)..];
+        return (newline < 0 ? text : text[..newline], secret.Length > 0 ? secret : null);
+    }
 }

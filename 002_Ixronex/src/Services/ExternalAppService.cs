@@ -335,7 +335,7 @@ public class ExternalAppService
     public static string BuildGitSyncScript(bool automatic = false) =>
         "$automaticSync = $" + (automatic ? "true" : "false") + "\n" +
         "$ErrorActionPreference = 'Stop'\r\n" +
-        "if ($env:OS -eq 'Windows_NT') { chcp.com 65001 | Out-Null }\r\n" +
+        "chcp.com 65001 | Out-Null\r\n" +
         "$OutputEncoding = [Console]::InputEncoding = [Console]::OutputEncoding = [System.Text.Encoding]::UTF8\r\n" +
         "\r\n" +
         "function Invoke-Git {\r\n" +

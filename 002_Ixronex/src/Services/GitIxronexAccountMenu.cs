@@ -84,7 +84,7 @@ namespace Ixronex.Services
             if (includeLogin && (GitIxronexLoginFlow.IsRunning || state != GitIxronexAuthState.Connected))
                 items.Add(CreateLoginItem(service, owner));
             // With no account at all, the menu holds only the login item.
-            if (state == GitIxronexAuthState.None)
+            if (state == GitIxronexAuthState.SignedOut)
                 return;
 
             items.Add(AsyncAction("로그인한 컴퓨터 관리", () => OpenComputersAsync(service)));

@@ -18,10 +18,10 @@ namespace Ixronex.Services;
 /// </summary>
 public sealed class IxronexContextService
 {
-    internal static TimeSpan HeartbeatInterval { get; set; } = TimeSpan.FromSeconds(30);
-    internal static TimeSpan SnapshotInterval { get; set; } = TimeSpan.FromSeconds(60);
+    private static readonly TimeSpan HeartbeatInterval = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan SnapshotInterval = TimeSpan.FromSeconds(60);
     /// <summary>An unchanged desktop snapshot is sent again after this long, so the server never goes stale.</summary>
-    internal static TimeSpan DesktopResendInterval { get; set; } = TimeSpan.FromSeconds(60);
+    private static readonly TimeSpan DesktopResendInterval = TimeSpan.FromSeconds(60);
 
     private static readonly JsonSerializerOptions Json = new()
     {

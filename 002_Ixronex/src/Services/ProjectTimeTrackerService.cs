@@ -14,15 +14,15 @@ public class ProjectTimeTrackerService
     public static readonly TimeSpan MaxGap = TimeSpan.FromMinutes(2);
 
     private readonly object _lock = new();
-    private readonly string? _path;
+    private readonly string _path;
     private readonly Dictionary<string, TimeSpan> _today = new(StringComparer.OrdinalIgnoreCase);
     private DateTime _day;
     private DateTime? _lastSampleUtc;
     private HashSet<string> _lastActive = new(StringComparer.OrdinalIgnoreCase);
     private DateTime _lastSaveUtc;
 
-    /// <param name="path">Store file; null keeps the totals in memory only.</param>
-    public ProjectTimeTrackerService(string? path)
+    /// <param name="path">Store file of today's totals.</param>
+    public ProjectTimeTrackerService(string path)
     {
         _path = path;
         _day = DateTime.Now.Date;
@@ -93,7 +93,7 @@ public class ProjectTimeTrackerService
 
     private void Load()
     {
-        if (_path == null || !File.Exists(_path)) return;
+        if (!File.Exists(_path)) return;
         try
         {
             var store = JsonSerializer.Deserialize<Store>(File.ReadAllText(_path));
@@ -108,7 +108,6 @@ public class ProjectTimeTrackerService
 
     private void Save()
     {
-        if (_path == null) return;
         Store store;
         lock (_lock)
             store = new Store

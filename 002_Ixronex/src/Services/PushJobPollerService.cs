@@ -10,7 +10,7 @@ namespace Ixronex.Services;
 public sealed class PushJobPollerService : IDisposable
 {
     /// <summary>Time between two claims when no event asks for one sooner.</summary>
-    internal static TimeSpan PollInterval { get; set; } = TimeSpan.FromSeconds(60);
+    private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(60);
 
     private readonly GitIxronexService _gitIxronex;
     private readonly Func<IReadOnlyList<(string RepoName, string RepoPath)>> _repos;

@@ -44,8 +44,7 @@ public sealed class RepoGitSyncRunner
         {
             var startInfo = new ProcessStartInfo
             {
-                // Windows PowerShell on Windows (GitSyncScriptOutput allows for its 5.1 quirks); pwsh elsewhere.
-                FileName = OperatingSystem.IsWindows() ? "powershell.exe" : "pwsh",
+                FileName = "powershell.exe",
                 Arguments = "-NoProfile -NonInteractive -ExecutionPolicy Bypass -File \"" + scriptPath + "\"",
                 WorkingDirectory = repoPath,
                 UseShellExecute = false,
@@ -116,11 +115,6 @@ public sealed class RepoGitSyncRunner
             // The live progress is not passed on; Classify rebuilds the state from the captured
             // text.
             return GitSyncScriptOutput.Classify(proc.ExitCode, captured, remoteLabel);
-        }
-        catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 2)
-        {
-            // The PowerShell executable is not installed: the repo is skipped, not failed.
-            return GitSyncRunResult.Skipped(GitSyncOutcome.SkippedNoPwsh, "PowerShell 없음 — 건너뜀");
         }
         catch (Exception ex)
         {

@@ -93,7 +93,7 @@ internal static class TabMarkerRecovery
     }
 
     /// <summary>초기화 본문이 스스로 표식을 지우는 정리 명령을 담았는지 판별하는 문자열.</summary>
-    private const string CleanupMarker = "Remove-Item \"$_dir\\$_tid.*\"";
+    private const string CleanupMarker = "Get-ChildItem -LiteralPath $_dir -Filter \"$_tid.*\"";
 
     /// <summary>
     /// Reverses PowerShell single-quote escaping, so "a''b" becomes "a'b".

@@ -255,7 +255,7 @@ public partial class TerminalMonitorService : IDisposable
     /// the file is missing, unreadable, names another tab, has no title, or is older than
     /// TitleSidecarMaxAge (the watcher has stopped).
     /// </summary>
-    private static (string Title, TimeSpan Age)? ReadTitleSidecar(string tabsDir, string tabId)
+    internal static (string Title, TimeSpan Age)? ReadTitleSidecar(string tabsDir, string tabId)
     {
         if (string.IsNullOrEmpty(tabId)) return null;
         var path = Path.Combine(tabsDir, tabId + ".title");

@@ -26,7 +26,6 @@ public enum TerminalReadOrigin
 public enum DesktopInteractionPolicy
 {
     NoDisruption,
-    AllowBoundedIdle,
     WhenIdleForTenMinutes,
     ExplicitUserRequest
 }

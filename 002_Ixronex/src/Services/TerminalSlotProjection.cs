@@ -89,7 +89,7 @@ public static class TerminalSlotProjection
             .ThenBy(r => currentOrder.GetValueOrDefault(r.Key, int.MaxValue))
             .Select(r => new TerminalRepoProjection(r.Key, r.Name, r.Project, r.Path,
                 !current.Contains(r.Key) && groups[r.Key].Count == 0 && SavedFor(r.Key).Count == 0,
-                SingleProject(r.Project, r.Name), groups[r.Key]) { Slots = SavedFor(r.Key) })
+                !SingleProject(r.Project, r.Name), groups[r.Key]) { Slots = SavedFor(r.Key) })
             .ToList();
         // Unmatched and saved groups are inserted before the first idle repo, or at the end.
         var otherIndex = result.FindIndex(r => r.IsOther);

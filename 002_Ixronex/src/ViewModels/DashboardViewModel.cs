@@ -97,12 +97,8 @@ public class DashboardViewModel : BaseViewModel
     /// <summary>This window's desktop terminals, grouped by project; the current project first.</summary>
     public ObservableCollection<TerminalProjectGroupViewModel> TerminalGroups { get; } = new();
 
-    /// <summary>One entry per virtual desktop that has terminals, with its tabs' states.</summary>
-    public ObservableCollection<DesktopIndicatorViewModel> DesktopIndicators { get; } = new();
-
     public bool HasProjectTime => ProjectTimeBars.Count > 0;
     public bool HasContinueItems => ContinueItems.Count > 0;
-    public bool HasTerminals => TerminalGroups.Count > 0;
 
     /// <summary>Total working time of today over all projects.</summary>
     public string TodayTotalDisplay
@@ -342,15 +338,6 @@ public class DashboardViewModel : BaseViewModel
                 var group = new TerminalProjectGroupViewModel(g.Key);
                 foreach (var t in g.OrderBy(t => t.WtHwndHex, StringComparer.Ordinal))
                     group.Tabs.Add(new TerminalTabViewModel(t, MemoService.GetNote(t.BaseTitle)));
-                foreach (var window in g.GroupBy(t => t.WtHwndHex).Where(w => w.Count() > 1))
-                {
-                    var first = true;
-                    foreach (var t in window)
-                    {
-                        group.WindowGroups.Add(new WindowGroupInfo { WtHwndHex = window.Key, TabStates = new() { StateWord(t) }, IsFirst = first });
-                        first = false;
-                    }
-                }
                 return (Group: group, Current: g.Any(t => currentRepoKeys.Contains(t.Repo)));
             })
             .OrderByDescending(x => x.Current)
@@ -361,33 +348,7 @@ public class DashboardViewModel : BaseViewModel
 
         TerminalGroups.Clear();
         foreach (var group in groups) TerminalGroups.Add(group);
-        OnPropertyChanged(nameof(HasTerminals));
-
-        DesktopIndicators.Clear();
-        foreach (var desktop in scan.GroupBy(t => t.DesktopId).Where(d => !string.IsNullOrEmpty(d.Key)))
-        {
-            var tabs = desktop.Select(t => new DesktopTabState(StateWord(t), t.BaseTitle, t.UiState == TerminalUiState.Unknown, t.IxronexOwned)).ToList();
-            var name = desktop.First().DesktopName;
-            DesktopIndicators.Add(new DesktopIndicatorViewModel
-            {
-                Name = name,
-                DesktopId = Guid.TryParse(desktop.Key, out var id) ? id : Guid.Empty,
-                IsCurrent = string.Equals(desktop.Key, _ownDesktopId, StringComparison.OrdinalIgnoreCase),
-                HasTerminals = tabs.Count > 0,
-                TabStates = tabs,
-                TooltipText = $"{name}\n" + string.Join("\n", tabs.Select(t => $"{t.Glyph} {t.Name} ({t.State})")),
-            });
-        }
     }
-
-    /// <summary>"working", "asking", "done" for agent states; "shell" for a plain terminal; "idle" otherwise.</summary>
-    private static string StateWord(DesktopTerminalInfo t) => t.ClaudeState switch
-    {
-        ClaudeTabState.Working or ClaudeTabState.Compacting => "working",
-        ClaudeTabState.Asking => "asking",
-        ClaudeTabState.Done => "done",
-        _ => TerminalTabViewModel.IsClaudeKindValue(t.Kind) || TerminalTabViewModel.IsCodexKindValue(t.Kind) ? "idle" : "shell",
-    };
 
     private async Task FocusTerminalAsync(TerminalTabViewModel row)
     {

@@ -3,9 +3,8 @@ using System.Collections.ObjectModel;
 namespace Ixronex.ViewModels;
 
 /// <summary>
-/// One file or folder of the explorer tree. A folder lists its children only when first asked
-/// (Children, or expanding it); until then it holds one placeholder child so the tree shows an
-/// expander. Folders come first, each group sorted by name; hidden build and VCS folders are left
+/// One file or folder of the explorer tree. A folder reads its children only when first
+/// expanded; until then it holds one placeholder child so the tree shows an expander. Folders come first, each group sorted by name; hidden build and VCS folders are left
 /// out.
 /// </summary>
 public class FileTreeNodeViewModel : BaseViewModel
@@ -46,15 +45,8 @@ public class FileTreeNodeViewModel : BaseViewModel
     /// <summary>Folder glyph or file glyph for the tree row.</summary>
     public string Icon => IsFolder ? "📁" : "📄";
 
-    /// <summary>The folder's entries, read from disk on first access.</summary>
-    public ObservableCollection<FileTreeNodeViewModel> Children
-    {
-        get
-        {
-            EnsureLoaded();
-            return _children;
-        }
-    }
+    /// <summary>The folder's entries once it has been expanded; before that one placeholder.</summary>
+    public ObservableCollection<FileTreeNodeViewModel> Children => _children;
 
     /// <summary>Expanding a folder loads its entries.</summary>
     public bool IsExpanded

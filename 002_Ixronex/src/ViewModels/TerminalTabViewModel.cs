@@ -27,18 +27,12 @@ public class TerminalTabViewModel : BaseViewModel
     /// <summary>Tab kind: terminal / script / claude / codex / agent ("" for tabs without a marker).</summary>
     public string Kind => Terminal.Kind;
 
-    public ClaudeTabState ClaudeState => Terminal.ClaudeState;
-
     /// <summary>Script tabs show their script name; others their base title.</summary>
     public string DisplayTitle => Kind == "script" && !string.IsNullOrEmpty(Terminal.ScriptName)
         ? Terminal.ScriptName : Terminal.BaseTitle;
 
     /// <summary>State with how long it has lasted, e.g. "Working · 12m".</summary>
-    public string StateDisplay => TerminalMonitorService.FormatStateDisplay(ClaudeState, Terminal.StateAt);
-
-    public string DesktopName => Terminal.DesktopName;
-
-    public bool DesktopActive => Terminal.DesktopActive;
+    public string StateDisplay => TerminalMonitorService.FormatStateDisplay(Terminal.ClaudeState, Terminal.StateAt);
 
     /// <summary>The user's note for this terminal; "" when there is none.</summary>
     public string NoteText

@@ -42,6 +42,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
         // assigned before this line.
         _dragSnapCoordinator = sp?.GetService(typeof(DragSnapCoordinator)) as DragSnapCoordinator
             ?? new DragSnapCoordinator(_arranger, _vdService);
+        _extApp = sp?.GetService(typeof(ExternalAppService)) as ExternalAppService ?? new ExternalAppService();
         _git = sp?.GetService(typeof(GitService)) as GitService ?? new GitService();
         // The fallback coordinator wraps _git, so _git has to be resolved first.
         _coordinator = sp?.GetService(typeof(GitCoordinator)) as GitCoordinator ?? new GitCoordinator(_git);

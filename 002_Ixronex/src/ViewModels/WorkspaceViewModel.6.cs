@@ -629,7 +629,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
 
     public void DeleteRepoScript(ScriptItemViewModel vm)
     {
-        var rp = vm.Script.RepoPath;
+        var rp = vm.OrderScope;
         // Only scripts backed by a repo file have a RepoPath; anything else is ignored here.
         if (rp == null || rp.Length == 0) return;
         var result = _ixronexFileSvc.RemoveScript(rp, vm.Script.Id);

@@ -42,9 +42,9 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
     private readonly TerminalSessionHistoryService _sessionHistory;
     private readonly AllTerminalStore _allTerminalStore;
     private readonly Ixronex.Services.TerminalScanner _terminalScanner;
-    private readonly List<IDisposable> _subscriptions;
+    private readonly List<IDisposable> _subscriptions = new();
     private bool _disposed;
-    private readonly WorkspaceState _state;
+    private readonly WorkspaceState _state = new();
     private readonly Ixronex.Services.IxronexPipeServer _pipeServer;
     private System.Threading.Timer? _topologyTimer;
     private string? _instanceShortId;

@@ -133,6 +133,8 @@ public partial class InstallProjectDialog : HandyControl.Controls.Window
         _installing = true;
         InstallButton.IsEnabled = false;
         BaseDirBox.IsEnabled = false;
+        // Esc (the cancel button) must not close the dialog while clones run.
+        CloseButton.IsEnabled = false;
         var failed = 0;
         foreach (var item in ready)
         {
@@ -161,6 +163,7 @@ public partial class InstallProjectDialog : HandyControl.Controls.Window
         }
         _installing = false;
         BaseDirBox.IsEnabled = true;
+        CloseButton.IsEnabled = true;
 
         // Everything went in: done. Otherwise the failures stay visible; closing then still
         // reports the repos that did install.
