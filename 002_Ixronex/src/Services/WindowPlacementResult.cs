@@ -5,6 +5,5 @@ public enum WindowPlacementResult
 {
     Applied,
     AlreadyAligned,
-    Skipped,
     Failed
 }

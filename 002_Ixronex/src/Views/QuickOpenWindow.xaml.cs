@@ -112,26 +112,29 @@ public partial class QuickOpenWindow : Window
         return i == query.Length ? 1 : 0;
     }
 
-    private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
+    private void Window_PreviewKeyDown(object sender, KeyEventArgs e) => HandlePickerKey(this, ResultList, e, Choose);
+
+    /// <summary>Keys of a picker window: Esc closes, Enter chooses, Up/Down move the selection.</summary>
+    internal static void HandlePickerKey(Window window, ListBox list, KeyEventArgs e, Action choose)
     {
         switch (e.Key)
         {
             case Key.Escape:
-                Close();
+                window.Close();
                 e.Handled = true;
                 break;
             case Key.Enter:
-                Choose();
+                choose();
                 e.Handled = true;
                 break;
-            case Key.Down when ResultList.Items.Count > 0:
-                ResultList.SelectedIndex = Math.Min(ResultList.SelectedIndex + 1, ResultList.Items.Count - 1);
-                ResultList.ScrollIntoView(ResultList.SelectedItem);
+            case Key.Down when list.Items.Count > 0:
+                list.SelectedIndex = Math.Min(list.SelectedIndex + 1, list.Items.Count - 1);
+                list.ScrollIntoView(list.SelectedItem);
                 e.Handled = true;
                 break;
-            case Key.Up when ResultList.Items.Count > 0:
-                ResultList.SelectedIndex = Math.Max(ResultList.SelectedIndex - 1, 0);
-                ResultList.ScrollIntoView(ResultList.SelectedItem);
+            case Key.Up when list.Items.Count > 0:
+                list.SelectedIndex = Math.Max(list.SelectedIndex - 1, 0);
+                list.ScrollIntoView(list.SelectedItem);
                 e.Handled = true;
                 break;
         }

@@ -128,30 +128,7 @@ public partial class UniversalSearchWindow : Window
         catch (OperationCanceledException) { }
     }
 
-    private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
-    {
-        switch (e.Key)
-        {
-            case Key.Escape:
-                Close();
-                e.Handled = true;
-                break;
-            case Key.Enter:
-                Choose();
-                e.Handled = true;
-                break;
-            case Key.Down when ResultList.Items.Count > 0:
-                ResultList.SelectedIndex = Math.Min(ResultList.SelectedIndex + 1, ResultList.Items.Count - 1);
-                ResultList.ScrollIntoView(ResultList.SelectedItem);
-                e.Handled = true;
-                break;
-            case Key.Up when ResultList.Items.Count > 0:
-                ResultList.SelectedIndex = Math.Max(ResultList.SelectedIndex - 1, 0);
-                ResultList.ScrollIntoView(ResultList.SelectedItem);
-                e.Handled = true;
-                break;
-        }
-    }
+    private void Window_PreviewKeyDown(object sender, KeyEventArgs e) => QuickOpenWindow.HandlePickerKey(this, ResultList, e, Choose);
 
     private void ResultList_MouseDoubleClick(object sender, MouseButtonEventArgs e) => Choose();
 
