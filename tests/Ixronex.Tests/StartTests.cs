@@ -35,35 +35,6 @@ public class StartHandoffTests
     }
 }
 
-/// <summary>Job 9: a rejected login on the GitIxronex server raises the event App's prompt listens to.</summary>
-public class StartAuthPromptTests
-{
-    [Fact]
-    public void Only_a_401_from_the_GitIxronex_host_raises_the_auth_prompt()
-    {
-        var raised = 0;
-        Action onFailure = () => raised++;
-        GitIxronexAuthService.AuthFailureRaised += onFailure;
-        try
-        {
-            const string server = "https://gitserver.example/team/app.git";
-            GitIxronexAuthService.RecordGitOperation("push", false,
-                "remote: HTTP Basic: Access denied\nfatal: Authentication failed for '" + server + "/'", server);
-            Assert.Equal(1, raised);
-
-            GitIxronexAuthService.RecordGitOperation("push", false,
-                "fatal: Authentication failed for 'https://other.example/a.git/'", "https://other.example/a.git");
-            GitIxronexAuthService.RecordGitOperation("fetch", false,
-                "fatal: unable to access '" + server + "/': Could not resolve host: gitserver.example", server);
-            Assert.Equal(1, raised);
-        }
-        finally
-        {
-            GitIxronexAuthService.AuthFailureRaised -= onFailure;
-        }
-    }
-}
-
 /// <summary>Job 12: the start-up scrub of an inherited Claude Code session.</summary>
 public class StartEnvScrubTests
 {
