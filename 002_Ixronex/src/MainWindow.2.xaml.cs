@@ -14,7 +14,6 @@ using Ixronex.Models;
 using Ixronex.Services;
 using Ixronex.ViewModels;
 using HandyControl.Controls;
-using HandyControl.Themes;
 using WpfApp = System.Windows.Application;
 using WpfButton = System.Windows.Controls.Button;
 using WpfMessageBox = System.Windows.MessageBox;

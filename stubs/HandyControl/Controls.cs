@@ -30,13 +30,3 @@ namespace HandyControl.Data
 
     public enum MessageBoxResult { None, OK, Cancel, Yes, No }
 }
-
-namespace HandyControl.Themes
-{
-    /// <summary>Holds the skin dictionaries (Themes/SkinDefault.xaml, Themes/SkinDark.xaml).</summary>
-    internal static class SkinNames
-    {
-        internal const string Default = "SkinDefault";
-        internal const string Dark = "SkinDark";
-    }
-}

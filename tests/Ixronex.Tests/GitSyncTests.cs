@@ -33,6 +33,30 @@ public class GitSyncTests
         Assert.Equal(GitSyncAction.ResolveWithAgent, GitSyncRecovery.ActionsFor(dirty)[0]);
     }
 
+    // Job 63: the run's summary, tallied as RunRepoSyncScriptsAsync tallies it; a missing folder is
+    // skipped before any run, as RunOneRepoSyncAsync does.
+    [Fact]
+    public async Task Sync_summary_counts_dirty_remoteless_and_missing_repos_as_skipped()
+    {
+        var ahead = NewRepo(out _, withRemote: true);
+        Commit(ahead, "a.txt", "a");
+        var behind = NewRepo(out var behindRemote, withRemote: true);
+        PushFromOtherClone(behindRemote!, "b.txt", "b");
+        var dirty = NewRepo(out _, withRemote: true);
+        File.WriteAllText(Path.Combine(dirty, "dirty.txt"), "d");
+        var results = new List<GitSyncRunResult>();
+        foreach (var repo in new[] { ahead, behind, dirty, NewRepo(out _) })
+            results.Add(await RunScript(repo));
+        results.Add(GitSyncRunResult.Skipped(GitSyncOutcome.SkippedNoPath, "로컬 경로 없음 — 건너뜀"));
+
+        int ok = 0, skipped = 0, failed = 0;
+        foreach (var outcome in results)
+            if (outcome.Outcome == GitSyncOutcome.Success) ok++;
+            else if (outcome.IsSkipped) skipped++;
+            else failed++;
+        Assert.Equal((2, 3, 0), (ok, skipped, failed));
+    }
+
     [Fact]
     public async Task Sync_script_stops_before_pushing_when_origin_is_ahead_or_the_rebase_conflicts()
     {

@@ -8,7 +8,10 @@ namespace Ixronex.Services;
 public sealed record GitSyncRunResult(GitSyncOutcome Outcome, string Reason, string Output, int ExitCode)
 {
     /// <summary>True when the run was skipped rather than attempted.</summary>
-    public bool IsSkipped => Outcome is GitSyncOutcome.SkippedNoPwsh
+    public bool IsSkipped => Outcome is GitSyncOutcome.SkippedDirty
+        or GitSyncOutcome.SkippedNoPath
+        or GitSyncOutcome.SkippedNoRemote
+        or GitSyncOutcome.SkippedNoPwsh
         or GitSyncOutcome.SkippedNoScript
         or GitSyncOutcome.SkippedRepoBusy;
 
