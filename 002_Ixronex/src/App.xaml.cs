@@ -1901,13 +1901,11 @@ public partial class App : Application
                 var window = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault(w => w.IsVisible)
                     ?? Application.Current.MainWindow;
 
-                var result = MessageBox.Show(
-                    window,
-                    "GitIxronex 인증이 만료되었거나 자격 증명이 잘못되었습니다.\n\n" +
-                    "지금 다시 연결하시겠습니까?",
-                    "GitIxronex 연결 끊김",
-                    MessageBoxButton.YesNo,
-                    MessageBoxImage.Warning);
+                const string authText = "GitIxronex 인증이 만료되었거나 자격 증명이 잘못되었습니다.\n\n" +
+                    "지금 다시 연결하시겠습니까?";
+                var result = window is null
+                    ? MessageBox.Show(authText, "GitIxronex 연결 끊김", MessageBoxButton.YesNo, MessageBoxImage.Warning)
+                    : MessageBox.Show(window, authText, "GitIxronex 연결 끊김", MessageBoxButton.YesNo, MessageBoxImage.Warning);
 
                 if (result == MessageBoxResult.Yes && window is MainWindow mainWindow)
                 {
