@@ -312,7 +312,9 @@ public partial class MainWindow : HandyControl.Controls.Window
             // several times. Each event rereads the whole file on the UI thread.
             FileSystemEventHandler mdHandler = (_, _) => Dispatcher.Invoke(() =>
             {
-                var raw = File.Exists(capturedPath) ? File.ReadAllText(capturedPath) : "(파일을 읽을 수 없습니다)";
+                string raw;
+                try { raw = File.Exists(capturedPath) ? File.ReadAllText(capturedPath) : "(파일을 읽을 수 없습니다)"; }
+                catch (IOException) { return; /* file still being written; a later Changed event rereads it */ }
                 // Keep TextBox in sync regardless of visibility
                 if (editor.Text != raw)
                     editor.Text = raw;
@@ -756,7 +758,7 @@ public partial class MainWindow : HandyControl.Controls.Window
         // Line 0 or below, or empty text, gives index 0.
         if (logicalLine <= 0 || string.IsNullOrEmpty(text)) return 0;
         int charIdx = 0;
-        for (int i = 0; i < logicalLine; i++)
+        for (int i = 0; i < logicalLine - 1; i++)
         {
             int next = text.IndexOf('\n', charIdx);
             // If the text runs out of newlines first, the end of the text is returned.
