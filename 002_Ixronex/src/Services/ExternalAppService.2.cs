@@ -756,8 +756,10 @@ public class ExternalAppService
                 break;
 
             case ShellType.Cmd:
+                var cmdSwitch = script.ExecMode == ExecMode.Terminal &&
+                    (script.OnExit == OnExit.Keep || script.OnExit == OnExit.WaitOnError) ? "/K" : "/C";
                 inner = $"Write-Host '> {EscapePs(script.Command)}'; " +
-                        $"& cmd.exe /K 'chcp 65001 >nul & cd /d \"{EscapePs(EscapeArg(workDir))}\" && {script.Command}'";
+                        $"& cmd.exe {cmdSwitch} 'chcp 65001 >nul & cd /d \"{EscapePs(EscapeArg(workDir))}\" && {EscapePs(script.Command)}'";
                 break;
 
             case ShellType.Bash:
