@@ -805,7 +805,7 @@ public class ExternalAppService
                 break;
             case ShellType.Cmd:
                 cmd = $"Write-Host '> {EscapePs(script.Command)}'; " +
-                      $"& cmd.exe /K 'chcp 65001 >nul & cd /d \"{EscapeArg(workDir)}\" && {script.Command}'";
+                      $"& cmd.exe {(script.OnExit == OnExit.Keep ? "/K" : "/C")} 'chcp 65001 >nul & cd /d \"{EscapePs(EscapeArg(workDir))}\" && {EscapePs(script.Command)}'";
                 break;
             case ShellType.Bash:
             default:
@@ -944,8 +944,9 @@ public class ExternalAppService
     }
 
     /// <summary>
-    /// Backslash-escapes double quotes for text placed inside quoted process arguments.
+    /// Backslash-escapes double quotes for text placed inside quoted process arguments. Trailing
+    /// backslashes are doubled so a path such as "D:\" does not escape the closing quote.
     /// </summary>
     private static string EscapeArg(string value) =>
-        value.Replace("\"", "\\\"");
+        value.Replace("\"", "\\\"") + new string('\\', value.Length - value.TrimEnd('\\').Length);
 }
