@@ -111,8 +111,8 @@ namespace Ixronex.Services
         {
             if (string.IsNullOrWhiteSpace(v)) return null;
             // Only the part before the first '+' or '-' is parsed: "2026.10.1+abc" compares as
-            // 2026.10.1. A leading 'v' makes TryParse fail, so that string yields null.
-            return System.Version.TryParse(v.Split(new[] { '+', '-' })[0], out var parsed) ? parsed : null;
+            // 2026.10.1. A leading 'v' is dropped first, so "v2026.10.1" also compares as 2026.10.1.
+            return System.Version.TryParse(v.Trim().TrimStart('v', 'V').Split(new[] { '+', '-' })[0], out var parsed) ? parsed : null;
         }
 
         /// <summary>사용자 환경 변수에. 이미 들어 있으면 쓰지 않는다. 기존 값의 종류(REG_EXPAND_SZ 등)를 보존한다.</summary>
