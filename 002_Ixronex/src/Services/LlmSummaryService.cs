@@ -301,10 +301,7 @@ public static class LlmSummaryService
         {
             // /d skips AutoRun commands so registry-configured cmd startup scripts cannot alter
             // the output.
-            startInfo.ArgumentList.Add("/d");
-            startInfo.ArgumentList.Add("/s");
-            startInfo.ArgumentList.Add("/c");
-            startInfo.ArgumentList.Add("\"" + claude + "\" -p --model haiku");
+            startInfo.Arguments = "/d /s /c \"\"" + claude + "\" -p --model haiku\"";
         }
         else
         {
