@@ -72,7 +72,9 @@ public static class LogService
         }
         catch { /* 로그 설정 문제로 앱 시작 실패 금지 */ }
 
-        var localDir = ReadLocalLogDirFromDotEnv();
+        string? localDir = null;
+        try { localDir = ReadLocalLogDirFromDotEnv(); }
+        catch { /* 로그 설정 문제로 앱 시작 실패 금지 */ }
         if (!string.IsNullOrEmpty(localDir))
         {
             try
