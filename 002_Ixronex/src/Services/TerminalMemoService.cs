@@ -128,6 +128,7 @@ public class TerminalMemoService
 				if ( prev != state )
 				{
 					session.TitleHistory.Add(new TerminalTitleEvent { AtUtc = now, Title = tab.Title, State = state });
+					session.UpdatedAtUtc = now;
 					_prevStates[key] = state;
 					dirty = true;
 				}
