@@ -503,12 +503,32 @@ public class TerminalSessionHistoryService
         catch (System.Exception ex)
         {
             LogService.Error("TerminalSessionHistoryService.Load", ex);
+            RebuildIndexFromSessionFiles();
         }
         finally
         {
             LogService.Log("TerminalSessionHistoryService",
                 $"index loaded sessions={_index.Count} elapsed={sw.ElapsedMilliseconds}ms (세션 본문은 지연 로드)");
         }
+    }
+
+    /// <summary>index를 읽을 수 없을 때 세션 파일들로부터 index 재구성.</summary>
+    private void RebuildIndexFromSessionFiles()
+    {
+        _index = new Dictionary<string, TerminalSessionIndexEntry>();
+        try
+        {
+            foreach (var path in Directory.GetFiles(_sessionsDir, "*.json"))
+            {
+                try
+                {
+                    var rec = JsonSerializer.Deserialize<TerminalSessionHistory>(File.ReadAllText(path), s_jso);
+                    if (rec != null && !string.IsNullOrEmpty(rec.TabId)) _index[rec.TabId] = BuildIndexEntry(rec);
+                }
+                catch { }
+            }
+        }
+        catch { }
     }
 
     /// <summary>index에 없는 세션 파일 정리.</summary>
