@@ -116,7 +116,8 @@ public static class TerminalTextReflow
         var next = right[0];
 
         // 경로·식별자 구분자 뒤의 경계는 줄바꿈이 만든 것이므로 공백 없이 잇는다.
-        var compositeBoundary = previous is '-' or '.' or '/' or '\\' or '_';
+        var compositeBoundary = previous is '-' or '/' or '\\' or '_' ||
+            (previous == '.' && next is >= 'a' and <= 'z' or >= '0' and <= '9');
 
         return compositeBoundary || ",.!?:;)]}%".Contains(next) || "([{".Contains(previous);
     }
