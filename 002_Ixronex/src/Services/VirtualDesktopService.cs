@@ -172,9 +172,8 @@ public partial class VirtualDesktopService
             };
             Win32Api.SendInput((uint)inputs.Length, inputs,
                 Marshal.SizeOf<Win32Api.INPUT>());
-            // The pause happens only when a predicate is given and more steps remain. Without a
-            // predicate, all steps are sent back-to-back.
-            if (continuePredicate != null && i + 1 < steps)
+            // The pause happens only when more steps remain.
+            if (i + 1 < steps)
                 Thread.Sleep(120); // 다음 이동은 Explorer가 현재 데스크톱 변경을 처리하도록 기다린다.
         }
 
