@@ -438,6 +438,7 @@ public class RepoItemViewModel : BaseViewModel
             OnPropertyChanged(nameof(DotBrush));
             OnPropertyChanged(nameof(AccentBarBrush));
             OnPropertyChanged(nameof(StatusToolTip));
+            OnPropertyChanged(nameof(LocalPathStatusToolTip));
             OnPropertyChanged(nameof(IsLoading));
             OnPropertyChanged(nameof(IxronexShowDot));
             OnPropertyChanged(nameof(IxronexShowArrow));
