@@ -86,7 +86,7 @@ public sealed class TerminalSlotRepoViewModel : TerminalSlotsObservable
             v.Update(session, desktop, i > 0 && !SameDesktop(lastDesktop, session.DesktopId), repo.Path, saved.GetValueOrDefault(v.Id));
             lastDesktop = session.DesktopId;
         }
-        Changed();
+        Changed(null);
     }
     /// <summary>
     /// GUID strings are compared by value, so case and format differences still match. Anything
