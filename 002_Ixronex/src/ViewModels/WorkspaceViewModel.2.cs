@@ -128,10 +128,10 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
         UiState.ExplorerCollapsed = true; OnPropertyChanged(nameof(IsExplorerPanelCollapsed)); OnPropertyChanged(nameof(ExplorerCollapseGlyph));
 
         // 2. Force-expand target (solo requires expanded, no restoration history)
-        if (sectionId == "Repo") UiState.RepoCollapsed = false;
-        if (sectionId == "Links") UiState.LinksCollapsed = false;
-        if (sectionId == "Scripts") UiState.ScriptsCollapsed = false;
-        if (sectionId == "Docs") UiState.DocsCollapsed = false;
+        if (sectionId == "Repo") { UiState.RepoCollapsed = false; OnPropertyChanged(nameof(IsRepoPanelCollapsed)); OnPropertyChanged(nameof(RepoCollapseGlyph)); }
+        if (sectionId == "Links") { UiState.LinksCollapsed = false; OnPropertyChanged(nameof(IsLinksPanelCollapsed)); OnPropertyChanged(nameof(LinksCollapseGlyph)); }
+        if (sectionId == "Scripts") { UiState.ScriptsCollapsed = false; OnPropertyChanged(nameof(IsScriptsPanelCollapsed)); OnPropertyChanged(nameof(ScriptsCollapseGlyph)); }
+        if (sectionId == "Docs") { UiState.DocsCollapsed = false; OnPropertyChanged(nameof(IsDocsPanelCollapsed)); OnPropertyChanged(nameof(DocsCollapseGlyph)); }
 
         // 3. Set focus state = target
         FocusedSectionId = sectionId;
