@@ -100,9 +100,14 @@ public partial class DashboardPanel : UserControl
     {
         if (DataContext is not WorkspaceViewModel workspace
             || sender is not FrameworkElement { DataContext: HomeProjectCardViewModel target }
-            || e.Data.GetData(typeof(HomeProjectCardViewModel)) is not HomeProjectCardViewModel source
-            || source == target)
+            || e.Data.GetData(typeof(HomeProjectCardViewModel)) is not HomeProjectCardViewModel source)
         {
+            return;
+        }
+
+        if (source == target)
+        {
+            e.Handled = true;
             return;
         }
 
