@@ -73,10 +73,22 @@ public static class SectionHeaderMenu
                 IsChecked = visible,
                 IsEnabled = !(visible && isLast),
                 StaysOpenOnClick = true,
+                Tag = cid,
             };
             // The current visibility is re-read at click time instead of using the captured value,
             // since the menu may stay open across several toggles.
-            item.Click += (_, _) => vm.SetSectionVisible(cid, !vm.IsSectionVisible(cid));
+            item.Click += (_, _) =>
+            {
+                vm.SetSectionVisible(cid, !vm.IsSectionVisible(cid));
+                var nowLast = vm.VisibleSectionCount <= 1;
+                foreach (var o in submenu.Items)
+                {
+                    if (o is MenuItem mi && mi.Tag is string id)
+                    {
+                        mi.IsEnabled = !(vm.IsSectionVisible(id) && nowLast);
+                    }
+                }
+            };
             submenu.Items.Add(item);
         }
         menu.Items.Add(submenu);
