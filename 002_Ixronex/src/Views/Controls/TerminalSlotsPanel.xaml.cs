@@ -132,6 +132,7 @@ public partial class TerminalSlotsPanel : UserControl
             if (!token.IsCancellationRequested) StatusText.Text = opened.Activated ? "" : opened.Reason;
         }
         catch (OperationCanceledException) { }
+        catch (Exception ex) { if (!token.IsCancellationRequested) StatusText.Text = ex.Message; }
         finally { _activating = false; }
     }
 
@@ -190,9 +191,13 @@ public partial class TerminalSlotsPanel : UserControl
                 "'" + slot.Name + "'을 새 대화로 엽니다. 기존 대화를 이어가지 않습니다.",
                 "새 대화", System.Windows.MessageBoxButton.OKCancel, System.Windows.MessageBoxImage.Question)
                 != System.Windows.MessageBoxResult.OK) return;
-            var opened = await new TerminalSlotLauncher(TerminalSlotStore.Shared, _workspace.TerminalSessions,
-                new TerminalSlotLaunchBackend()).OpenAsync(slot.Id, true);
-            StatusText.Text = opened.Activated ? "" : opened.Reason;
+            try
+            {
+                var opened = await new TerminalSlotLauncher(TerminalSlotStore.Shared, _workspace.TerminalSessions,
+                    new TerminalSlotLaunchBackend()).OpenAsync(slot.Id, true);
+                StatusText.Text = opened.Activated ? "" : opened.Reason;
+            }
+            catch (Exception ex) { StatusText.Text = ex.Message; }
         };
         menu.Items.Add(freshCurrent);
         menu.Items.Add(edit);
