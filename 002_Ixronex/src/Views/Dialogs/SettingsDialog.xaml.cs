@@ -17,6 +17,7 @@ namespace Ixronex.Views.Dialogs
 
         private readonly WorkspaceViewModel _mainVm;
         private readonly GitIxronexService _gitIxronex;
+        private bool _closed;
 
         public SettingsDialog(AppSettings current, WorkspaceViewModel mainVm, GitIxronexService gitIxronex)
         {
@@ -225,6 +226,7 @@ namespace Ixronex.Views.Dialogs
                 // Save awaits the network call. The Save button stays enabled meanwhile, so a
                 // second click can start a second ConfigureAsync.
                 var result = await _gitIxronex.ConfigureAsync(url, deviceKey);
+                if (_closed) return;
                 GitIxronexTestButton.IsEnabled = true;
                 if (!result.Success)
                 {
@@ -260,6 +262,12 @@ namespace Ixronex.Views.Dialogs
         }
 
         private void Cancel_Click(object sender, RoutedEventArgs e) => DialogResult = false;
+
+        protected override void OnClosed(EventArgs e)
+        {
+            _closed = true;
+            base.OnClosed(e);
+        }
 
         /// <summary>
         /// Reads the stored key and config fresh on every call rather than using the injected
