@@ -1383,10 +1383,13 @@ public partial class WindowArrangerDialog : HandyControl.Controls.Window
     private CellSpan CalcGhostSpan()
     {
         int monIdx = _spanAnchorCell.MonitorIdx;
-        int minCol = Math.Min(_spanAnchorCell.Col, _dragCurrentCell.Col);
-        int minRow = Math.Min(_spanAnchorCell.Row, _dragCurrentCell.Row);
-        int cs = Math.Abs(_dragCurrentCell.Col - _spanAnchorCell.Col) + 1;
-        int rs = Math.Abs(_dragCurrentCell.Row - _spanAnchorCell.Row) + 1;
+        var g = GetGrid(monIdx);
+        int curCol = Math.Clamp(_dragCurrentCell.Col, 0, g.Cols - 1);
+        int curRow = Math.Clamp(_dragCurrentCell.Row, 0, g.Rows - 1);
+        int minCol = Math.Min(_spanAnchorCell.Col, curCol);
+        int minRow = Math.Min(_spanAnchorCell.Row, curRow);
+        int cs = Math.Abs(curCol - _spanAnchorCell.Col) + 1;
+        int rs = Math.Abs(curRow - _spanAnchorCell.Row) + 1;
         return new CellSpan(monIdx, minCol, minRow, cs, rs);
     }
 
