@@ -164,6 +164,7 @@ public partial class MdViewerWindow : Window
                         $"'{Title}'에 저장되지 않은 편집 내용이 있습니다.\n복구하시겠습니까?",
                         "편집 내용 복구",
                         MessageBoxButton.YesNo, MessageBoxImage.Question);
+                    var recoveryFailed = false;
 
                     if (answer == MessageBoxResult.Yes)
                     {
@@ -178,12 +179,13 @@ public partial class MdViewerWindow : Window
                             // 이미 편집 모드면 Editor 에도 복구된 내용 반영
                             if (_isEditMode) Editor.Text = originalMd;
                         }
-                        catch { /* ignore */ }
+                        catch { recoveryFailed = true; }
                     }
 
                     // The draft is deleted whether the user accepts or declines, so the prompt is
-                    // shown only once per draft.
-                    try { File.Delete(draftPath); } catch { /* ignore */ }
+                    // shown only once per draft; it is kept if writing the recovered text failed.
+                    if (!recoveryFailed)
+                        try { File.Delete(draftPath); } catch { /* ignore */ }
                 }
 
                 // edit 모드로 열린 경우 Editor 채우기는 SwitchToEdit 이 담당
@@ -231,9 +233,8 @@ public partial class MdViewerWindow : Window
         // A second call would reread the file and discard unsaved editor text, so re-entry does
         // nothing.
         if (_isEditMode) return;
-        _isEditMode = true;
-
         Editor.Text           = SafeReadFile(_filePath);
+        _isEditMode = true;
         Preview.Visibility    = Visibility.Collapsed;
         Editor.Visibility     = Visibility.Visible;
         Editor.Focus();
@@ -340,7 +341,7 @@ public partial class MdViewerWindow : Window
 
     private void FlushSave()
     {
-        if (!_isEditMode) return;
+        if (!_isEditMode || !_isDirty) return;
         _autosaveTimer?.Stop();
         SaveToFile();
     }
