@@ -238,11 +238,20 @@ public partial class MdViewerWindow : Window
     public void SwitchToEdit()
     {
         if (_isEditMode) return;
+        string text;
+        try { text = File.ReadAllText(_filePath, Encoding.UTF8); }
+        catch (FileNotFoundException) { text = ""; }
+        catch (Exception ex)
+        {
+            LogService.Error("Document.Edit", ex);
+            SetSaveStatus("⚠ 파일을 읽지 못했습니다");
+            return;
+        }
         _isEditMode = true;
         // Suppresses TextChanged so loading the file's text does not mark it dirty or start
         // autosave.
         _loadingEditor = true;
-        Editor.Text = SafeReadFile(_filePath);
+        Editor.Text = text;
         _loadingEditor = false;
         Preview.Visibility = Visibility.Collapsed;
         Editor.Visibility = Visibility.Visible;
