@@ -86,7 +86,7 @@ public sealed class TerminalSlotsViewModel : TerminalSlotsObservable, IDisposabl
         Merge(Repos, rows.Where(r => !r.IsOther).Select(r => _rows[r.Key]).ToArray());
         Merge(OtherRepos, rows.Where(r => r.IsOther).Select(r => _rows[r.Key]).ToArray());
         foreach (var removed in _rows.Keys.Except(rows.Select(r => r.Key), StringComparer.OrdinalIgnoreCase).ToArray()) _rows.Remove(removed);
-        Changed();
+        Changed(null);
     }
     /// <summary>
     /// Removes stale items, then inserts or moves in order, so target ends up equal to desired
