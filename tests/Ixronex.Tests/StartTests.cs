@@ -35,7 +35,7 @@ public class StartHandoffTests
     }
 }
 
-/// <summary>Job 12: the start-up scrub of an inherited Claude Code session.</summary>
+/// <summary>Job 12: the start-up scrub of an inherited Claude Code session and the goky bundle update.</summary>
 public class StartEnvScrubTests
 {
     [Fact]
@@ -76,6 +76,14 @@ public class StartEnvScrubTests
         var plain = @"C:\Program Files\WindowsPowerShell\Modules";
         Assert.Equal(plain, InheritedClaudeSessionEnv.SelectPsModulePath(plain, "U", "M", out changed));
         Assert.False(changed);
+    }
+
+    [Fact]
+    public void A_newer_bundled_goky_replaces_the_installed_one_by_the_version_it_prints()
+    {
+        var bundled = GokyBundleInstaller.ParseVersionOutput("goky v2026.10.2 x64");
+        Assert.True(GokyBundleInstaller.ShouldReplace(bundled, GokyBundleInstaller.ParseVersionOutput("goky v2026.10.1 x64"), true));
+        Assert.False(GokyBundleInstaller.ShouldReplace(bundled, GokyBundleInstaller.ParseVersionOutput("goky v2026.10.2 x64"), true));
     }
 }
 

@@ -40,4 +40,16 @@ public class TerminalHistoryTests
         var run = Assert.Single(reread.Runs);
         Assert.Equal(("closed", reread.LastActivityUtc), (run.EndReason, run.EndedAtUtc));
     }
+
+    [Fact]
+    public void An_unreadable_index_is_rebuilt_from_the_session_files_so_none_is_lost()
+    {
+        var dir = TempGit.NewDir();
+        new TerminalSessionHistoryService(dir).UpdateFromDesktopTerminals([Row("t1", ClaudeTabState.Working)]);
+        File.WriteAllText(Path.Combine(dir, "index.json"), "{ not json");
+
+        new TerminalSessionHistoryService(dir).UpdateFromDesktopTerminals([Row("t2", ClaudeTabState.Working)]);
+
+        Assert.Equal(["t1", "t2"], new TerminalSessionHistoryService(dir).GetHistory(10).Select(s => s.TabId).Order());
+    }
 }
