@@ -12,7 +12,7 @@ public class GitServiceTests
 
     private static string Head(string dir, string rev = "HEAD") => Git(dir, "rev-parse", rev).Trim();
 
-    // Job 28: a watched repo's agent reads its status and the coordinator reports it.
+    // A watched repo's agent reads its status and the coordinator reports it.
     [Fact]
     public async Task Watched_repo_status_reaches_the_coordinator_event()
     {
@@ -66,7 +66,7 @@ public class GitServiceTests
         Assert.NotNull(notRepo.ErrorMessage);
     }
 
-    // Job 58: one repo synced by GitService.
+    // One repo synced by GitService.
     [Fact]
     public void SyncRepo_pushes_local_commits_then_finds_nothing_to_sync()
     {
@@ -124,7 +124,7 @@ public class GitServiceTests
         Assert.Equal(GitService.SyncResult.Failed, _git.SyncRepo(Path.Combine(NewDir(), "gone")).Result);
     }
 
-    // Job 61: a behind repo is fast-forwarded; a diverged one is left as it is.
+    // A behind repo is fast-forwarded; a diverged one is left as it is.
     [Fact]
     public void PullRepo_fast_forwards_and_never_merges()
     {
@@ -141,7 +141,7 @@ public class GitServiceTests
         Assert.Equal(local, Head(repo));
     }
 
-    // Job 30: the worktree states, then the clean-up as WorkspaceViewModel.CleanWorktrees runs it.
+    // The worktree states, then the clean-up as WorkspaceViewModel.CleanWorktrees runs it.
     [Fact]
     public void Worktrees_are_classified_and_the_removable_ones_cleaned()
     {

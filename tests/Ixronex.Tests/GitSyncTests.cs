@@ -15,7 +15,7 @@ public class GitSyncTests
         return new RepoGitSyncRunner().RunAsync(repo, ExternalAppService.BuildGitSyncScript(automatic), null);
     }
 
-    // Job 60: the sync-all script, run per repo by RepoGitSyncRunner as RunRepoSyncScriptsAsync does.
+    // The sync-all script, run per repo by RepoGitSyncRunner as RunRepoSyncScriptsAsync does.
     [Fact]
     public async Task Sync_script_pushes_a_repo_and_skips_a_dirty_one()
     {
@@ -33,7 +33,7 @@ public class GitSyncTests
         Assert.Equal(GitSyncAction.ResolveWithAgent, GitSyncRecovery.ActionsFor(dirty)[0]);
     }
 
-    // Job 63: the run's summary, tallied as RunRepoSyncScriptsAsync tallies it; a missing folder is
+    // The run's summary, tallied as RunRepoSyncScriptsAsync tallies it; a missing folder is
     // skipped before any run, as RunOneRepoSyncAsync does.
     [Fact]
     public async Task Sync_summary_counts_dirty_remoteless_and_missing_repos_as_skipped()
@@ -78,7 +78,7 @@ public class GitSyncTests
         Assert.False(Directory.Exists(Path.Combine(conflict, ".git", "rebase-merge")));
     }
 
-    // Job 62's script (automatic): a branch that only GitIxronex tracks is not pushed to origin.
+    // The automatic sync script: a branch that only GitIxronex tracks is not pushed to origin.
     [Fact]
     public async Task Automatic_sync_leaves_a_GitIxronex_only_branch_off_origin()
     {
@@ -132,7 +132,7 @@ public class GitSyncTests
             GitSyncRecovery.ActionsFor(failed));
     }
 
-    // Job 62: the idle sync's auto-commit before the script runs.
+    // The idle sync's auto-commit before the script runs.
     [Fact]
     public async Task Auto_commit_commits_changes_but_not_build_output_nor_too_many_files()
     {
@@ -153,7 +153,7 @@ public class GitSyncTests
         Assert.Equal("", Git(repo, "diff", "--cached", "--name-only"));
     }
 
-    // Job 62: which repos the idle sync takes.
+    // Which repos the idle sync takes.
     [Fact]
     public void Idle_sync_takes_repos_with_changes_or_commits_a_remote_lacks()
     {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Ixronex.Tests;
 
-/// <summary>Docs panel search and the markdown tab (jobs 37, 38).</summary>
+/// <summary>Docs panel search and the markdown tab.</summary>
 public class PanelDocsTests
 {
     private static MdFileItem Doc(string relativePath, string project = "", int minutesAgo = 0)

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Ixronex.Tests;
 
-/// <summary>Explorer tree (job 39) and the recovery of moved repo clones at start-up.</summary>
+/// <summary>Explorer tree and the recovery of moved repo clones at start-up.</summary>
 public class PanelExplorerTests
 {
     [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 namespace Ixronex.Tests;
 
 /// <summary>
-/// Repo scripts and links in a repo's .ixronex folder (jobs 34-36): what the panels write is read
+/// Repo scripts and links in a repo's .ixronex folder: what the panels write is read
 /// back, and each write raises the change event that refreshes the other windows.
 /// </summary>
 public class PanelIxronexFileTests

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Ixronex.Tests;
 
-/// <summary>Home cards' working time (job 32) and the install destinations of missing repos (job 31).</summary>
+/// <summary>Home cards' working time and the install destinations of missing repos.</summary>
 public class PanelProjectTests
 {
     [Fact]

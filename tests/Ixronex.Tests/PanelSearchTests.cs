@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Ixronex.Tests;
 
-/// <summary>Search tab and search-all (jobs 40, 41): SearchService over ripgrep.</summary>
+/// <summary>Search tab and search-all: SearchService over ripgrep.</summary>
 public class PanelSearchTests
 {
     private static readonly string Root = MakeTree();

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Ixronex.Tests;
 
-/// <summary>Job 2: a second start hands off to the running instance over the pipe.</summary>
+/// <summary>A second start hands off to the running instance over the pipe.</summary>
 public class StartHandoffTests
 {
     [Fact]
@@ -35,7 +35,7 @@ public class StartHandoffTests
     }
 }
 
-/// <summary>Job 12: the start-up scrub of an inherited Claude Code session and the goky bundle update.</summary>
+/// <summary>The start-up scrub of an inherited Claude Code session and the goky bundle update.</summary>
 public class StartEnvScrubTests
 {
     [Fact]
@@ -87,7 +87,7 @@ public class StartEnvScrubTests
     }
 }
 
-/// <summary>Job 82: when a downloaded update may be applied, and the skip of a version that keeps failing.</summary>
+/// <summary>When a downloaded update may be applied, and the skip of a version that keeps failing.</summary>
 public class StartUpdateTests
 {
     [Theory]
@@ -143,7 +143,7 @@ public class StartUpdateTests
     }
 }
 
-/// <summary>Job 84: the app asks its own "--terminal-activation-helper" mode for the terminal tabs.</summary>
+/// <summary>The app asks its own "--terminal-activation-helper" mode for the terminal tabs.</summary>
 public class StartHelperModeTests
 {
     [Fact]

@@ -9,7 +9,7 @@ namespace Ixronex.Tests;
 
 /// <summary>
 /// Over the real pipe "ixronex-mcp" (the server has no other name). ShowMainWindow with a desktop id
-/// (job 2) is StartHandoffTests' test.
+/// is StartHandoffTests' test.
 /// </summary>
 public class TerminalPipeTests
 {
