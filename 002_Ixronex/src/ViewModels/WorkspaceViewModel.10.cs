@@ -9,11 +9,10 @@ namespace Ixronex.ViewModels
 {
     public partial class WorkspaceViewModel : BaseViewModel, IDisposable
     {
-        // [wit14cm] 스냅샷 시스템 -------------------------------------------------
+        // 스냅샷 시스템 -------------------------------------------------
         // 스냅샷 A·B 창 위치 비교 진단. A 저장 후 모니터 변경하면 현 상태가 B가 되어 A와 비교한다.
         private bool _snapshotAReady => _snapshotA != null;
         public string SnapshotButtonLabel => _snapshotA != null ? "Snap[B]" : "Snap[A]";
-        // wit14cm [end]
 
         // 마이그레이션 — 순수 매핑 헬퍼 (Logic + Service 모두 사용)
         /// <summary>그리드와 윈도우 슬롯을 새 모니터 수/배치에 맞게 재매핑합니다.</summary>
@@ -271,7 +270,6 @@ namespace Ixronex.ViewModels
 
             LogService.Log("Snapshot", "[DIFF] 비교 완료. 다음 Snap[A] 로 새 사이클 시작.");
         }
-        // wit14cm [end]
 
         private static List<MonitorArea> MonitorsFromSnapshot(List<MonitorSnapshot> snap)
         {
