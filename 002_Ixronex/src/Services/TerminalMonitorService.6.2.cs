@@ -1,5 +1,0 @@
-namespace Ixronex.Services;
-
-public partial class TerminalMonitorService : IDisposable
-{
-}
