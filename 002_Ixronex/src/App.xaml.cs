@@ -250,7 +250,7 @@ public partial class App : Application
         LogService.Log("App", $"render mode={(hwRender ? "hardware" : "SoftwareOnly")} tier={RenderCapability.Tier >> 16}");
 
         LogService.Log("App", "=== Ixronex 시작 ===");
-        // 물려받은 Claude Code 세션 환경변수 스크럽 (명세: docs/specs/ixronex-claude-env-inheritance.md).
+        // 물려받은 Claude Code 세션 환경변수 스크럽.
         // 앱 기동 환경에 CLAUDE_CODE_ENTRYPOINT 등이 남아 있으면 하위 Claude Code 세션이 오동작할 수 있다.
         // DI/호스트 기동 전 프로세스 전역을 정화한다.
         {
@@ -429,7 +429,7 @@ public partial class App : Application
                 });
             }
 
-            // Claude Code 전용 skill 설치 — 명세 docs/specs/ixronex-claude-env-inheritance.md §4.
+            // Claude Code 전용 skill 설치.
             // 첫 창 표시 후 background 스케줄: 부팅 핫패스에서 ~/.claude 읽기 블로킹을 피한다.
             Task.Run(() =>
             {
@@ -545,7 +545,7 @@ public partial class App : Application
                 // 시작 타이머가 생기지 않는다. 명시적으로 연결한다.
                 services.AddSingleton<Microsoft.Extensions.Hosting.IHostedService>(sp =>
                     sp.GetRequiredService<TerminalCaptureIntentQueue>());
-                // Claude 작업 완료 알림 (명세 Slack.md). HostedService로 시작한다.
+                // Claude 작업 완료 알림. HostedService로 시작한다.
                 services.AddSingleton<WorkFinishedNotifier>();
                 services.AddSingleton<Microsoft.Extensions.Hosting.IHostedService>(sp =>
                     sp.GetRequiredService<WorkFinishedNotifier>());
@@ -1442,8 +1442,7 @@ public partial class App : Application
         }
     }
 
-    /// <summary>검증된 업데이트가 대기 중이면 즉시 적용하지 않고 안전 지점에서만 적용한다
-    /// (명세 docs/specs/clauderon-update-apply-safety.md §3.4).</summary>
+    /// <summary>검증된 업데이트가 대기 중이면 즉시 적용하지 않고 안전 지점에서만 적용한다.</summary>
     private void MaybeApplyUpdate(TimeSpan idle, int idleMinutes, int workingCount, bool syncPending)
     {
         var u = _updateService;
@@ -1807,7 +1806,7 @@ public partial class App : Application
         monitor.Show();
         if (isNewDataContext)
         {
-            // 명세 §4.1: 새 WorkspaceViewModel을 만들 때만 lifecycle 시작.
+            // 새 WorkspaceViewModel을 만들 때만 lifecycle 시작.
             // 메인 창의 ViewModel을 재사용한 경우에는 건드리지 않는다.
             try
             {

@@ -79,7 +79,7 @@ public partial class TerminalMonitorService : IDisposable
     private static readonly Dictionary<string, TimeSpan> s_compactingOffset = [];
     private static readonly object s_timeLock = new();
 
-    // ===================== P0.2 desktop 最新启动时间 =====================
+    // ===================== desktop 最新启动时间 =====================
     // 记录 MonitorService 观察到 desktops-index.json 中任一桌面最近一次 updatedAt 的最大值。
     // 用于识别"Ixronex 当前不活跃桌面"——其值远早于最新 updatedAt 即视为陈旧。
     // 启动时由 InitializeLatestDesktopSeen 设一次，之后靠 poll 持续推进。
@@ -108,7 +108,7 @@ public partial class TerminalMonitorService : IDisposable
         public DateTime UnknownSince;
     }
 
-    // ===================== P1-13 阶段时间跨重启 =====================
+    // ===================== 阶段时间跨重启 =====================
     // Working/Done 的 StartTime 原本只活在内存（s_workingSince/s_doneSince）。MonitorService 重启后
     // 内存表清空 → 当前 ⟳/✔ 那个 tab 的显示时长会从头重新累计。
     // 持久化到磁盘，启动时 LoadPersistedTimes 从 JSON 加载续接 → MonitorService 重启不再归零。

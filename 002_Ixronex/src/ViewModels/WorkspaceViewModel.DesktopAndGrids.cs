@@ -429,7 +429,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
                 };
             }).ToList();
 
-        // Phase D: desktop × project × sig
+        // desktop × project × sig
         if (projectName != null && desktopId != Guid.Empty && sig != "")
         {
             // The key format "project|desktopN" must match the one used by ResolveGridTarget and
@@ -447,7 +447,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
             return cfg.LastWindowSlots;
         }
 
-        // Phase B 프로젝트 × sig
+        // 프로젝트 × sig
         if (projectName != null && sig != "")
         {
             // 프로젝트 × 모니터 sig

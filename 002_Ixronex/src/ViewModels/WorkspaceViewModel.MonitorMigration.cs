@@ -181,7 +181,7 @@ namespace Ixronex.ViewModels
         }
 
         // ── 스냅샷 A/B 비교 & 조정 버튼 ─────────────────────────────────
-        // wit16cm: 모니터 변경 전 스냅샷 A 저장, 모니터 변경 후 이 메서드를 호출하면 스냅샷 B 저장 후 비교.
+        // 모니터 변경 전 스냅샷 A 저장, 모니터 변경 후 이 메서드를 호출하면 스냅샷 B 저장 후 비교.
         private void TakeSnapshot()
         {
             var excl = new HashSet<IntPtr>();
@@ -383,7 +383,7 @@ namespace Ixronex.ViewModels
             // are still changing are not recorded.
             _suppressCaptureUntilUtc = DateTime.UtcNow.AddSeconds(15);
             LogService.Log("DisplayChange", $"[E#{eventId}] WM_DISPLAYCHANGE 수신 wParam={wParam} lParam=0x{lParam:X8} desk={OwnDesktopTag()}");
-            var prevSnapshot = _displayChangeRollingSnapshot; // wit11cm #4 변경 전(지난 500ms 캐시) 창 위치
+            var prevSnapshot = _displayChangeRollingSnapshot; // 변경 전(지난 500ms 캐시) 창 위치
             if (prevSnapshot != null)
             {
                 var captureAgeMs = Math.Max(0, (long)(DateTime.UtcNow - _displayChangeRollingSnapshotUtc).TotalMilliseconds);
@@ -396,7 +396,7 @@ namespace Ixronex.ViewModels
             var receivedSnapshot = CaptureDisplayChangeWindowPositions(eventId, "received", prevSnapshot, true);
             // The cached pre-change positions are preferred. The received capture may already
             // reflect moves made by the OS.
-            _displayChangeReceivedSnapshot = prevSnapshot ?? receivedSnapshot; // wit11cm 캐시 있으면 변경 전 위치, 없으면 received 위치
+            _displayChangeReceivedSnapshot = prevSnapshot ?? receivedSnapshot; // 캐시 있으면 변경 전 위치, 없으면 received 위치
             _arranger.LogDpiDiagnostics("display-change 수신 직후", eventId);
             // 모니터 범위·DPI가 안정될 때까지 디바운싱 (1.5초 대기).
             Task.Delay(1500).ContinueWith(_ =>

@@ -36,7 +36,7 @@ public partial class TerminalsPanel : UserControl
         _closeDelay.Tick += (_, _) => { _closeDelay.Stop(); CloseNote(save: true); };
     }
 
-    // ── 창 없는 세션 정리 (KAN-87) ───────────────────────────────────
+    // ── 창 없는 세션 정리 ───────────────────────────────────
     private void TerminalsHeader_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
     {
         if (sender is not FrameworkElement header)
@@ -299,7 +299,7 @@ public partial class TerminalsPanel : UserControl
         OpenTerminalHistory(vm.SessionKey);
     }
 
-    // ── Session history window (KAN-79) ──────────────────────────────
+    // ── Session history window ──────────────────────────────
 
     private void TerminalRow_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
