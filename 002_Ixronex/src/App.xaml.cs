@@ -1288,15 +1288,15 @@ public partial class App : Application
     {
         try
         {
-            var warranty = ServiceProvider?.GetService<WindowArrangerService>();
-            if (warranty is null)
+            var arranger = ServiceProvider?.GetService<WindowArrangerService>();
+            if (arranger is null)
                 return;
 
             // 재계산하지 않고 topology 리더가 가진 현재 topology를 재사용한다.
             // 서비스가 없으면 빈 topology로 기록한다.
             var topology = ServiceProvider?.GetService<DisplayTopologyService>()?.Current
                 ?? (IReadOnlyList<DisplayTarget>)Array.Empty<DisplayTarget>();
-            MonitorInventory.LogIfChanged(warranty, topology);
+            MonitorInventory.LogIfChanged(arranger, topology);
         }
         catch (Exception ex)
         {

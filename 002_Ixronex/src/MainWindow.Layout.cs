@@ -485,7 +485,7 @@ public partial class MainWindow : HandyControl.Controls.Window
         }
         _mdWatchers.Clear();
         // Also clear the per-tab hook dictionaries.
-        _tabQuickNoteActions.Clear();
+        _tabToggleEditActions.Clear();
         _tabNavigateToLineActions.Clear();
         _tabForceSaveActions.Clear();
 
@@ -581,7 +581,7 @@ public partial class MainWindow : HandyControl.Controls.Window
 
         // Skips restoring when the visible part is too small to grab; with no monitors, the
         // default tuple's null Monitor also returns here.
-        if (best.Monitor is null || best.Width < 200 || best.Height < ContentMinWidth)
+        if (best.Monitor is null || best.Width < 200 || best.Height < 100)
             return;
 
         var wa = best.Monitor.WorkArea;
@@ -747,7 +747,7 @@ public partial class MainWindow : HandyControl.Controls.Window
             + (_vm.RepoItems.Count > 0 ? _vm.RepoItems.Count * RepoItemH : EmptyStateH)
             + (_vm.ScriptGroups.Count > 0 ? _vm.ScriptGroups.Sum(g => (g.ShowHeader ? GroupHeaderH : 0) + g.Scripts.Count * ScriptItemH) : EmptyStateH)
             + (_vm.LinkItems.Count > 0 ? _vm.LinkItems.Count * LinkItemH : EmptyStateH)
-            + (_vm.DocItems.Count > 0 ? Math.Min(_vm.DocItems.Count, 5) * DocItemH : EmptyStateH)
+            + (_vm.DocItems.Count > 0 ? Math.Min(_vm.DocItems.Count, MaxDocVis) * DocItemH : EmptyStateH)
             + 150; // Minimum content space
     }
 
@@ -782,7 +782,7 @@ public partial class MainWindow : HandyControl.Controls.Window
                 : _savedLeftWidth;
             LeftPanelColumn.Width = clampedWidth;
 
-            SplitterColumn.Width = new GridLength(4);
+            SplitterColumn.Width = new GridLength(splitterW);
             MainColumn.Width = new GridLength(1, GridUnitType.Star);
             MainSplitter.Visibility = Visibility.Visible;
             MainTabControl.Visibility = Visibility.Visible;

@@ -46,7 +46,7 @@ public partial class MainWindow : HandyControl.Controls.Window
                 string.Equals(tag, filePath, StringComparison.OrdinalIgnoreCase))
             {
                 MainTabControl.SelectedItem = existing;
-                if (openInEditMode && _tabQuickNoteActions.TryGetValue(filePath, out var editAction))
+                if (openInEditMode && _tabToggleEditActions.TryGetValue(filePath, out var editAction))
                     editAction();
                 return;
             }
@@ -105,7 +105,7 @@ public partial class MainWindow : HandyControl.Controls.Window
         };
 
         // Register actions keyed by capturedPath so Ctrl+E always finds the latest tab state
-        _tabQuickNoteActions[capturedPath] = () =>
+        _tabToggleEditActions[capturedPath] = () =>
         {
             if (isEditMode) _DisableEditMode();
             else _EnableEditMode();
@@ -424,7 +424,7 @@ public partial class MainWindow : HandyControl.Controls.Window
         {
             autosaveTimer.Stop();
             _FlushAutosave();
-            _tabQuickNoteActions.Remove(capturedPath);
+            _tabToggleEditActions.Remove(capturedPath);
             _tabNavigateToLineActions.Remove(capturedPath);
             _tabForceSaveActions.Remove(capturedPath);
             if (_docContentGrids.Remove(capturedPath))
@@ -681,7 +681,7 @@ public partial class MainWindow : HandyControl.Controls.Window
         }
     }
 
-    public void OpenQuickNoteTab()
+    public void OpenQuickNoteWindow()
     {
         var panel = new Views.Controls.ProjectMemoPanel
         {
@@ -693,7 +693,7 @@ public partial class MainWindow : HandyControl.Controls.Window
         {
             Title   = "프로젝트 메모",
             Content = panel,
-            Width   = NarrowThreshold,
+            Width   = 760,
             Height  = 620,
             MinWidth  = 380,
             MinHeight = 360,
@@ -706,7 +706,7 @@ public partial class MainWindow : HandyControl.Controls.Window
         window.Show();
     }
 
-    private void QuickNoteButton_Click(object sender, RoutedEventArgs e) => OpenQuickNoteTab();
+    private void QuickNoteButton_Click(object sender, RoutedEventArgs e) => OpenQuickNoteWindow();
 
     public void OpenMarkdownTabAtLine(string filePath, int lineNumber)
     {

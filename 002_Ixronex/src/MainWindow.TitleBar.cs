@@ -488,7 +488,7 @@ namespace Ixronex
             items.Add(new MenuItem { Header = "프로젝트 순서 편집…  (Ctrl+Shift+O)", Command = _vm.OpenProjectOrderCommand });
             items.Add(new Separator());
             items.Add(new MenuItem { Header = "Quick Note  (Ctrl+Shift+N)",
-                Command = new RelayCommand(_ => OpenQuickNoteTab()) });
+                Command = new RelayCommand(_ => OpenQuickNoteWindow()) });
             items.Add(new MenuItem { Header = "Search       (Ctrl+Shift+F)",
                 Command = new RelayCommand(_ => OpenSearchTab()) });
             items.Add(new MenuItem { Header = "Open File…   (Ctrl+P)",

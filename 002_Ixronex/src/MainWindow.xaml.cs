@@ -32,7 +32,7 @@ public partial class MainWindow : HandyControl.Controls.Window
         = new(StringComparer.OrdinalIgnoreCase);
 
     private readonly System.Collections.Generic.Dictionary<string, Action>
-        _tabQuickNoteActions = new(StringComparer.OrdinalIgnoreCase);
+        _tabToggleEditActions = new(StringComparer.OrdinalIgnoreCase);
     private readonly System.Collections.Generic.Dictionary<string, Action<int>>
         _tabNavigateToLineActions = new(StringComparer.OrdinalIgnoreCase);
     // 탭 비활성화 시(다른 탭으로 전환, 윈도우 비활성화 등) 헬퍼가 등록한 콜백을 호출해
@@ -225,7 +225,7 @@ public partial class MainWindow : HandyControl.Controls.Window
 
             if (mods == ctrlShift && e.Key == Key.N)
             {
-                OpenQuickNoteTab();
+                OpenQuickNoteWindow();
                 e.Handled = true;
                 return;
             }

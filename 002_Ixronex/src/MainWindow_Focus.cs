@@ -53,11 +53,11 @@ public partial class MainWindow
 
             // A hidden section is treated like a collapsed one, so it reserves only AbsMinSectionH
             // in the budget below.
-            bool isCol0 = state.RepoCollapsed    || !state.RepoVisible;
-            bool isCol1 = state.ScriptsCollapsed || !state.ScriptsVisible;
-            bool isCol2 = state.LinksCollapsed   || !state.LinksVisible;
-            bool isCol3 = state.DocsCollapsed    || !state.DocsVisible;
-            bool isCol4 = state.ExplorerCollapsed || !state.ExplorerVisible;
+            bool isRepoCollapsed = state.RepoCollapsed    || !state.RepoVisible;
+            bool isScriptsCollapsed = state.ScriptsCollapsed || !state.ScriptsVisible;
+            bool isLinksCollapsed = state.LinksCollapsed   || !state.LinksVisible;
+            bool isDocsCollapsed = state.DocsCollapsed    || !state.DocsVisible;
+            bool isExplorerCollapsed = state.ExplorerCollapsed || !state.ExplorerVisible;
 
             // ── Natural heights from item counts ──────────────────────────
             double natRepo   = PanelHeaderH + (_vm.RepoItems.Count > 0
@@ -81,27 +81,27 @@ public partial class MainWindow
                                ? docDataCount * DocItemH : EmptyStateH);
             double natExp    = PanelHeaderH + 150; // Explorer has no intrinsic content
 
-            double collapsedTotal = (isCol0 ? AbsMinSectionH : 0)
-                                  + (isCol1 ? AbsMinSectionH : 0)
-                                  + (isCol2 ? AbsMinSectionH : 0)
-                                  + (isCol3 ? AbsMinSectionH : 0)
-                                  + (isCol4 ? AbsMinSectionH : 0);
+            double collapsedTotal = (isRepoCollapsed ? AbsMinSectionH : 0)
+                                  + (isScriptsCollapsed ? AbsMinSectionH : 0)
+                                  + (isLinksCollapsed ? AbsMinSectionH : 0)
+                                  + (isDocsCollapsed ? AbsMinSectionH : 0)
+                                  + (isExplorerCollapsed ? AbsMinSectionH : 0);
             // Collapsed sections take their minimum height first, and the open sections share what
             // is left; this is never negative.
             double nonCollapsedAvail = Math.Max(0, availH - collapsedTotal);
 
             // ── Resolve target heights for non-collapsed sections ─────────
-            double tRepo   = isCol0 ? AbsMinSectionH : Math.Max(AbsMinSectionH, state.RepoHeightOverride   ?? natRepo);
-            double tScript = isCol1 ? AbsMinSectionH : Math.Max(AbsMinSectionH, state.ScriptsHeightOverride ?? natScript);
-            double tLink   = isCol2 ? AbsMinSectionH : Math.Max(AbsMinSectionH, state.LinksHeightOverride   ?? natLink);
-            double tDoc    = isCol3 ? AbsMinSectionH : Math.Max(AbsMinSectionH, state.DocsHeightOverride    ?? natDoc);
-            double tExp    = isCol4 ? AbsMinSectionH : Math.Max(AbsMinSectionH, state.ExplorerHeightOverride ?? natExp);
+            double tRepo   = isRepoCollapsed ? AbsMinSectionH : Math.Max(AbsMinSectionH, state.RepoHeightOverride   ?? natRepo);
+            double tScript = isScriptsCollapsed ? AbsMinSectionH : Math.Max(AbsMinSectionH, state.ScriptsHeightOverride ?? natScript);
+            double tLink   = isLinksCollapsed ? AbsMinSectionH : Math.Max(AbsMinSectionH, state.LinksHeightOverride   ?? natLink);
+            double tDoc    = isDocsCollapsed ? AbsMinSectionH : Math.Max(AbsMinSectionH, state.DocsHeightOverride    ?? natDoc);
+            double tExp    = isExplorerCollapsed ? AbsMinSectionH : Math.Max(AbsMinSectionH, state.ExplorerHeightOverride ?? natExp);
 
             // Only open sections count toward the sum that must fit in nonCollapsedAvail, because
             // collapsed ones are already paid for in collapsedTotal.
-            double sumNat  = (isCol0 ? 0 : tRepo)   + (isCol1 ? 0 : tScript) +
-                             (isCol2 ? 0 : tLink)    + (isCol3 ? 0 : tDoc)    +
-                             (isCol4 ? 0 : tExp);
+            double sumNat  = (isRepoCollapsed ? 0 : tRepo)   + (isScriptsCollapsed ? 0 : tScript) +
+                             (isLinksCollapsed ? 0 : tLink)    + (isDocsCollapsed ? 0 : tDoc)    +
+                             (isExplorerCollapsed ? 0 : tExp);
 
             // ── Shrink non-protected sections to gain space (never grow) ──
             if (sumNat > nonCollapsedAvail)
@@ -113,7 +113,7 @@ public partial class MainWindow
                 // proportional shrink and is only cut at the end if needed.
                 string? protSection = _vm.ProtectedSectionId;
                 double[] targets   = { tRepo, tScript, tLink, tDoc, tExp };
-                bool[]   collapsed = { isCol0, isCol1, isCol2, isCol3, isCol4 };
+                bool[]   collapsed = { isRepoCollapsed, isScriptsCollapsed, isLinksCollapsed, isDocsCollapsed, isExplorerCollapsed };
                 string[] ids       = { "Repo", "Scripts", "Links", "Docs", "Explorer" };
 
                 // Protected goes last
@@ -185,7 +185,7 @@ public partial class MainWindow
             // ── Apply Star-sizing ──
             // The bottom-most open section (Explorer, Docs, Scripts, Links, Repo) takes the Star;
             // sections above it keep their pixel targets, sections below it sit at the minimum.
-            if (!isCol4)
+            if (!isExplorerCollapsed)
             {
                 // Explorer not collapsed → its Star absorbs leftover.
                 SetRowHeight(rows[1], new GridLength(tRepo,   GridUnitType.Pixel), animate); // Repo
@@ -197,7 +197,7 @@ public partial class MainWindow
                 // up the leftover space and keeps its minimum.
                 rows[9].Height    = new GridLength(1, GridUnitType.Star);
             }
-            else if (!isCol3)
+            else if (!isDocsCollapsed)
             {
                 // Docs not collapsed.
                 SetRowHeight(rows[1], new GridLength(tRepo,   GridUnitType.Pixel), animate);
@@ -209,7 +209,7 @@ public partial class MainWindow
                 // targets are ignored.
                 SetRowHeight(rows[9], new GridLength(AbsMinSectionH, GridUnitType.Pixel), animate);
             }
-            else if (!isCol1)
+            else if (!isScriptsCollapsed)
             {
                 // Scripts not collapsed.
                 SetRowHeight(rows[1], new GridLength(tRepo, GridUnitType.Pixel), animate);
@@ -219,7 +219,7 @@ public partial class MainWindow
                 SetRowHeight(rows[7], new GridLength(AbsMinSectionH, GridUnitType.Pixel), animate);
                 SetRowHeight(rows[9], new GridLength(AbsMinSectionH, GridUnitType.Pixel), animate);
             }
-            else if (!isCol2)
+            else if (!isLinksCollapsed)
             {
                 // Links not collapsed.
                 SetRowHeight(rows[1], new GridLength(tRepo, GridUnitType.Pixel), animate);
@@ -229,7 +229,7 @@ public partial class MainWindow
                 SetRowHeight(rows[7], new GridLength(AbsMinSectionH, GridUnitType.Pixel), animate);
                 SetRowHeight(rows[9], new GridLength(AbsMinSectionH, GridUnitType.Pixel), animate);
             }
-            else if (!isCol0)
+            else if (!isRepoCollapsed)
             {
                 // Only Repo is open: it takes the Star.
                 rows[1].MinHeight = AbsMinSectionH;
@@ -250,15 +250,15 @@ public partial class MainWindow
             }
             // Each splitter is enabled or disabled from the collapse state of the section it sits
             // next to; the mode and hidden-section passes below can change this again.
-            RepoScriptsSplitter.IsEnabled = !isCol0;
-            ScriptsLinksSplitter.IsEnabled = !isCol1;
-            LinksDocsSplitter.IsEnabled = !isCol1;
-            DocsExplorerSplitter.IsEnabled = !isCol3 && !isCol4;
+            RepoScriptsSplitter.IsEnabled = !isRepoCollapsed;
+            ScriptsLinksSplitter.IsEnabled = !isScriptsCollapsed;
+            LinksDocsSplitter.IsEnabled = !isScriptsCollapsed;
+            DocsExplorerSplitter.IsEnabled = !isDocsCollapsed && !isExplorerCollapsed;
 
             // Order matters here: the Home-mode hiding and the user-hidden passes run after the
             // Star is assigned, so they can zero rows and move the Star. Splitter visibility is
             // read last from the final row heights.
-            ApplyAllModeRowHiding(rows, animate);
+            ApplyHomeModeRowHiding(rows, animate);
             ApplyUserHiddenSections(rows, animate);
             SyncSplitterVisibility();
         }
@@ -275,14 +275,14 @@ public partial class MainWindow
     //  SECTION VISIBILITY HELPERS
     // ════════════════════════════════════════════════════════════════════════
 
-    private void ApplyAllModeRowHiding(System.Collections.Generic.IList<RowDefinition> rows, bool animate)
+    private void ApplyHomeModeRowHiding(System.Collections.Generic.IList<RowDefinition> rows, bool animate)
     {
-        bool allMode    = _vm.IsHomeMode;
+        bool isHomeMode    = _vm.IsHomeMode;
         // Splitter rows 4 and 6 are 1 pixel high normally and 0 in Home mode, since they sit
         // beside Links and Docs.
-        rows[4].Height  = new GridLength(allMode ? 0 : 1);
-        rows[6].Height  = new GridLength(allMode ? 0 : 1);
-        if (!allMode) return;
+        rows[4].Height  = new GridLength(isHomeMode ? 0 : 1);
+        rows[6].Height  = new GridLength(isHomeMode ? 0 : 1);
+        if (!isHomeMode) return;
         // The minimum heights are cleared before zeroing, because MinHeight would otherwise keep
         // these rows at AbsMinSectionH.
         rows[3].MinHeight = 0; rows[7].MinHeight = 0;
@@ -302,13 +302,13 @@ public partial class MainWindow
         // The Links and Docs panels need both their own visible flag and workspace mode; the other
         // three follow only their flag.
         var state    = _vm.UiState;
-        bool allMode = _vm.IsWorkspaceMode;
+        bool isWorkspaceMode = _vm.IsWorkspaceMode;
 
         RepoPanelControl.Visibility      = state.RepoVisible      ? Visibility.Visible : Visibility.Collapsed;
         ScriptsPanelControl.Visibility   = state.ScriptsVisible   ? Visibility.Visible : Visibility.Collapsed;
         ExplorerPanelControl.Visibility  = state.ExplorerVisible  ? Visibility.Visible : Visibility.Collapsed;
-        LinksPanelControl.Visibility     = (state.LinksVisible     && allMode) ? Visibility.Visible : Visibility.Collapsed;
-        DocsPanelControl.Visibility      = (state.DocsVisible      && allMode) ? Visibility.Visible : Visibility.Collapsed;
+        LinksPanelControl.Visibility     = (state.LinksVisible     && isWorkspaceMode) ? Visibility.Visible : Visibility.Collapsed;
+        DocsPanelControl.Visibility      = (state.DocsVisible      && isWorkspaceMode) ? Visibility.Visible : Visibility.Collapsed;
     }
 
     // ── ApplyUserHiddenSections ───────────────────────────────────────────────
@@ -331,11 +331,11 @@ public partial class MainWindow
         // section-id order used elsewhere, so index i matches dataRows[i].
         bool[] userHidden = { !state.RepoVisible, !state.LinksVisible, !state.ScriptsVisible,
                               !state.DocsVisible,  !state.ExplorerVisible };
-        bool allMode = _vm.IsWorkspaceMode;
+        bool isWorkspaceMode = _vm.IsWorkspaceMode;
         bool[] visible = { state.RepoVisible,
-                           state.LinksVisible    && allMode,
+                           state.LinksVisible    && isWorkspaceMode,
                            state.ScriptsVisible,
-                           state.DocsVisible      && allMode,
+                           state.DocsVisible      && isWorkspaceMode,
                            state.ExplorerVisible };
 
         // Zero out user-hidden sections first so visible count is accurate.
@@ -576,13 +576,13 @@ public partial class MainWindow
 
     private System.Collections.Generic.List<string> VisibleOpenSections()
     {
-        bool allMode = _vm.IsHomeMode;
+        bool isHomeMode = _vm.IsHomeMode;
         var result = new System.Collections.Generic.List<string>();
         foreach (var id in s_sectionOrder)
         {
             // In Home mode, Links and Docs are always left out of the wheel order, whatever their
             // own state.
-            if (allMode && (id == "Links" || id == "Docs")) continue;
+            if (isHomeMode && (id == "Links" || id == "Docs")) continue;
             if (!IsSectionUserVisible(id)) continue;
             if (IsSectionCollapsed(id)) continue;
             result.Add(id);
@@ -719,13 +719,11 @@ public partial class MainWindow
         _suppressOverrideSave = true;
         try
         {
-            // In this method, index 1 means Links and 2 means Scripts, which is the reverse of
-            // RecalcLeftPanelRows. Explorer's collapse state is not read, because Explorer always
-            // takes the Star here.
-            bool isCol0 = state.RepoCollapsed    || !state.RepoVisible;
-            bool isCol1 = state.LinksCollapsed   || !state.LinksVisible;
-            bool isCol2 = state.ScriptsCollapsed || !state.ScriptsVisible;
-            bool isCol3 = state.DocsCollapsed    || !state.DocsVisible;
+            // Explorer's collapse state is not read, because Explorer always takes the Star here.
+            bool isRepoCollapsed = state.RepoCollapsed    || !state.RepoVisible;
+            bool isLinksCollapsed = state.LinksCollapsed   || !state.LinksVisible;
+            bool isScriptsCollapsed = state.ScriptsCollapsed || !state.ScriptsVisible;
+            bool isDocsCollapsed = state.DocsCollapsed    || !state.DocsVisible;
 
             double natRepo   = PanelHeaderH + (_vm.RepoItems.Count > 0
                                ? (_vm.RepoItems.Count + 1) * RepoItemH : EmptyStateH);
@@ -755,10 +753,10 @@ public partial class MainWindow
 
             // Sections that are not focused keep their current heights instead of their natural
             // ones.
-            double repoH   = isCol0 ? AbsMinSectionH : Math.Max(AbsMinSectionH, rows[1].ActualHeight);
-            double linkH   = isCol1 ? AbsMinSectionH : Math.Max(AbsMinSectionH, rows[3].ActualHeight);
-            double scriptH = isCol2 ? AbsMinSectionH : Math.Max(AbsMinSectionH, rows[5].ActualHeight);
-            double docH    = isCol3 ? AbsMinSectionH : Math.Max(AbsMinSectionH, rows[7].ActualHeight);
+            double repoH   = isRepoCollapsed ? AbsMinSectionH : Math.Max(AbsMinSectionH, rows[1].ActualHeight);
+            double linkH   = isLinksCollapsed ? AbsMinSectionH : Math.Max(AbsMinSectionH, rows[3].ActualHeight);
+            double scriptH = isScriptsCollapsed ? AbsMinSectionH : Math.Max(AbsMinSectionH, rows[5].ActualHeight);
+            double docH    = isDocsCollapsed ? AbsMinSectionH : Math.Max(AbsMinSectionH, rows[7].ActualHeight);
 
             // Explorer expands to fill all remaining space at the bottom.
             double focusedHeight = Math.Max(AbsMinSectionH, focusedH);
@@ -797,7 +795,7 @@ public partial class MainWindow
             LinksDocsSplitter.IsEnabled = false;
             DocsExplorerSplitter.IsEnabled = false;
 
-            ApplyAllModeRowHiding(rows, animate);
+            ApplyHomeModeRowHiding(rows, animate);
             ApplyUserHiddenSections(rows, animate);
         }
         finally
