@@ -8,7 +8,7 @@ namespace Ixronex.Tests;
 
 public class TerminalMarkerTests
 {
-    /// <summary>The shell's command line as ExternalAppService.LaunchWtClaude starts it.</summary>
+    /// <summary>The shell's command line as ExternalAppService.LaunchInWT starts it.</summary>
     private static string LaunchCommandLine(string script) =>
         "powershell.exe -NoProfile -NoExit -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script));
 

@@ -50,7 +50,7 @@ public sealed class DragSnapService : IDisposable
     private (double Min, double Max)? _previewRowRange;
     private readonly DragSnapStateMachine _stateMachine = new();
     private Guid _dragSessionId;
-    private bool _prevRDown;
+    private bool _prevModifierDown;
     private CellSpan? _lastSpanCell;
     private bool _shiftSuppressed;
     private bool _modifierSampled;
@@ -234,7 +234,7 @@ public sealed class DragSnapService : IDisposable
         // recognise themselves as stale.
         _dragSessionId = Guid.NewGuid();
         _stateMachine.Begin();
-        _prevRDown = false;
+        _prevModifierDown = false;
         _shiftSuppressed = false;
         _modifierSampled = false;
         PrimeModifierLatch();
@@ -322,7 +322,7 @@ public sealed class DragSnapService : IDisposable
         HideOverlays();
         _draggingHwnd = nint.Zero;
         _lastSpanCell = null;
-        _prevRDown = false;
+        _prevModifierDown = false;
         _modifierSampled = false;
         _lastHighlightedCell = null;
         _lastHighlightMonitor = -1;
@@ -418,9 +418,9 @@ public sealed class DragSnapService : IDisposable
         short controlState = Win32Api.GetAsyncKeyState(Win32Api.VK_CONTROL);
         // The first sample of a drag ignores bit 0; it was cleared by PrimeModifierLatch but may
         // hold presses between that call and this frame.
-        var modifierSample = ResolveModifierSample(_prevRDown, rightButtonState, controlState, isFirstSampleOfDrag: !_modifierSampled);
+        var modifierSample = ResolveModifierSample(_prevModifierDown, rightButtonState, controlState, isFirstSampleOfDrag: !_modifierSampled);
         _modifierSampled = true;
-        bool rDown = modifierSample.IsDown;
+        bool modifierDown = modifierSample.IsDown;
 
         // A tap during Moving is replayed as press plus release on the current cell, which acts as
         // a one-cell commit.
@@ -442,11 +442,11 @@ public sealed class DragSnapService : IDisposable
                 return;
             }
         }
-        else if (!modifierSample.WasTappedBetweenPolls && !_prevRDown && rDown)
+        else if (!modifierSample.WasTappedBetweenPolls && !_prevModifierDown && modifierDown)
         {
             HandleStateActions(_stateMachine.ModifierPressed(currentCell));
         }
-        else if (!modifierSample.WasTappedBetweenPolls && _prevRDown && !rDown)
+        else if (!modifierSample.WasTappedBetweenPolls && _prevModifierDown && !modifierDown)
         {
             CancelNativeMoveLoop();
             // The cell highlighted last is preferred over the hit test, since the cursor may be
@@ -458,7 +458,7 @@ public sealed class DragSnapService : IDisposable
                 return;
             }
         }
-        _prevRDown = rDown;
+        _prevModifierDown = modifierDown;
 
         if (_stateMachine.State == DragSnapState.SpanSelecting
             && currentCell != null)

@@ -111,7 +111,7 @@ public class ExternalAppService
         // timestamp back.
         var created = DateTime.UtcNow.ToString("O");
         var script = IxronexTabService.BuildScript(id, repoName, TabService.InstanceId, created, chrome);
-        LaunchWtClaude(slug, repoPath, $"Claude · {repoName}", script);
+        LaunchInWT(slug, repoPath, $"Claude · {repoName}", script);
     }
 
     /// <summary>
@@ -126,7 +126,7 @@ public class ExternalAppService
         var created = DateTime.UtcNow.ToString("O");
         var script = IxronexTabService.BuildRemoteControlScript(
             id, repoName, TabService.InstanceId, created, sessionName);
-        LaunchWtClaude(slug, repoPath, $"Claude RC · {repoName}", script);
+        LaunchInWT(slug, repoPath, $"Claude RC · {repoName}", script);
         return id;
     }
 
@@ -141,7 +141,7 @@ public class ExternalAppService
         if (IsRecentlyLaunched("codex:" + repoPath)) return;
         var repoName = GetRepoName(repoPath);
         var slug = "ixronex-" + SanitizeSlug(repoName) + GetDesktopSlugSuffix();
-        LaunchWtClaude(slug, repoPath, $"Codex · {repoName}",
+        LaunchInWT(slug, repoPath, $"Codex · {repoName}",
             BuildTrackedAgentCommand(repoName, CodexCommand));
     }
 
@@ -153,7 +153,7 @@ public class ExternalAppService
         var id = TabService.CreateTab(repoName);
         var created = DateTime.UtcNow.ToString("O");
         var script = BuildPipelineCodexCommand(id, repoName, TabService.InstanceId, created);
-        LaunchWtClaude(slug, repoPath, $"Codex · {repoName}", script);
+        LaunchInWT(slug, repoPath, $"Codex · {repoName}", script);
         return id;
     }
 
@@ -172,7 +172,7 @@ public class ExternalAppService
         if (IsRecentlyLaunched("celldev:" + repoPath)) return;
         var repoName = GetRepoName(repoPath);
         var slug = "ixronex-" + SanitizeSlug(repoName) + GetDesktopSlugSuffix();
-        LaunchWtClaude(slug, repoPath, $"CellDev · {repoName}",
+        LaunchInWT(slug, repoPath, $"CellDev · {repoName}",
             BuildTrackedAgentCommand(repoName, CellDevCommand));
     }
 
@@ -222,7 +222,7 @@ public class ExternalAppService
         // One shared window name is used for all repos, but alwaysNewWindow below makes each sync
         // open its own window anyway.
         var slug = "ixronex-git-sync" + GetDesktopSlugSuffix();
-        LaunchWtClaude(slug, repoPath, $"Git Sync · {repoName}",
+        LaunchInWT(slug, repoPath, $"Git Sync · {repoName}",
             BuildGitSyncScript(automatic: false), alwaysNewWindow: true);
     }
 
@@ -245,7 +245,7 @@ public class ExternalAppService
         var psCommand = BuildTrackedAgentCommand(repoName,
             $"$p = Get-Content '{EscapePs(tmpFile)}' -Raw; {commandWithPrompt}; " +
             $"Remove-Item '{EscapePs(tmpFile)}' -ErrorAction SilentlyContinue");
-        LaunchWtClaude(slug, repoPath, tabTitle, psCommand);
+        LaunchInWT(slug, repoPath, tabTitle, psCommand);
     }
 
     private void SyncViaAgentInWT(string repoPath, string reason,
@@ -263,14 +263,14 @@ public class ExternalAppService
         var psCommand = BuildTrackedAgentCommand(repoName,
             $"$p = Get-Content '{EscapePs(tmpFile)}' -Raw; {commandWithPrompt}; " +
             $"Remove-Item '{EscapePs(tmpFile)}' -ErrorAction SilentlyContinue");
-        LaunchWtClaude(slug, repoPath, $"Sync · {agentName} · {repoName}",
+        LaunchInWT(slug, repoPath, $"Sync · {agentName} · {repoName}",
             psCommand, alwaysNewWindow: true);
     }
 
     /// <summary>Codex/CellDev 명령을 Claude 터미널과 같은 방식으로 추적되는 탭에 싣는다.</summary>
     private string BuildTrackedAgentCommand(string repoName, string command)
     {
-        // Every call creates a new tracked tab entry, even when LaunchWtClaude later skips the
+        // Every call creates a new tracked tab entry, even when LaunchInWT later skips the
         // launch because the path is missing.
         var id = TabService.CreateTab(repoName);
         var created = DateTime.UtcNow.ToString("O");
@@ -470,7 +470,7 @@ public class ExternalAppService
     /// Every WT-based agent, sync and script launch funnels through here. A missing repository
     /// folder is refused before anything starts.
     /// </summary>
-    private void LaunchWtClaude(string slug, string repoPath, string tabTitle,
+    private void LaunchInWT(string slug, string repoPath, string tabTitle,
         string psCommand, bool alwaysNewWindow = false)
     {
         // 폴더(저장소)가 없으면 터미널 창이 바로 닫힌다 — 실행 전에 막고 로그를 남긴다.

@@ -113,7 +113,7 @@ public class ExternalAppService
         var tabId = TabService.CreateTab(repoName);
         var createdAt = DateTime.UtcNow.ToString("O");
         var tabScript = IxronexTabService.BuildScript(tabId, repoName, TabService.InstanceId, createdAt, chrome);
-        LaunchWtClaude(slug, repoPath, $"Claude · {repoName}", tabScript);
+        LaunchInWT(slug, repoPath, $"Claude · {repoName}", tabScript);
     }
 
     /// <summary>복원된 Claude 탭을 지정한 세션/스케줄 인자로 연다. 새 탭 ID를 반환.</summary>
@@ -129,7 +129,7 @@ public class ExternalAppService
         var createdAt = DateTime.UtcNow.ToString("O");
         var tabScript = IxronexTabService.BuildScript(tabId, repoName, TabService.InstanceId, createdAt, false,
             firstRunArgs, resumeSessionId);
-        LaunchWtClaude(slug, startDirectory, $"Claude · {repoName}", tabScript);
+        LaunchInWT(slug, startDirectory, $"Claude · {repoName}", tabScript);
         return tabId;
     }
 
@@ -144,7 +144,7 @@ public class ExternalAppService
         var createdAt = DateTime.UtcNow.ToString("O");
         var tabScript = IxronexTabService.BuildRemoteControlScript(
             tabId, repoName, TabService.InstanceId, createdAt, sessionName);
-        LaunchWtClaude(slug, repoPath, $"Claude RC · {repoName}", tabScript);
+        LaunchInWT(slug, repoPath, $"Claude RC · {repoName}", tabScript);
         return tabId;
     }
 
@@ -158,7 +158,7 @@ public class ExternalAppService
         // Codex and CellDev go through BuildTrackedAgentCommand, so they get a tab entry like
         // Claude does, with kind "agent".
         var command = BuildTrackedAgentCommand(repoName, CodexCommand);
-        LaunchWtClaude(slug, repoPath, $"Codex · {repoName}", command);
+        LaunchInWT(slug, repoPath, $"Codex · {repoName}", command);
     }
 
     public string OpenPipelineCodexInWT(string repoPath)
@@ -168,7 +168,7 @@ public class ExternalAppService
         var tabId = TabService.CreateTab(repoName);
         var createdAt = DateTime.UtcNow.ToString("O");
         var command = BuildPipelineCodexCommand(tabId, repoName, TabService.InstanceId, createdAt);
-        LaunchWtClaude(slug, repoPath, $"Codex · {repoName}", command);
+        LaunchInWT(slug, repoPath, $"Codex · {repoName}", command);
         return tabId;
     }
 
@@ -195,7 +195,7 @@ public class ExternalAppService
         var repoName = GetRepoName(repoPath);
         var slug = $"ixronex-{SanitizeSlug(repoName)}{GetDesktopSlugSuffix()}";
         var command = BuildTrackedAgentCommand(repoName, CellDevCommand);
-        LaunchWtClaude(slug, repoPath, $"CellDev · {repoName}", command);
+        LaunchInWT(slug, repoPath, $"CellDev · {repoName}", command);
     }
 
     public void DispatchToClaudeInWT(string repoPath, string prompt)
@@ -257,7 +257,7 @@ public class ExternalAppService
         // Git sync always opens a new window, so this slug is only the name handed to
         // RegisterLaunch.
         var slug = $"ixronex-git-sync{GetDesktopSlugSuffix()}";
-        LaunchWtClaude(slug, repoPath, $"Git Sync · {repoName}", BuildGitSyncScript(false), alwaysNewWindow: true);
+        LaunchInWT(slug, repoPath, $"Git Sync · {repoName}", BuildGitSyncScript(false), alwaysNewWindow: true);
     }
 
     private void DispatchToAgentInWT(string repoPath, string prompt, string agentName, string tmpPrefix, string commandWithPrompt)
@@ -281,7 +281,7 @@ public class ExternalAppService
             $"$p = Get-Content '{EscapePs(tmpFile)}' -Raw; {commandWithPrompt}; " +
             $"Remove-Item '{EscapePs(tmpFile)}' -ErrorAction SilentlyContinue";
         var wrapped = BuildTrackedAgentCommand(repoName, psCommand);
-        LaunchWtClaude(slug, repoPath, tabTitle, wrapped);
+        LaunchInWT(slug, repoPath, tabTitle, wrapped);
     }
 
     /// <summary>레포 폴더에서 CLI 에이전트(claude/codex)를 sync 프롬프트와 함께 띄움.</summary>
@@ -300,7 +300,7 @@ public class ExternalAppService
             $"$p = Get-Content '{EscapePs(tmpFile)}' -Raw; {commandWithPrompt}; " +
             $"Remove-Item '{EscapePs(tmpFile)}' -ErrorAction SilentlyContinue";
         var wrapped = BuildTrackedAgentCommand(repoName, psCommand);
-        LaunchWtClaude(slug, repoPath, $"Sync · {agentName} · {repoName}", wrapped, alwaysNewWindow: true);
+        LaunchInWT(slug, repoPath, $"Sync · {agentName} · {repoName}", wrapped, alwaysNewWindow: true);
     }
 
     /// <summary>
@@ -522,7 +522,7 @@ public class ExternalAppService
         "    exit 1\r\n" +
         "}";
 
-    private void LaunchWtClaude(string slug, string repoPath, string tabTitle, string psCommand, bool alwaysNewWindow = false)
+    private void LaunchInWT(string slug, string repoPath, string tabTitle, string psCommand, bool alwaysNewWindow = false)
     {
         // 사라진 경로로는 wt.exe 자체가 뜨지 않고 조용히 실패한다 — 미리 막고 로그에 남긴다.
         if (string.IsNullOrWhiteSpace(repoPath) || !System.IO.Directory.Exists(repoPath))
