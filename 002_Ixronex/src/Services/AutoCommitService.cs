@@ -44,11 +44,11 @@ public sealed class AutoCommitService
     public async Task<Result> CommitIfDirtyAsync(string repoPath, string repoName)
     {
         // 작업 중 repo 는 건드리지 않음 — 머지/리베이스 중간 상태 보호.
-        using (var inProgress = new Repository(Repository.Discover(repoPath)))
+        using (var repo = new Repository(Repository.Discover(repoPath)))
         {
             // Detached HEAD or a merge/rebase/cherry-pick in progress would mix the automatic
             // commit into that operation.
-            if (inProgress.Info.IsHeadDetached || inProgress.Info.CurrentOperation != CurrentOperation.None)
+            if (repo.Info.IsHeadDetached || repo.Info.CurrentOperation != CurrentOperation.None)
                 return new Result(Outcome.Failed, "진행 중인 Git 작업 또는 detached HEAD — 자동 커밋 생략");
         }
 
@@ -268,18 +268,18 @@ public sealed class AutoCommitService
             var t = titles[0].Length > 60 ? titles[0][..60].TrimEnd() + "…" : titles[0];
             return titles.Count <= 1 ? $"chore: {t} 작업 반영" : $"chore: {t} 외 {titles.Count - 1}건 작업 반영";
         }
-        var byTop = files
+        var parentDirs = files
             .Select(f => f.Replace('\\', '/'))
             .Select(f => f.Contains('/') ? f[..f.LastIndexOf('/')] : "(루트)")
             .ToArray();
         // The most common directory wins and ties are broken by ordinal name, so the same files
         // always give the same subject.
-        var groups = byTop.GroupBy(d => d).OrderByDescending(g => g.Count()).ThenBy(g => g.Key, StringComparer.Ordinal).ToArray();
+        var groups = parentDirs.GroupBy(d => d).OrderByDescending(g => g.Count()).ThenBy(g => g.Key, StringComparer.Ordinal).ToArray();
         // First() needs at least one file; the caller only gets here after checking that something
         // is staged.
-        var top = groups.First().Key;
+        var commonDir = groups.First().Key;
         if (files.Count == 1) return "chore: " + Path.GetFileName(files[0]) + " 수정";
-        return $"chore: {top} 등 파일 {files.Count}개 수정";
+        return $"chore: {commonDir} 등 파일 {files.Count}개 수정";
     }
 
     internal static string BuildMessage(string subject, string shortstat, IReadOnlyList<string> files,

@@ -124,11 +124,11 @@ namespace Ixronex.Services
             items.Add(AsyncAction("로그아웃", async () =>
             {
                 var message = $"{service.Username} 계정에서 이 컴퓨터의 로그인을 해제할까요?\n\nGitIxronex 동기화와 서버 접근이 중지됩니다. 이미 내려받은 파일은 남습니다.";
-                var owner2 = owner();
+                var ownerWindow = owner();
                 // The default button is No, so pressing Enter does not log out.
-                var choice = owner2 == null
+                var choice = ownerWindow == null
                     ? MessageBox.Show(message, "로그아웃", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No)
-                    : MessageBox.Show(owner2, message, "로그아웃", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
+                    : MessageBox.Show(ownerWindow, message, "로그아웃", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
                 if (choice != MessageBoxResult.Yes)
                     return;
                 var (success, error) = await service.LogoutAsync();

@@ -614,10 +614,10 @@ public class GitIxronexService
         {
             // 보내기 전에 깊은 복사본에서 로컬 전체 경로를 저장소 이름으로 바꾼다.
             // 원본 ProjectsConfig는 건드리지 않는다.
-            var withoutRecoveryUrl = JsonConvert.DeserializeObject<ProjectsConfig>(
+            var outgoingConfig = JsonConvert.DeserializeObject<ProjectsConfig>(
                 JsonConvert.SerializeObject(config, JsonSettings), JsonSettings)
                 ?? new ProjectsConfig();
-            foreach (var p in withoutRecoveryUrl.Projects)
+            foreach (var p in outgoingConfig.Projects)
             {
                 var fullPaths = p.RepoPaths.ToList();
                 foreach (var s in p.Scripts)
@@ -650,7 +650,7 @@ public class GitIxronexService
 
             // 중첩된 분류/항목 형태는 서버 계약(스네이크 케이스)에 맞춰 보낸다(PascalCase 그대로 보내면
             // 서버가 알 수 없는 필드로 무시해 버려 항목이 전부 사라진다).
-            var payload = new ProjectsConfigPushPayload(1, modifiedAtUtc, withoutRecoveryUrl);
+            var payload = new ProjectsConfigPushPayload(1, modifiedAtUtc, outgoingConfig);
             // System.Text.Json is used here, with snake_case names and no escaping of Korean text.
             // Explicit JsonPropertyName attributes on the envelope fix its field names.
             var jsonString = System.Text.Json.JsonSerializer.Serialize(payload, _utf8JsonOptions);

@@ -172,7 +172,7 @@ public sealed class RepoMonitorService : IDisposable
         ReconcileAgents();
 
         if (newPaths.Count > 0)
-            ScheduleP2Fetches(newPaths.ToList());
+            ScheduleNewRepoFetches(newPaths.ToList());
     }
 
     /// <summary>스크롤/포커스 변경 시 호출 — 특정 레포를 Visible 레인에 올림.</summary>
@@ -404,7 +404,7 @@ public sealed class RepoMonitorService : IDisposable
         _coordinator.WatchRepos(allPaths);
     }
 
-    private void ScheduleP2Fetches(List<string> paths)
+    private void ScheduleNewRepoFetches(List<string> paths)
     {
         _ = Task.Run(async () =>
         {

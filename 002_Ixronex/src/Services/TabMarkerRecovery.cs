@@ -24,7 +24,7 @@ internal static class TabMarkerRecovery
     /// to a default instead of rejecting the tab.
     /// </summary>
     private static readonly Regex s_kind = new(@"\bkind='(?<kind>[a-z]+)'", RegexOptions.CultureInvariant);
-    private static readonly Regex s_script = new(@"\bscriptName='(?<s>(?:[^']|'')*)'", RegexOptions.CultureInvariant);
+    private static readonly Regex s_scriptName = new(@"\bscriptName='(?<s>(?:[^']|'')*)'", RegexOptions.CultureInvariant);
     private static readonly Regex s_encoded = new(@"-EncodedCommand\s+(?<b64>[A-Za-z0-9+/=]+)",
         RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
@@ -81,7 +81,7 @@ internal static class TabMarkerRecovery
         // A missing kind means "claude", and a missing script name becomes an empty string, never
         // null.
         var kind = s_kind.Match(script) is { Success: true } k ? k.Groups["kind"].Value : "claude";
-        var scriptName = s_script.Match(script) is { Success: true } s ? Unquote(s.Groups["s"].Value) : "";
+        var scriptName = s_scriptName.Match(script) is { Success: true } s ? Unquote(s.Groups["s"].Value) : "";
         return new RecoveredTab(
             TabId: head.Groups["tid"].Value,
             Repo: Unquote(head.Groups["repo"].Value),

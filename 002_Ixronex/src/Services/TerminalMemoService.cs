@@ -74,7 +74,7 @@ public class TerminalMemoService
 
 	public void SetNote(string sessionKey, string note)
 	{
-		string item;
+		string savedNote;
 		lock ( _lock )
 		{
 			TerminalMemo session = EnsureSession(sessionKey);
@@ -82,12 +82,12 @@ public class TerminalMemoService
 			// and the log reports a deletion.
 			session.CurrentNote = note.Trim();
 			session.UpdatedAtUtc = DateTime.UtcNow;
-			item = session.CurrentNote;
+			savedNote = session.CurrentNote;
 			Save();
 		}
 
 		// The log call sits outside the lock so logging does not hold up other threads.
-		LogService.Log("TerminalMemo", $"메모 {( string.IsNullOrEmpty(item) ? "삭제" : "저장" )}: {sessionKey}");
+		LogService.Log("TerminalMemo", $"메모 {( string.IsNullOrEmpty(savedNote) ? "삭제" : "저장" )}: {sessionKey}");
 	}
 
 	/// <summary>
@@ -237,10 +237,10 @@ public class TerminalMemoService
 		try
 		{
 			Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-			var tmp = JsonSerializer.Serialize(_sessions.Values.ToList(), s_jso);
+			var json = JsonSerializer.Serialize(_sessions.Values.ToList(), s_jso);
 			// atomic write-then-rename — 입력 중 비정상 종료/WT 충돌 시에도 파일이 중간 상태로 남지 않음
 			var tmpPath = _path + ".tmp";
-			File.WriteAllText(tmpPath, tmp);
+			File.WriteAllText(tmpPath, json);
 			// Replacing in one move means readers see either the old file or the full new one,
 			// never a half-written JSON; the .tmp file is overwritten on every save.
 			File.Move(tmpPath, _path, overwrite: true);

@@ -459,31 +459,31 @@ public partial class TerminalMonitorService : IDisposable
                 // further down.
                 var count = (s_unknownCounts.GetValueOrDefault(key)) + 1;
                 s_unknownCounts[key] = count;
-                if (s_lastConfirmed.TryGetValue(key, out var lastDone))
+                if (s_lastConfirmed.TryGetValue(key, out var lastConfirmed))
                 {
-                    var sinceLastConfirmed = DateTime.UtcNow - lastDone.At;
+                    var sinceLastConfirmed = DateTime.UtcNow - lastConfirmed.At;
                     if (retainLastKnownWhileProcessRuns
                         && ShouldRetainWithoutUiEvidence(sinceLastConfirmed))
                     {
                         // 유지 상한 안이면 마지막 확정 상태를 유지한다.
-                        var retained = ResolveUnavailableUiState(lastDone.State, true);
+                        var retained = ResolveUnavailableUiState(lastConfirmed.State, true);
                         if (retained != ClaudeTabState.Unknown) return retained;
                     }
                     else if (retainLastKnownWhileProcessRuns
-                        && ResolveUnavailableUiState(lastDone.State, true) != ClaudeTabState.Unknown
+                        && ResolveUnavailableUiState(lastConfirmed.State, true) != ClaudeTabState.Unknown
                         && s_retentionExpiredLogged.Add(key))
                     {
                         // 상한 초과로 유지를 중단한다 — 탭별 1회만 남긴다.
                         LogService.Log("TerminalMonitor",
-                            $"[retention-expired] key={key} lastConfirmed={lastDone.State}@{lastDone.At.ToLocalTime():HH:mm:ss} " +
+                            $"[retention-expired] key={key} lastConfirmed={lastConfirmed.State}@{lastConfirmed.At.ToLocalTime():HH:mm:ss} " +
                             $"heldFor={FormatAge(sinceLastConfirmed)} unknownScans={count} " +
                             $"→ 상한({RetainWithoutUiEvidenceWindow.TotalMinutes:0}분) 초과로 유지 중단. " +
                             "UI 관측 경로가 전부 막힌 탭이다");
                     }
                     // A tab last confirmed as Working stays Working through Unknown scans until
                     // HysteresisWindow has passed since that confirmation.
-                    if (lastDone.State == ClaudeTabState.Working
-                        && DateTime.UtcNow - lastDone.At < HysteresisWindow)
+                    if (lastConfirmed.State == ClaudeTabState.Working
+                        && DateTime.UtcNow - lastConfirmed.At < HysteresisWindow)
                         return ClaudeTabState.Working;
                 }
                 // 판정이 돌아오지 않으면 미확인으로 둔다.
