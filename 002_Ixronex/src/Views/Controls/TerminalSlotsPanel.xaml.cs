@@ -94,7 +94,7 @@ public partial class TerminalSlotsPanel : UserControl
             _workspace.IsHomeMode ? null : _workspace.SelectedProject);
     }
     private void UpdateDesktop()
-    { Model?.UpdateDesktop(_desktops.GetCurrentDesktopId().ToString("N"), _desktops.GetAllDesktops().Select(d => d.Item1.ToString("N")).ToArray()); }
+    { Model?.UpdateDesktop(_desktops.GetCurrentDesktopId().ToString("N"), _desktops.GetAllDesktops().Select(d => d.Id.ToString("N")).ToArray()); }
 
     private async void Terminal_Click(object sender, RoutedEventArgs e)
     {

@@ -76,9 +76,9 @@ public partial class AddLinkDialog : HandyControl.Controls.Window
     private void BrowseFile_Click(object sender, RoutedEventArgs e)
     {
         var dlg = new OpenFileDialog { Title = "레포 안의 파일 선택", Filter = "모든 파일|*.*" };
-        var findFirstRepo = _repoPaths.FirstOrDefault(Directory.Exists);
+        var firstExistingRepo = _repoPaths.FirstOrDefault(Directory.Exists);
 
-        if (findFirstRepo != null) dlg.InitialDirectory = findFirstRepo;
+        if (firstExistingRepo != null) dlg.InitialDirectory = firstExistingRepo;
 
         if (dlg.ShowDialog(this) != true) return;
 

@@ -16,7 +16,7 @@ namespace Ixronex.Views.Dialogs
 
     /// <summary>InstallAllDialog가 외부 작업을 실행하기 위해 소유자에게 요청하는 완료된 동작 묶음.</summary>
     public sealed record InstallDialogActions(
-        Func<string, System.Threading.Tasks.Task<(string Path, string ProjectId)>> CreateEmptyRepoAsync,
+        Func<string, System.Threading.Tasks.Task<(string RemoteUrl, string Error)>> CreateEmptyRepoAsync,
         Func<System.Threading.Tasks.Task<(System.Collections.Generic.List<Models.GitIxronexRepo> Repos, string Error)>> ReloadServerReposAsync);
 
     /// <summary>

@@ -19,7 +19,7 @@ public sealed class TerminalSlotCloseWindow : Window
     private readonly List<Row> _rows = [];
     private readonly StackPanel _list = new(); private readonly TextBlock _status = Label("실제 세션을 확인하는 중…");
     private readonly CheckBox _viaManager = new() { Content = "관리 세션에 요청 (레포마다 선택된 관리자 1명)", Foreground = System.Windows.Media.Brushes.Gainsboro, Margin = new(0, 10, 0, 8) };
-    private readonly TextBox _each = TemplateBox(); private readonly TextBox _manager = TemplateBox();
+    private readonly TextBox _eachTemplate = TemplateBox(); private readonly TextBox _managerTemplate = TemplateBox();
     private readonly WButton _start = new() { Content = "선택한 세션 문서화하고 종료", IsEnabled = false, Padding = new(12, 5, 12, 5) };
     private readonly System.Windows.Threading.DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(1) }; private bool _closed, _running; private string? _notice;
     public TerminalSlotCloseWindow(TerminalSlotStore store, TerminalSlotCloseService service, IEnumerable<string> ids, ConfigService? config = null)
@@ -42,15 +42,15 @@ public sealed class TerminalSlotCloseWindow : Window
         panel.Children.Add(Label("대상·종류·데스크탑을 확인하고 시작하세요. Claude만 자동 마감할 수 있습니다.")); panel.Children.Add(Label("문서·완료 보고·모든 worktree의 커밋/push를 확인한 뒤 /exit → 셸 exit 순으로 종료합니다. 실패한 세션은 남깁니다."));
         panel.Children.Add(_list); panel.Children.Add(_viaManager);
         var templates = new System.Windows.Controls.TabControl { Height = 210, Margin = new(0, 4, 0, 10) };
-        templates.Items.Add(new System.Windows.Controls.TabItem { Header = "각자 마감 문구", Content = _each });
-        templates.Items.Add(new System.Windows.Controls.TabItem { Header = "관리자 마감 문구", Content = _manager });
+        templates.Items.Add(new System.Windows.Controls.TabItem { Header = "각자 마감 문구", Content = _eachTemplate });
+        templates.Items.Add(new System.Windows.Controls.TabItem { Header = "관리자 마감 문구", Content = _managerTemplate });
         panel.Children.Add(templates);
         _viaManager.Checked += (_, _) => { templates.SelectedIndex = 1; UpdateManagerChoice(); };
         _viaManager.Unchecked += (_, _) => { templates.SelectedIndex = 0; UpdateManagerChoice(); };
         var settings = config?.LoadSettings();
         // These defaults apply when there is no config or the stored template is null.
-        _each.Text = settings?.SessionCloseTemplate ?? "이 세션 이름은 「{name}」이다. 남은 작업과 다음에 이어갈 일을 {handoff}에 정리해(맨 위 머리말: name: {name}, role: {role}, manager: {manager}, sessionId: {sessionId}, customName: {customName}, branch, worktree, closeId: {closeId}). 그다음 커밋하고 이 레포 규칙대로 머지한 뒤 원격(GitHub·깃오키)까지 push해서 동기화해. 다 끝나면 「마감 완료」라고 답해. 세션 종료는 옥희가 한다.";
-        _manager.Text = settings?.SessionCloseManagerTemplate ?? "너는 관리 세션 「{name}」이다. 이 레포의 동료 세션 {peers}도 함께 마감한다. 각 동료에게 SendMessage로 지시해: 남은 작업을 docs/handoff/sessions/<자기 세션 이름>.md에 정리하고(머리말 name, role: peer, manager: {name}, sessionId·customName: 위 목록의 자기 값, branch, worktree, closeId: {closeId}) 커밋·머지·push 동기화한 뒤 너에게 보고하라고. 너도 남은 작업과 동료 현황을 {handoff}에 정리하고(머리말 name: {name}, role: manager, sessionId: {sessionId}, customName: {customName}, closeId: {closeId}) 커밋·머지·push 동기화해. 동료 보고까지 모두 받으면 「마감 완료」라고 답해. 세션 종료는 옥희가 한다.";
+        _eachTemplate.Text = settings?.SessionCloseTemplate ?? "이 세션 이름은 「{name}」이다. 남은 작업과 다음에 이어갈 일을 {handoff}에 정리해(맨 위 머리말: name: {name}, role: {role}, manager: {manager}, sessionId: {sessionId}, customName: {customName}, branch, worktree, closeId: {closeId}). 그다음 커밋하고 이 레포 규칙대로 머지한 뒤 원격(GitHub·깃오키)까지 push해서 동기화해. 다 끝나면 「마감 완료」라고 답해. 세션 종료는 옥희가 한다.";
+        _managerTemplate.Text = settings?.SessionCloseManagerTemplate ?? "너는 관리 세션 「{name}」이다. 이 레포의 동료 세션 {peers}도 함께 마감한다. 각 동료에게 SendMessage로 지시해: 남은 작업을 docs/handoff/sessions/<자기 세션 이름>.md에 정리하고(머리말 name, role: peer, manager: {name}, sessionId·customName: 위 목록의 자기 값, branch, worktree, closeId: {closeId}) 커밋·머지·push 동기화한 뒤 너에게 보고하라고. 너도 남은 작업과 동료 현황을 {handoff}에 정리하고(머리말 name: {name}, role: manager, sessionId: {sessionId}, customName: {customName}, closeId: {closeId}) 커밋·머지·push 동기화해. 동료 보고까지 모두 받으면 「마감 완료」라고 답해. 세션 종료는 옥희가 한다.";
         panel.Children.Add(Label("위 문구에는 커밋·머지·push 요청이 포함될 수 있습니다. 시작 전 내용을 검토하세요. 전송 시 대상 콘솔에 입력 중이던 글은 지워집니다.")); panel.Children.Add(_status);
         // The first preview waits for Loaded. Closing only stops the timer and sets _closed; it
         // does not cancel a run.
@@ -105,7 +105,7 @@ public sealed class TerminalSlotCloseWindow : Window
         // Only rows that are both selected and marked as manager count, and they are keyed by slot
         // id.
         var managers = _rows.Where(r => r.Select.IsChecked == true && r.Manager.IsChecked == true).Select(r => r.Preview.Slot.Id).ToHashSet();
-        var request = new TerminalSlotCloseRequest(targets, managers, _viaManager.IsChecked == true, _each.Text, _manager.Text);
+        var request = new TerminalSlotCloseRequest(targets, managers, _viaManager.IsChecked == true, _eachTemplate.Text, _managerTemplate.Text);
         try
         {
             // Validate throws for a request it rejects. The catch below shows the message as the
@@ -114,7 +114,7 @@ public sealed class TerminalSlotCloseWindow : Window
             if (MessageBox.Show(this, $"{targets.Length}개 세션에 문서화 요청을 보내고 검증 후 정상 종료합니다.\n\n{list}\n\n선택한 마감 문구의 커밋·머지·push 요청을 검토했나요?\n대상 콘솔의 입력 중인 글이 지워집니다.", "마감 시작 확인", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
             // Templates are saved only after confirmation and before the run, so edits persist
             // even if the run fails.
-            if (_config is not null) { var settings = _config.LoadSettings(); settings.SessionCloseTemplate = _each.Text; settings.SessionCloseManagerTemplate = _manager.Text; _config.SaveSettings(settings); }
+            if (_config is not null) { var settings = _config.LoadSettings(); settings.SessionCloseTemplate = _eachTemplate.Text; settings.SessionCloseManagerTemplate = _managerTemplate.Text; _config.SaveSettings(settings); }
             // Checkboxes stay disabled after the run ends. Only a refresh rebuilds them enabled.
             _notice = null; _running = true; _start.IsEnabled = false; foreach (var row in _rows) { row.Select.IsEnabled = false; row.Manager.IsEnabled = false; }
             await _service.RunAsync(request); if (!_closed) { _notice = "작업이 끝났습니다. 실패한 대상은 다시 확인 후 선택해서 재시도할 수 있습니다."; UpdateProgress(); }

@@ -82,11 +82,11 @@ public partial class WindowArrangerDialog : HandyControl.Controls.Window
         var fg = Win32Api.GetForegroundWindow();
         // With no foreground window, or a desktop lookup that yields Guid.Empty, the dialog falls
         // back to the desktop it reports for itself.
-        var bornId = fg != IntPtr.Zero ? vd.GetWindowDesktopId(fg) : Guid.Empty;
-        if (bornId != Guid.Empty)
+        var foregroundDesktopId = fg != IntPtr.Zero ? vd.GetWindowDesktopId(fg) : Guid.Empty;
+        if (foregroundDesktopId != Guid.Empty)
         {
-            vd.TryMoveWindowToDesktop(hwnd, bornId);
-            _desktopId = bornId;
+            vd.TryMoveWindowToDesktop(hwnd, foregroundDesktopId);
+            _desktopId = foregroundDesktopId;
             return;
         }
         // This may still leave the id null. OnLoaded retries, and a null id skips desktop-scoped
@@ -1176,14 +1176,14 @@ public partial class WindowArrangerDialog : HandyControl.Controls.Window
                 // A window without a cell is drawn on the monitor Windows considers nearest. If
                 // that monitor is not in the list, index 0 is used.
                 var hmon = Win32Api.MonitorFromWindow(win.Handle, Win32Api.MONITOR_DEFAULTTONEAREST);
-                int monIdx2 = 0;
+                int nearestMonIdx = 0;
                 for (int i = 0; i < _monitors.Count; i++)
-                    if (_monitors[i].Handle == hmon) { monIdx2 = i; break; }
+                    if (_monitors[i].Handle == hmon) { nearestMonIdx = i; break; }
 
-                if (monIdx2 < monCanvasRects.Length)
+                if (nearestMonIdx < monCanvasRects.Length)
                 {
-                    var mcr = monCanvasRects[monIdx2];
-                    var ma = _monitors[monIdx2].WorkArea;
+                    var mcr = monCanvasRects[nearestMonIdx];
+                    var ma = _monitors[nearestMonIdx].WorkArea;
                     double vsx = mcr.W / Math.Max(ma.Width, 1);
                     double vsy = mcr.H / Math.Max(ma.Height, 1);
                     // The real position is scaled from screen pixels into the monitor's canvas
@@ -1289,16 +1289,16 @@ public partial class WindowArrangerDialog : HandyControl.Controls.Window
         {
             // In single-cell mode the drop ghost is a 1x1 span at the current cell. It covers the
             // same rect CommitDrag will use.
-            var span2 = _spanMode ? CalcGhostSpan() : new CellSpan(_dragCurrentCell.MonitorIdx, _dragCurrentCell.Col, _dragCurrentCell.Row, 1, 1);
-            if (span2.MonitorIdx < monCanvasRects.Length)
+            var dropSpan = _spanMode ? CalcGhostSpan() : new CellSpan(_dragCurrentCell.MonitorIdx, _dragCurrentCell.Col, _dragCurrentCell.Row, 1, 1);
+            if (dropSpan.MonitorIdx < monCanvasRects.Length)
             {
-                var mcr = monCanvasRects[span2.MonitorIdx];
-                var colBd = ColBounds(span2.MonitorIdx, mcr.W);
-                var rowBd = RowBounds(span2.MonitorIdx, mcr.H);
-                double gx = mcr.X + colBd[span2.Col] + 3;
-                double gy = mcr.Y + rowBd[span2.Row] + 3;
-                double gw = colBd[span2.Col + span2.ColSpan] - colBd[span2.Col] - 6;
-                double gh = rowBd[span2.Row + span2.RowSpan] - rowBd[span2.Row] - 6;
+                var mcr = monCanvasRects[dropSpan.MonitorIdx];
+                var colBd = ColBounds(dropSpan.MonitorIdx, mcr.W);
+                var rowBd = RowBounds(dropSpan.MonitorIdx, mcr.H);
+                double gx = mcr.X + colBd[dropSpan.Col] + 3;
+                double gy = mcr.Y + rowBd[dropSpan.Row] + 3;
+                double gw = colBd[dropSpan.Col + dropSpan.ColSpan] - colBd[dropSpan.Col] - 6;
+                double gh = rowBd[dropSpan.Row + dropSpan.RowSpan] - rowBd[dropSpan.Row] - 6;
                 if (gw >= 4 && gh >= 4)
                 {
                     var ghost = new Border
@@ -1419,30 +1419,30 @@ public partial class WindowArrangerDialog : HandyControl.Controls.Window
     {
         var monRects = GetMonitorCanvasRects();
         if (_divMonitorIdx >= monRects.Length) return;
-        var mcr2 = monRects[_divMonitorIdx];
+        var mcr = monRects[_divMonitorIdx];
         var g = GetGrid(_divMonitorIdx);
 
         if (_divIsCol)
         {
-            double x = e.GetPosition(DesktopCanvas).X - mcr2.X;
+            double x = e.GetPosition(DesktopCanvas).X - mcr.X;
             // Each divider stays at least 0.04 of the monitor away from its neighbours and from
             // both edges, so no column shrinks below 4%. For example, with dividers [0.3, 0.6],
             // dragging index 1 is limited to 0.34 to 0.96.
-            double lo2 = _divIndex > 0 ? g.ColDividers[_divIndex - 1] + 0.04 : 0.04;
-            double hi2 = _divIndex < g.ColDividers.Count - 1 ? g.ColDividers[_divIndex + 1] - 0.04 : 0.96;
+            double lo = _divIndex > 0 ? g.ColDividers[_divIndex - 1] + 0.04 : 0.04;
+            double hi = _divIndex < g.ColDividers.Count - 1 ? g.ColDividers[_divIndex + 1] - 0.04 : 0.96;
 
             // 앱 최소 크기 힌트 존중: 드래그 중인 divider를 양옆 cell에 횡단하는 모든 창 검사
-            ApplyMinSizeConstraintCol(ref lo2, ref hi2, _divIndex, g, _divMonitorIdx);
+            ApplyMinSizeConstraintCol(ref lo, ref hi, _divIndex, g, _divMonitorIdx);
             // When window minimums leave no room (lo > hi), hi is raised to lo. The divider then
             // pins at lo instead of Math.Clamp throwing on an inverted range.
-            if (lo2 > hi2) hi2 = lo2; // 제약이 범위를 초과하면 고정
+            if (lo > hi) hi = lo; // 제약이 범위를 초과하면 고정
             // The pointer is converted into a 0..1 fraction of this monitor's canvas width.
             // Dividers are stored as fractions so they survive canvas resizing.
-            g.ColDividers[_divIndex] = Math.Clamp(x / mcr2.W, lo2, hi2);
+            g.ColDividers[_divIndex] = Math.Clamp(x / mcr.W, lo, hi);
         }
         else
         {
-            double y = e.GetPosition(DesktopCanvas).Y - mcr2.Y;
+            double y = e.GetPosition(DesktopCanvas).Y - mcr.Y;
             // This is the same 0.04 spacing rule as for columns, applied to row fractions of the
             // monitor height.
             double lo = _divIndex > 0 ? g.RowDividers[_divIndex - 1] + 0.04 : 0.04;
@@ -1450,7 +1450,7 @@ public partial class WindowArrangerDialog : HandyControl.Controls.Window
 
             ApplyMinSizeConstraintRow(ref lo, ref hi, _divIndex, g, _divMonitorIdx);
             if (lo > hi) hi = lo;
-            g.RowDividers[_divIndex] = Math.Clamp(y / mcr2.H, lo, hi);
+            g.RowDividers[_divIndex] = Math.Clamp(y / mcr.H, lo, hi);
         }
         Redraw();
     }
