@@ -242,7 +242,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
     /// <summary>
     /// 토폴로지 타이머와 데스크탑 감시 타이머를 정리합니다.
     /// </summary>
-    public void ReleaseInstanceMutex()
+    public void StopInstanceTimers()
     {
         _topologyTimer?.Dispose();
         _topologyTimer = null;
@@ -267,7 +267,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
         try { _completionCoordinator?.Dispose(); }
         catch { /* best-effort coordinator dispose — must not block window close */ }
         _completionCoordinator = null;
-        ReleaseInstanceMutex();
+        StopInstanceTimers();
         _monitor.UnregisterWindow(_windowKey);
     }
 

@@ -368,9 +368,9 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
 
     private void OnExternalLinksChanged(string savedRepoPath)
     {
-        var dispatcher = System.Windows.Application.Current;
-        if (dispatcher == null) return;
-        dispatcher.Dispatcher.BeginInvoke(() =>
+        var app = System.Windows.Application.Current;
+        if (app == null) return;
+        app.Dispatcher.BeginInvoke(() =>
         {
             var current = GetLinksRepoPath();
             if (current == null) return;
@@ -383,9 +383,9 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
 
     private void OnExternalScriptsChanged(string savedRepoPath)
     {
-        var dispatcher = System.Windows.Application.Current;
-        if (dispatcher == null) return;
-        dispatcher.Dispatcher.BeginInvoke(() =>
+        var app = System.Windows.Application.Current;
+        if (app == null) return;
+        app.Dispatcher.BeginInvoke(() =>
         {
             // Home (All-projects) mirrors every project's scripts, so a file
             // saved under any project refreshes Home too; otherwise only the
@@ -404,9 +404,9 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
         // Skip notifications caused by this instance's own save.
         if (_suppressSelfProjectsReload) return;
 
-        var dispatcher = System.Windows.Application.Current;
-        if (dispatcher == null) return;
-        dispatcher.Dispatcher.BeginInvoke(() =>
+        var app = System.Windows.Application.Current;
+        if (app == null) return;
+        app.Dispatcher.BeginInvoke(() =>
         {
             var fresh = _config.LoadProjects();
             // Reloaded from disk and hydrated before the in-place attempt, so the in-place path
@@ -574,9 +574,9 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
 
     private void OnExternalPathsChanged()
     {
-        var dispatcher = System.Windows.Application.Current;
-        if (dispatcher == null) return;
-        dispatcher.Dispatcher.BeginInvoke(() =>
+        var app = System.Windows.Application.Current;
+        if (app == null) return;
+        app.Dispatcher.BeginInvoke(() =>
         {
             // Keep this window's panel height overrides across the reload.
             var saved = _pathsConfig.UiState;
@@ -601,9 +601,9 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
 
     private void OnExternalGlobalScriptsChanged()
     {
-        var dispatcher = System.Windows.Application.Current;
-        if (dispatcher == null) return;
-        dispatcher.Dispatcher.BeginInvoke(() =>
+        var app = System.Windows.Application.Current;
+        if (app == null) return;
+        app.Dispatcher.BeginInvoke(() =>
         {
             _globalScripts = _config.LoadGlobalScripts();
             // Global scripts are shown only on Home, so other selections need no refresh.
@@ -614,9 +614,9 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
 
     private void OnExternalSettingsChanged()
     {
-        var dispatcher = System.Windows.Application.Current;
-        if (dispatcher == null) return;
-        dispatcher.Dispatcher.BeginInvoke(() =>
+        var app = System.Windows.Application.Current;
+        if (app == null) return;
+        app.Dispatcher.BeginInvoke(() =>
         {
             var old = _settings;
             _settings = _config.LoadSettings();

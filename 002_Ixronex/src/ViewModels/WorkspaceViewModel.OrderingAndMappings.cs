@@ -436,8 +436,8 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
                 var results = behind
                     .Select(vm =>
                     {
-                        var (ok, what) = _git.PullRepo(vm.Path);
-                        return (vm, ok, what);
+                        var (ok, message) = _git.PullRepo(vm.Path);
+                        return (vm, ok, message);
                     })
                     .ToList();
 

@@ -89,25 +89,25 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
                     // 자동 커밋 — 변경 있으면 **Sync 전에** 커밋한다.
                     var path = vm.Path;
                     var name = vm.Name;
-                    var committedNow = await System.Threading.Tasks.Task.Run(()
+                    var commitResult = await System.Threading.Tasks.Task.Run(()
                         => AutoCommit.CommitIfDirtyAsync(path, name));
-                    if (committedNow.Outcome == AutoCommitService.Outcome.Committed)
+                    if (commitResult.Outcome == AutoCommitService.Outcome.Committed)
                     {
                         committed++;
                     }
-                    else if (committedNow.Outcome == AutoCommitService.Outcome.Failed)
+                    else if (commitResult.Outcome == AutoCommitService.Outcome.Failed)
                     {
                         vm.SetSyncResult(new GitSyncRunResult(GitSyncOutcome.Failed,
-                            "자동 커밋 실패 — " + committedNow.Reason, "", 0) { IsAutomatic = true });
+                            "자동 커밋 실패 — " + commitResult.Reason, "", 0) { IsAutomatic = true });
                         failed++;
                         // A failed commit counts only as failed, never also as skipped, so each
                         // repo adds to exactly one of ok, skipped or failed.
                         continue;   // 커밋 실패면 Sync도 실패할 것이다 — 이중 오류 방지
                     }
-                    else if (committedNow.Outcome == AutoCommitService.Outcome.SkippedTooMany)
+                    else if (commitResult.Outcome == AutoCommitService.Outcome.SkippedTooMany)
                     {
                         // 변경 파일이 너무 많음 — 건너뜀으로 기록하고 계속
-                        vm.SetSyncResult(GitSyncRunResult.Skipped(GitSyncOutcome.SkippedDirty, committedNow.Reason) with { IsAutomatic = true });
+                        vm.SetSyncResult(GitSyncRunResult.Skipped(GitSyncOutcome.SkippedDirty, commitResult.Reason) with { IsAutomatic = true });
                         // Too many changed files records the repo as skipped with the dirty
                         // outcome and never reaches the sync script.
                         skipped++;
@@ -502,12 +502,12 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
             return (_gitIxronex.Username ?? "", vm.Name.ToLowerInvariant());
 
         var normalized = remoteUrl.TrimEnd('/');
-        var gitSegment = normalized.IndexOf("/git/", StringComparison.OrdinalIgnoreCase);
-        if (gitSegment >= 0)
+        var gitSegmentIndex = normalized.IndexOf("/git/", StringComparison.OrdinalIgnoreCase);
+        if (gitSegmentIndex >= 0)
         {
             // The 5 skips the "/git/" text itself; for ".../git/alice/tool.git" this yields owner
             // alice and repo tool.
-            var suffix = normalized[(gitSegment + 5)..];
+            var suffix = normalized[(gitSegmentIndex + 5)..];
             var parts = suffix.Split('/', StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length >= 2)
                 return (parts[^2], TrimGitSuffix(parts[^1]));

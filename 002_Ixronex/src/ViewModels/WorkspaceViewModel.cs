@@ -247,10 +247,10 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
             if (r.SyncResult?.Outcome == GitSyncOutcome.Success) r.ClearSyncResult();
         // The run counts as clean only with zero skipped and zero failed. For example, 8
         // repositories with 6 ok, 1 skipped and 1 failed gives "완료 6 · 건너뜀 1 · 실패 1".
-        bool ksso = skipped == 0 && failed == 0;
-        _repoSyncSummaryHasIssues = !ksso;
-        RepoSyncRunSummary = ksso ? $"동기화 완료 {ok}개" : $"완료 {ok} · 건너뜀 {skipped} · 실패 {failed}";
-        StatusText = ksso
+        bool allSucceeded = skipped == 0 && failed == 0;
+        _repoSyncSummaryHasIssues = !allSucceeded;
+        RepoSyncRunSummary = allSucceeded ? $"동기화 완료 {ok}개" : $"완료 {ok} · 건너뜀 {skipped} · 실패 {failed}";
+        StatusText = allSucceeded
             ? $"동기화 완료: {ok}개 ({sw.Elapsed.TotalSeconds:0}초)"
             : $"동기화 — 완료 {ok}, 건너뜀 {skipped}, 실패 {failed}";
         LogService.Log("RepoSync", $"끝: ok={ok} skipped={skipped} failed={failed} ({sw.Elapsed.TotalSeconds:0.0}s)");
@@ -258,12 +258,12 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
         // The event name depends only on failures, so a run with skips but no failures still emits
         // sync.complete, while its message lists the skips.
         _ctx.Emit(failed == 0 ? "sync.complete" : "sync.failed", projectKey,
-            ksso ? $"레포 동기화 완료 ({ok}개)" : $"레포 동기화 — 완료 {ok}, 건너뜀 {skipped}, 실패 {failed}",
+            allSucceeded ? $"레포 동기화 완료 ({ok}개)" : $"레포 동기화 — 완료 {ok}, 건너뜀 {skipped}, 실패 {failed}",
             new() { ["repoCount"] = repos.Count.ToString(), ["failedCount"] = failed.ToString(), ["skippedCount"] = skipped.ToString() });
         Dashboard.OnSyncComplete(failed > 0);
 
         // 모두 통과면 요약을 6초만 보여 준 뒤 지운다 — 그사이 새 실행이 시작됐으면 건드리지 않는다.
-        if (ksso)
+        if (allSucceeded)
         {
             await Task.Delay(TimeSpan.FromSeconds(6));
             // Both checks are needed. The run number catches a newer run that has already
