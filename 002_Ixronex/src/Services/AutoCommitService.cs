@@ -63,7 +63,6 @@ public sealed class AutoCommitService
         if (!okAdd)
             return new Result(Outcome.Failed, $"git add 실패: {FirstLine(addLog)}");
 
-        const int limit = MaxStagedFiles;
         var filesRaw = GitService.RunGit(repoPath, "diff --cached --name-only", null, timeoutMs: 60_000, quiet: true).Output;
         var staged = filesRaw.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         if (staged.Length == 0)
@@ -71,10 +70,10 @@ public sealed class AutoCommitService
 
         // Too many files is left for a person to review; the reset unstages everything that was
         // just added so the index is as it was.
-        if (staged.Length > limit)
+        if (staged.Length > MaxStagedFiles)
         {
             GitService.RunGit(repoPath, "reset -q HEAD", null, timeoutMs: 60_000, quiet: true);
-            LogService.Log("AutoCommit", $"repo={repoName} 생략 — 변경 파일 {staged.Length}개 > {limit}");
+            LogService.Log("AutoCommit", $"repo={repoName} 생략 — 변경 파일 {staged.Length}개 > {MaxStagedFiles}");
             return new Result(Outcome.SkippedTooMany, $"변경 파일 {staged.Length}개 — 자동 커밋 생략(직접 확인)");
         }
 

@@ -57,7 +57,7 @@ public static class ClaudeTranscriptReader
         {
             // The marker is a file named after the tab id under the temp folder, whose trimmed
             // text is the session id; a missing, empty or unreadable marker gives null.
-            var markerFile = Path.Combine(Path.GetTempPath(), "ixronex-tabs", tabId + ".session");
+            var markerFile = Path.Combine(IxronexTabService.TabsDir, tabId + ".session");
             if (!File.Exists(markerFile)) return null;
             var sessionId = File.ReadAllText(markerFile).Trim();
             return string.IsNullOrEmpty(sessionId) ? null : sessionId;

@@ -529,10 +529,9 @@ public sealed class DragSnapService : IDisposable
         if (monitorIdx < 0) { LogService.Log("DragSnap", $"FindActiveDivider hwnd=0x{_draggingHwnd:X} kind={_dragKind} → no monitor match"); return; }
 
         var grid = _cachedGrids[monitorIdx];
-        var allMonitors = _cachedMonitors;
 
         // 用拖拽开始时的逻辑 frame 找当前占据的 cell
-        var currentCell = FindCellForWindowByRect(_dragStartFrameRect, allMonitors, monitorIdx, grid, 30);
+        var currentCell = FindCellForWindowByRect(_dragStartFrameRect, _cachedMonitors, monitorIdx, grid, 30);
         if (currentCell == null) { LogService.Log("DragSnap", $"FindActiveDivider hwnd=0x{_draggingHwnd:X} kind={_dragKind} frame=[{_dragStartFrameRect.Left},{_dragStartFrameRect.Top},{_dragStartFrameRect.Right},{_dragStartFrameRect.Bottom}] → not grid-aligned, skip"); return; }
         var span = currentCell.Value;
 

@@ -59,8 +59,7 @@ public class ProjectSyncService
             if (localModifiedAt > lastSyncedAt)
             {
                 LogService.Log("ProjectSync", "Local newer than last sync. Pushing.");
-                var local = _config.LoadProjects();
-                await PushInternalAsync(local, localModifiedAt);
+                await PushInternalAsync(_config.LoadProjects(), localModifiedAt);
             }
             else
             {

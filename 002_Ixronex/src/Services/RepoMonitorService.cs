@@ -185,9 +185,8 @@ public sealed class RepoMonitorService : IDisposable
             var newVisible = new HashSet<string>(visibleRepoPaths, StringComparer.OrdinalIgnoreCase);
             // Only paths that were not visible last time are fetched, so repeated scroll events
             // for the same repos cause no new fetches.
-            var sinceLast = visibleRepoPaths.Where(p => !interest.VisiblePaths.Contains(p)).ToList();
+            toFetch = visibleRepoPaths.Where(p => !interest.VisiblePaths.Contains(p)).ToList();
             _interests[windowId] = interest with { VisiblePaths = newVisible };
-            toFetch = sinceLast;
         }
 
         // Fetches are skipped when the last fetch is younger than 30 seconds.

@@ -40,7 +40,6 @@ public sealed class TerminalCompletionAlertCoordinator : IDisposable
 
     public void Observe(ImmutableArray<TerminalSession> sessions)
     {
-        long observationGeneration;
         lock (_gate)
         {
             if (_disposed) return;
@@ -84,9 +83,8 @@ public sealed class TerminalCompletionAlertCoordinator : IDisposable
             var token = _generation;
             _timer?.Dispose();
             _timer = new Timer(_ => Confirm(token), null, _recheckDelay, Timeout.InfiniteTimeSpan);
-            observationGeneration = token;
             _log?.Invoke($"completion-candidate: batch={_batchTabs.Count} busy=0 finished={finished} " +
-                         $"recheck={_recheckDelay.TotalSeconds:0.#}s generation={observationGeneration}");
+                         $"recheck={_recheckDelay.TotalSeconds:0.#}s generation={token}");
         }
     }
 

@@ -87,7 +87,7 @@ public partial class TerminalMonitorService : IDisposable
         timer?.Mark("windowsDesktops");
 
         // 마커 파일
-        string tabsDir = Path.Combine(Path.GetTempPath(), "ixronex-tabs");
+        string tabsDir = IxronexTabService.TabsDir;
         try
         {
             // Recovery runs before the marker scan so that markers it recreates are read in this
@@ -536,7 +536,7 @@ public partial class TerminalMonitorService : IDisposable
                     if (!hasSidecarEvidence)
                     {
                         var rpcSw = Stopwatch.StartNew();
-                        var response = await IxronexTabService.SendToTabAsync(tabId, "title", TerminalTailCharacterLimit);
+                        var response = await IxronexTabService.SendToTabAsync(tabId, "title", timeoutMs: 1500);
                         rpcSw.Stop();
                         timer?.Sample("rpcWait", rpcSw.ElapsedMilliseconds);
                         detectedTitle = response?.Title;
@@ -728,7 +728,7 @@ public partial class TerminalMonitorService : IDisposable
             .Where(r => r.WtHwndHex != "?")
             .Select(r => new IntPtr(Convert.ToInt64(r.WtHwndHex, 16))));
         // The buffer capacity also caps how many title characters GetWindowText copies.
-        var titleBuffer = new StringBuilder(MaxStateCacheEntries);
+        var titleBuffer = new StringBuilder(512);
         foreach (var hwnd in Win32Api.EnumWtWindows())
         {
             if (listedHwnds.Contains(hwnd))

@@ -324,10 +324,9 @@ public partial class TerminalMonitorService : IDisposable
     {
         try
         {
-            var markerPath = Path.Combine(Path.GetTempPath(), "ixronex-tabs", tabId + ".json");
+            var markerPath = Path.Combine(IxronexTabService.TabsDir, tabId + ".json");
             if (!File.Exists(markerPath)) return Guid.Empty;
-            var text = File.ReadAllText(markerPath);
-            using var doc = JsonDocument.Parse(text);
+            using var doc = JsonDocument.Parse(File.ReadAllText(markerPath));
             if (!doc.RootElement.TryGetProperty("instanceId", out var iid)) return Guid.Empty;
             // instanceId is colon-separated and only the second part is parsed as the desktop
             // GUID. Any failure yields Guid.Empty.
@@ -342,7 +341,7 @@ public partial class TerminalMonitorService : IDisposable
     {
         try
         {
-            var markerPath = Path.Combine(Path.GetTempPath(), "ixronex-tabs", tabId + ".json");
+            var markerPath = Path.Combine(IxronexTabService.TabsDir, tabId + ".json");
             if (!File.Exists(markerPath)) return "";
             using var doc = JsonDocument.Parse(File.ReadAllText(markerPath));
             return doc.RootElement.TryGetProperty("tabTitle", out var t) ? t.GetString() ?? "" : "";
@@ -354,7 +353,7 @@ public partial class TerminalMonitorService : IDisposable
     {
         try
         {
-            var markerPath = Path.Combine(Path.GetTempPath(), "ixronex-tabs", tabId + ".json");
+            var markerPath = Path.Combine(IxronexTabService.TabsDir, tabId + ".json");
             if (!File.Exists(markerPath)) return 0;
             using var doc = JsonDocument.Parse(File.ReadAllText(markerPath));
             // Only markers of kind "agent" give a time, and 0 means unknown.

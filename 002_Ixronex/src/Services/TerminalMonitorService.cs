@@ -537,7 +537,7 @@ public partial class TerminalMonitorService : IDisposable
                     string tail = "";
                     // Only the foreground window's active tab has its text read live. Other Done
                     // tabs fall back to the cache, so no tab switching is needed.
-                    bool isActiveTab = isForegroundWindow && GetBaseTitle(title) == GetBaseTitle(windowName);
+                    bool isActiveTab = isForegroundWindow && baseTitle == GetBaseTitle(windowName);
 
                     if (state == ClaudeTabState.Done)
                     {
