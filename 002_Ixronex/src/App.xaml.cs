@@ -1295,7 +1295,7 @@ public partial class App : Application
             // 재계산하지 않고 topology 리더가 가진 현재 topology를 재사용한다.
             // 서비스가 없으면 빈 topology로 기록한다.
             var topology = ServiceProvider?.GetService<DisplayTopologyService>()?.Current
-                ?? (IReadOnlyList<DisplayTarget>)Array.Empty<DisplayTarget>();
+                ?? Array.Empty<DisplayTarget>();
             MonitorInventory.LogIfChanged(arranger, topology);
         }
         catch (Exception ex)
@@ -1721,13 +1721,11 @@ public partial class App : Application
                     ? $"{deskName} — {placeholder}"
                     : $"{deskName} — {projectName}";
                 var isCurrent = desk != Guid.Empty && desk == currentDesk;
-                // The desktop id is copied before the lambda captures it.
-                var capturedDesk = desk;
                 // 현재 데스크탑 항목은 흰 글자 + AccentBrush 마커
                 var item = MakeTrayItem(
                     isCurrent ? "●" : null,
                     label,
-                    () => ShowMainWindowOnDesktop(capturedDesk));
+                    () => ShowMainWindowOnDesktop(desk));
 
                 if (isCurrent)
                 {
@@ -1945,7 +1943,7 @@ public partial class App : Application
                 if (window is null)
                 {
                     // 해당 데스크톱에 창이 없으면 새로 만든다 (생성 시 표시·활성화까지 끝난다).
-                    window = CreateWindowForDesktop(did, activate: true, isForeignDesktop: false);
+                    CreateWindowForDesktop(did, activate: true, isForeignDesktop: false);
                     // CreateWindowForDesktop already shows and activates the window, so the
                     // activation steps below are skipped.
                     return;

@@ -412,11 +412,9 @@ public partial class MainWindow : HandyControl.Controls.Window
                 Foreground = new SolidColorBrush(
                     (Color)ColorConverter.ConvertFromString(isActive ? "#4FC3F7" : "#D4D4D4")),
             };
-            // Capture the specific tab for the click handler.
-            var capturedTab = tab;
             mi.Click += (_, _) =>
             {
-                MainTabControl.SelectedItem = capturedTab;
+                MainTabControl.SelectedItem = tab;
                 ScrollToSelectedTab();
             };
             menu.Items.Add(mi);

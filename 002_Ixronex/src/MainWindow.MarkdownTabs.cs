@@ -446,7 +446,6 @@ public partial class MainWindow : HandyControl.Controls.Window
                 var sendRoot = new MenuItem { Header = "클로드로 보내기" };
                 foreach (var repo in repos)
                 {
-                    var repoCapture = repo;
                     var item = new MenuItem { Header = repo.Name };
                     item.Click += (_, _) =>
                     {
@@ -454,7 +453,7 @@ public partial class MainWindow : HandyControl.Controls.Window
                         if (string.IsNullOrWhiteSpace(text)) return;
                         // Removing the sent text is an edit, so it is autosaved like any other.
                         box.SelectedText = "";
-                        extApp.DispatchToClaudeInWT(repoCapture.Path, text);
+                        extApp.DispatchToClaudeInWT(repo.Path, text);
                     };
                     sendRoot.Items.Add(item);
                 }
@@ -584,7 +583,7 @@ public partial class MainWindow : HandyControl.Controls.Window
         // With no project or the all-projects entry selected, Quick Open gets an empty root list.
         var rootPaths = project != null && project != WorkspaceViewModel.AllProjectsSentinel
             ? project.RepoPaths
-            : (IReadOnlyList<string>)new List<string>();
+            : new List<string>();
 
         await new QuickOpenWindow
         {

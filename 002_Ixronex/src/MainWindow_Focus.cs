@@ -759,15 +759,14 @@ public partial class MainWindow
             double docH    = isDocsCollapsed ? AbsMinSectionH : Math.Max(AbsMinSectionH, rows[7].ActualHeight);
 
             // Explorer expands to fill all remaining space at the bottom.
-            double focusedHeight = Math.Max(AbsMinSectionH, focusedH);
-            if (focusedId == "Repo") repoH   = focusedHeight;
-            if (focusedId == "Links") linkH   = focusedHeight;
-            if (focusedId == "Scripts") scriptH = focusedHeight;
-            if (focusedId == "Docs") docH    = focusedHeight;
+            if (focusedId == "Repo") repoH   = focusedH;
+            if (focusedId == "Links") linkH   = focusedH;
+            if (focusedId == "Scripts") scriptH = focusedH;
+            if (focusedId == "Docs") docH    = focusedH;
 
             LogService.Log("FocusLayout",
                 $"[FOCUS={focusedId}] avail={availH:F0} " +
-                $"focusedNat={focusedH:F0} focusedH={focusedHeight:F0} | " +
+                $"focusedNat={focusedH:F0} focusedH={focusedH:F0} | " +
                 $"Repo={repoH:F0} Links={linkH:F0} Scripts={scriptH:F0} Docs={docH:F0} Explorer=Star");
 
             bool animate = _animateNextRecalc;

@@ -385,7 +385,7 @@ public class RepoItemViewModel : BaseViewModel
         get
         {
             if (!Status.IxronexHasRemote) return "";
-            string tip = Status.IxronexColor switch
+            return Status.IxronexColor switch
             {
                 GitStatusColor.Unknown => "김옥희: 확인 중…",
                 GitStatusColor.Green => "김옥희: 최신 상태",
@@ -400,7 +400,6 @@ public class RepoItemViewModel : BaseViewModel
                 GitStatusColor.Red => "김옥희: 오류",
                 _ => ""
             };
-            return tip;
         }
     }
 

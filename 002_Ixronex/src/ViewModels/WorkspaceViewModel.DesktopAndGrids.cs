@@ -171,7 +171,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
         if (string.Equals(SelectedProject?.Name, rememberedName, StringComparison.OrdinalIgnoreCase))
             return; // already correct
         var resolved = string.Equals(rememberedName, AllProjectsSentinel.Name, StringComparison.OrdinalIgnoreCase)
-            ? (IxronexProject?)AllProjectsSentinel
+            ? AllProjectsSentinel
             : Projects.FirstOrDefault(p => string.Equals(p.Name, rememberedName, StringComparison.OrdinalIgnoreCase));
         if (resolved == null)
         {

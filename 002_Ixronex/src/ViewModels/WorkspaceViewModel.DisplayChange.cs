@@ -102,7 +102,6 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
         }
         // oldSig is the signature of the saved snapshot, not of the pre-change monitors used for
         // recovery.
-        var previousSig = oldSig;
 
         // ---- 상세 진단 로그 ----
         var monLines = string.Join("\n  ",
@@ -112,7 +111,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
             : "(없음)";
         LogService.Log("DisplayChange",
             $"[E#{eventId}] 재배열 시작 desk={OwnDesktopTag()}\n" +
-            $"  이전 서명: {previousSig}\n" +
+            $"  이전 서명: {oldSig}\n" +
             $"  현재 서명: {signature}\n" +
             $"  모니터 {monitors.Count}대:\n  {monLines}\n" +
             $"  슬롯 {targetSlots.Count}개:\n  {slotLines}");
@@ -149,8 +148,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
         SaveNormalizedLayoutState(state, monitors, signature);
         _lastStableMonitors = monitors; // 폴백 배치도 이 구성 기준으로 하도록 기억
 
-        const string mod2 = "DisplayChange";
-        LogService.Log(mod2,
+        LogService.Log("DisplayChange",
             $"[E#{eventId}] 재배열 완료 desk={OwnDesktopTag()}: applied={summary.Applied} " +
             $"alreadyAligned={summary.AlreadyAligned} skipped={summary.Skipped} failed={summary.Failed} " +
             $"slots={targetSlots.Count} activationRefine={(!ownDesktopActive && summary.Applied > 0)}, elapsed={sw.ElapsedMilliseconds}ms");
@@ -191,7 +189,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
                 }
 
                 var frame = Win32Api.GetFrameBounds(window.Handle);
-                var mon = Win32Api.MonitorFromWindow(window.Handle, 2u /* MONITOR_DEFAULTTONEAREST */);
+                var mon = Win32Api.MonitorFromWindow(window.Handle, Win32Api.MONITOR_DEFAULTTONEAREST);
                 // This is -1 when the window's monitor is not in the enumerated list. Such entries
                 // sort first in the log.
                 var monitorIdx = monitors.FindIndex(m => m.Handle == mon);

@@ -465,8 +465,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
         // Lowercases and turns each run of non a-z0-9 characters into one hyphen, trimming hyphens
         // at the ends. Example: "My App!" gives "my-app". Non-Latin names can give an empty
         // string.
-        var slug = System.Text.RegularExpressions.Regex.Replace(name.ToLowerInvariant(), @"[^a-z0-9]+", "-").Trim('-');
-        return slug;
+        return System.Text.RegularExpressions.Regex.Replace(name.ToLowerInvariant(), @"[^a-z0-9]+", "-").Trim('-');
     }
 
     private AutoCommitService AutoCommit =>

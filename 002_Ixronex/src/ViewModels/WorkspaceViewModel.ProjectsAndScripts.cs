@@ -85,7 +85,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
                 return (null, result.Error);
 
             RememberServerRepoNames(result.Data);
-            return ((List<GitIxronexRepo>?)result.Data, (string?)null);
+            return (result.Data, null);
         });
         var dlg = new Ixronex.Views.Dialogs.InstallProjectDialog(
             project.Name, repoRequests, baseDir, operationId, dialogActions)

@@ -380,7 +380,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
         }
         else
         {
-            paths = (IEnumerable<string>?)SelectedProject?.RepoPaths ?? Enumerable.Empty<string>();
+            paths = SelectedProject?.RepoPaths ?? Enumerable.Empty<string>();
         }
 
         var favorites = _pathsConfig.FavoriteRepoPaths;

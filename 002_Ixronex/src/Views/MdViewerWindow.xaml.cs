@@ -512,7 +512,6 @@ public partial class MdViewerWindow : Window
             var sendRoot = new MenuItem { Header = "클로드로 보내기" };
             foreach (var repo in _repos)
             {
-                var repoCapture = repo;
                 var item = new MenuItem { Header = repo.Name };
                 item.Click += (_, _) =>
                 {
@@ -521,7 +520,7 @@ public partial class MdViewerWindow : Window
                     // Removing the sent text is an edit, so it marks the document dirty and is
                     // autosaved.
                     Editor.SelectedText = "";
-                    _extApp.DispatchToClaudeInWT(repoCapture.Path, text);
+                    _extApp.DispatchToClaudeInWT(repo.Path, text);
                 };
                 sendRoot.Items.Add(item);
             }

@@ -236,8 +236,7 @@ public partial class SearchPanel : UserControl
             // prefix of another directory name will also match.
             if (filePath.StartsWith(root, StringComparison.OrdinalIgnoreCase))
             {
-                var rel = filePath[root.Length..].TrimStart('\\', '/');
-                return rel;
+                return filePath[root.Length..].TrimStart('\\', '/');
             }
         }
         // Files outside every root show only their file name.

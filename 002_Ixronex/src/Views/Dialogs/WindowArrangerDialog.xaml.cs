@@ -285,8 +285,7 @@ public partial class WindowArrangerDialog : HandyControl.Controls.Window
         }).ToList();
 
         // 저장되는 행렬·구분선 진단
-        const string cp = "Arranger";
-        LogService.Log(cp, $"Dialog layout saved project={_projectName ?? "(global)"} desktop={(_desktopId.HasValue ? _desktopId.Value.ToString("N") : "(none)")} " +
+        LogService.Log("Arranger", $"Dialog layout saved project={_projectName ?? "(global)"} desktop={(_desktopId.HasValue ? _desktopId.Value.ToString("N") : "(none)")} " +
             $"sig={_monitorSignature} grids=[{string.Join(',', monGrids.Select(g => $"{g.Cols}x{g.Rows}"))}] " +
             $"monitors={monGrids.Count} slots={slots.Count}");
 
@@ -1263,10 +1262,9 @@ public partial class WindowArrangerDialog : HandyControl.Controls.Window
             card.Child = cardContent;
 
             // Drag: left button in place
-            var captured = win;
             card.MouseLeftButtonDown += (s, me) =>
             {
-                _dragWin = captured;
+                _dragWin = win;
                 _spanMode = false;
                 // The start cell is also the span anchor, so pressing the right button without
                 // moving spans from this cell.
