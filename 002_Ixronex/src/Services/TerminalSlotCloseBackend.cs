@@ -140,11 +140,11 @@ public sealed class TerminalSlotCloseBackend : ITerminalSlotCloseBackend
         return await Task.Run(async () =>
         {
             RequireReserved(target);
-            var current = VerifyCurrent(target);
+            var agent = VerifyCurrent(target);
             var terminal = _source.Current.FirstOrDefault(s => s.TabId == target.Slot.Id);
             // Re-checked just before exiting because Claude may have resumed work since the last
             // readiness check.
-            if (!current.Status.Equals("idle", StringComparison.OrdinalIgnoreCase) || terminal == null ||
+            if (!agent.Status.Equals("idle", StringComparison.OrdinalIgnoreCase) || terminal == null ||
                 terminal.Activity == ClaudeActivity.Working ||
                 terminal.Activity == ClaudeActivity.Asking ||
                 terminal.HasBackgroundShell)

@@ -149,10 +149,10 @@ public sealed class TerminalSlotCloseService
                 if (requestCancel.IsCancellationRequested) continue;
                 try
                 {
-                    var pending = await _backend.SendAsync(target,
+                    var sendError = await _backend.SendAsync(target,
                         BuildPrompt(request, targets, target, closeId), requestCancel);
                     // A non-null result from SendAsync is an error message.
-                    if (pending is not null) throw new InvalidOperationException(pending);
+                    if (sendError is not null) throw new InvalidOperationException(sendError);
                 }
                 catch (Exception e)
                 {
@@ -303,11 +303,10 @@ public sealed class TerminalSlotCloseService
     public static string BuildPrompt(TerminalSlotCloseRequest request,
         IReadOnlyList<TerminalSlotCloseTarget> group, TerminalSlotCloseTarget target, string closeId)
     {
-        // This flag is ViaManager, not a target.
-        var manager = request.ViaManager;
-        var peers = manager ? group.Where(t => t != target).ToArray() : [];
-        var prompt = SessionCloseout.BuildPrompt(manager ? request.ManagerTemplate : request.EachTemplate,
-            target.AgentName, closeId, manager ? "manager" : "session", manager ? target.AgentName : "없음",
+        var viaManager = request.ViaManager;
+        var peers = viaManager ? group.Where(t => t != target).ToArray() : [];
+        var prompt = SessionCloseout.BuildPrompt(viaManager ? request.ManagerTemplate : request.EachTemplate,
+            target.AgentName, closeId, viaManager ? "manager" : "session", viaManager ? target.AgentName : "없음",
             peers.Select(t => t.AgentName).ToArray(), target.SessionId,
             peers.Select(t => t.SessionId).ToArray(), target.CustomName,
             peers.Select(t => t.CustomName).ToArray())
@@ -316,15 +315,15 @@ public sealed class TerminalSlotCloseService
                 StringComparison.Ordinal);
         // Each entry reads like "「a」: path, sessionId: x, customName: no, role: peer, manager: m,
         // 작업 폴더: dir", with entries joined by " / ".
-        var paths = string.Join(" / ", (manager ? group : new[] { target }).Select(t =>
+        var paths = string.Join(" / ", (viaManager ? group : new[] { target }).Select(t =>
             $"「{t.AgentName}」: {t.Handoff}, sessionId: {t.SessionId}, " +
             $"customName: {(t.CustomName ? "yes" : "no")}, " +
-            $"role: {(manager ? (t == target ? "manager" : "peer") : "session")}, " +
-            $"manager: {(manager ? target.AgentName : "없음")}, 작업 폴더: {t.WorkingDirectory}"));
+            $"role: {(viaManager ? (t == target ? "manager" : "peer") : "session")}, " +
+            $"manager: {(viaManager ? target.AgentName : "없음")}, 작업 폴더: {t.WorkingDirectory}"));
         return SessionCloseout.OneLine(prompt +
             " 반드시 이 인계 경로를 사용하고 YAML 머리말 name, sessionId, customName, closeId: " + closeId +
             " 및 branch, worktree를 기록해. 대상별 경로: " + paths +
-            (manager ? " 선택한 동료에게만 같은 마감 번호와 각 경로를 전달해." : "") +
+            (viaManager ? " 선택한 동료에게만 같은 마감 번호와 각 경로를 전달해." : "") +
             " 작업 내용·남은 일·재개 방법을 본문에 기록하고 끝나면 「마감 완료」라고 답해. 세션 종료는 옥희가 한다.");
     }
 }

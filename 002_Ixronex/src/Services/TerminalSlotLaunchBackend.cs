@@ -40,8 +40,8 @@ public sealed class TerminalSlotLaunchBackend : ITerminalSlotLaunchBackend
         {
             // Only resume and handoff carry a session id, so the duplicate check applies to them
             // alone.
-            var duplicate = await Task.Run(() => SessionCloseout.ListRunningAgents(5000, true), token);
-            if (duplicate.Any(a => a.SessionId.Equals(options.SessionId, StringComparison.OrdinalIgnoreCase)))
+            var runningAgents = await Task.Run(() => SessionCloseout.ListRunningAgents(5000, true), token);
+            if (runningAgents.Any(a => a.SessionId.Equals(options.SessionId, StringComparison.OrdinalIgnoreCase)))
             {
                 throw new InvalidOperationException("같은 대화가 이미 실행 중입니다. 중복 생성하지 않습니다.");
             }
@@ -49,7 +49,7 @@ public sealed class TerminalSlotLaunchBackend : ITerminalSlotLaunchBackend
 
         if (options.Mode != TerminalSlotStartMode.NewConversation)
         {
-            var decisionBranch = await Task.Run(() =>
+            var branchVerified = await Task.Run(() =>
             {
                 // symbolic-ref fails on a detached HEAD, so branchOk is false and the launch is
                 // refused.
@@ -58,7 +58,7 @@ public sealed class TerminalSlotLaunchBackend : ITerminalSlotLaunchBackend
                     && branch.Trim() == options.VerifiedBranch
                     && TerminalSlotCloseBackend.SameRepository(repoPath, directory);
             }, token);
-            if (!decisionBranch) throw new InvalidOperationException("실행 직전 작업 폴더·브랜치가 달라졌습니다. 다시 확인해 주세요.");
+            if (!branchVerified) throw new InvalidOperationException("실행 직전 작업 폴더·브랜치가 달라졌습니다. 다시 확인해 주세요.");
         }
 
         var desktops = _desktops.GetAllDesktops();

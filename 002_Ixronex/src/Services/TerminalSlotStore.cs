@@ -103,12 +103,12 @@ public sealed class TerminalSlotStore
    // A slot last seen before this boot lost its exit across a reboot, so it gets LostExitUnknown.
    // A null LastObservedUtc compares false here and keeps or becomes CrashOrPowerLoss.
    foreach(var slot in next.Values.Where(s=>s.State==TerminalSlotState.Interrupted).ToArray())next[slot.Id]=slot with{InterruptedAtUtc=slot.InterruptedAtUtc??_clock(),Interruption=(slot.LastObservedUtc<_bootUtc)?TerminalSlotInterruption.LostExitUnknown:(slot.Interruption==TerminalSlotInterruption.None?TerminalSlotInterruption.CrashOrPowerLoss:slot.Interruption)};
-   var terminals=next.Values.Where(s=>s.State==TerminalSlotState.Interrupted&&s.Interruption==TerminalSlotInterruption.WindowClosed).ToArray();
+   var windowClosedSlots=next.Values.Where(s=>s.State==TerminalSlotState.Interrupted&&s.Interruption==TerminalSlotInterruption.WindowClosed).ToArray();
    // Two or more interruptions within 10 seconds of each other are treated as one crash rather
    // than separate window closes. The count includes the slot itself, so it must exceed 1, and it
    // looks at every Interrupted slot, not only WindowClosed ones. For example, closes stamped
    // 12:00:00 and 12:00:07 both become Crash.
-   for(var i=0;i<terminals.Length;i++){var slot=terminals[i];if(next.Values.Count(s=>s.State==TerminalSlotState.Interrupted&&s.InterruptedAtUtc!=null&&slot.InterruptedAtUtc!=null&&Math.Abs((s.InterruptedAtUtc.Value-slot.InterruptedAtUtc.Value).TotalSeconds)<=10)>1)next[slot.Id]=slot with{Interruption=TerminalSlotInterruption.Crash};}
+   for(var i=0;i<windowClosedSlots.Length;i++){var slot=windowClosedSlots[i];if(next.Values.Count(s=>s.State==TerminalSlotState.Interrupted&&s.InterruptedAtUtc!=null&&slot.InterruptedAtUtc!=null&&Math.Abs((s.InterruptedAtUtc.Value-slot.InterruptedAtUtc.Value).TotalSeconds)<=10)>1)next[slot.Id]=slot with{Interruption=TerminalSlotInterruption.Crash};}
    if(!Same(_slots,next))saved=Commit(next);
   }
   // Raised outside the lock so handlers can call back into the store.

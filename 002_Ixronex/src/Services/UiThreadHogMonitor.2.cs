@@ -27,7 +27,7 @@ public static class UiThreadHogMonitor
     /// </summary>
     private static readonly Dictionary<DispatcherOperation, long> Started = new(ReferenceEqualityComparer.Instance);
     private static readonly Stopwatch Clock = Stopwatch.StartNew();
-    private static long _minuteStartTicks;
+    private static long _minuteStartMs;
     private static int _loggedThisMinute;
     private static int _suppressedThisMinute;
     private static bool _started;
@@ -111,11 +111,11 @@ public static class UiThreadHogMonitor
             // The minute window is fixed, not sliding: it resets on the first slow operation after
             // 60 s, so the skipped-count summary is only written when a later slow operation
             // arrives.
-            if (now - _minuteStartTicks >= 60_000)
+            if (now - _minuteStartMs >= 60_000)
             {
                 if (_suppressedThisMinute > 0)
                     LogService.Log("UiHog", $"(지난 1분간 {_suppressedThisMinute}건 생략)");
-                _minuteStartTicks = now;
+                _minuteStartMs = now;
                 _loggedThisMinute = 0;
                 _suppressedThisMinute = 0;
             }

@@ -17,7 +17,7 @@ public static class UiThreadHogMonitor
     /// <summary>폭주 방지 — 1분 안에 기록한 건수가 이 값에 도달하면 이후는 생략 카운트만 남긴다.</summary>
     // hang 진단 계측인데 자체가 폭주로 용량을 다시 갉아먹으면 안 됨.
     private const int MaxLogsPerMinute = 30;
-    private static long _minuteStartTicks;
+    private static long _minuteStartMs;
     private static int _loggedThisMinute;
     private static int _suppressedThisMinute;
 
@@ -82,11 +82,11 @@ public static class UiThreadHogMonitor
             // The window restarts at the first slow operation after 60 seconds. The previous
             // window's suppressed count is logged at that point. Past 30 logs in a window, each
             // further slow operation only increments the counter.
-            if (now - _minuteStartTicks >= 60_000)
+            if (now - _minuteStartMs >= 60_000)
             {
                 if (_suppressedThisMinute > 0)
                     LogService.Log("UiHog", $"(지난 1분간 {_suppressedThisMinute}건 생략)");
-                _minuteStartTicks = now;
+                _minuteStartMs = now;
                 _loggedThisMinute = 0;
                 _suppressedThisMinute = 0;
             }

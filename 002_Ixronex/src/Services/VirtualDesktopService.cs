@@ -165,8 +165,8 @@ public partial class VirtualDesktopService
             {
                 Win32Api.KeyDown(Win32Api.VK_LWIN),
                 Win32Api.KeyDown(0xA2),
-                Win32Api.KeyDown((byte)arrow),
-                Win32Api.KeyUp((byte)arrow),
+                Win32Api.KeyDown(arrow),
+                Win32Api.KeyUp(arrow),
                 Win32Api.KeyUp(0xA2),
                 Win32Api.KeyUp(Win32Api.VK_LWIN),
             };

@@ -480,7 +480,7 @@ public class WindowArrangerService
         int shadowLeft, shadowTop, shadowRight, shadowBottom;
         uint refDpi;
         Win32Api.RECT outerPMv2;
-        Win32Api.RECT logicalFrame;
+        Win32Api.RECT physicalFrame;
         try
         {
             var hMon = Win32Api.MonitorFromWindow(hWnd, Win32Api.MONITOR_DEFAULTTONEAREST);
@@ -488,11 +488,11 @@ public class WindowArrangerService
             refDpi = dpiX > 0 ? dpiX : 96u;
 
             Win32Api.GetWindowRect(hWnd, out outerPMv2);
-            logicalFrame = Win32Api.GetFrameBounds(hWnd);
-            outerShadowLeft   = Math.Max(0, logicalFrame.Left   - outerPMv2.Left);
-            outerShadowTop    = Math.Max(0, logicalFrame.Top    - outerPMv2.Top);
-            outerShadowRight  = Math.Max(0, outerPMv2.Right   - logicalFrame.Right);
-            outerShadowBottom = Math.Max(0, outerPMv2.Bottom  - logicalFrame.Bottom);
+            physicalFrame = Win32Api.GetFrameBounds(hWnd);
+            outerShadowLeft   = Math.Max(0, physicalFrame.Left   - outerPMv2.Left);
+            outerShadowTop    = Math.Max(0, physicalFrame.Top    - outerPMv2.Top);
+            outerShadowRight  = Math.Max(0, outerPMv2.Right   - physicalFrame.Right);
+            outerShadowBottom = Math.Max(0, outerPMv2.Bottom  - physicalFrame.Bottom);
 
             // Converts physical shadow to 96-DPI units for the unaware SetWindowPos below; e.g.
             // 11px at 144 DPI gives 11 × 96/144 ≈ 7.3, rounded to 7, then capped at 20.
@@ -564,7 +564,7 @@ public class WindowArrangerService
             var sizeLog = new System.Text.StringBuilder();
             sizeLog.AppendLine($"PlaceWindow hwnd=0x{hWnd:X} \"{processName}\" targetDPI={referenceDpiForMon}");
             sizeLog.AppendLine($"  before: [{beforeBounds.Left},{beforeBounds.Top} {beforeBounds.Width}×{beforeBounds.Height}]");
-            sizeLog.AppendLine($"  target(UNAWARE): [{x},{y} {w}×{h}]  physOuter=[{outerPMv2.Left},{outerPMv2.Top} {outerPMv2.Right},{outerPMv2.Bottom}]  physFrame=[{logicalFrame.Left},{logicalFrame.Top} {logicalFrame.Right},{logicalFrame.Bottom}]");
+            sizeLog.AppendLine($"  target(UNAWARE): [{x},{y} {w}×{h}]  physOuter=[{outerPMv2.Left},{outerPMv2.Top} {outerPMv2.Right},{outerPMv2.Bottom}]  physFrame=[{physicalFrame.Left},{physicalFrame.Top} {physicalFrame.Right},{physicalFrame.Bottom}]");
             if (ignoreShadow)
                 sizeLog.Append($"  SetWindowPos: [{x},{y} {w}×{h}] shadow=none → phys.frame=[{actualFrame.Left},{actualFrame.Top} {actualFrame.Width}×{actualFrame.Height}]");
             else
@@ -609,7 +609,7 @@ public class WindowArrangerService
         if (app == null) return (false, default);
 
         bool relaxed = false;
-        var mt = default(Win32Api.POINT);
+        var minTrack = default(Win32Api.POINT);
         // Window handles and the main window must be touched on the dispatcher thread, so
         // off-thread callers marshal there synchronously.
         if (app.Dispatcher.CheckAccess())
@@ -619,7 +619,7 @@ public class WindowArrangerService
                 if (w is MainWindow mw &&
                     new System.Windows.Interop.WindowInteropHelper(mw).Handle == hWnd)
                 {
-                    mt = Win32Api.GetMinTrackSize(hWnd);
+                    minTrack = Win32Api.GetMinTrackSize(hWnd);
                     mw.RelaxMinSizeForTiling();
                     relaxed = true;
                     break;
@@ -635,7 +635,7 @@ public class WindowArrangerService
                     if (w is MainWindow mw &&
                         new System.Windows.Interop.WindowInteropHelper(mw).Handle == hWnd)
                     {
-                        mt = Win32Api.GetMinTrackSize(hWnd);
+                        minTrack = Win32Api.GetMinTrackSize(hWnd);
                         mw.RelaxMinSizeForTiling();
                         relaxed = true;
                         break;
@@ -643,7 +643,7 @@ public class WindowArrangerService
                 }
             });
         }
-        return (relaxed, mt);
+        return (relaxed, minTrack);
     }
     /// <summary>
     /// 주어진 CellSpan(MonitorIdx, Col, Row, ColSpan, RowSpan)을 화면 좌표 (X, Y, Width, Height)로 환산합니다.

@@ -61,11 +61,10 @@ public class WorkSession
         }
 
         // 사라진 탭(닫힌 탭)도 구간 종료
-        var currentTitles = titles;
         // Copied with ToList because entries are removed while looping.
         foreach (var title in _workingStart.Keys.ToList())
         {
-            if (!currentTitles.Contains(title))
+            if (!titles.Contains(title))
             {
                 var elapsed = (now - _workingStart[title]).TotalSeconds;
                 TabWorkSeconds[title] = TabWorkSeconds.GetValueOrDefault(title) + elapsed;

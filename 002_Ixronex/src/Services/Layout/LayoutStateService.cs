@@ -77,13 +77,13 @@ public sealed class LayoutStateService
     {
         // Portrait work areas (taller than wide) get one column of three rows; landscape gets 3
         // columns by 2 rows.
-        var wide = monitor.WorkArea.Height > monitor.WorkArea.Width;
+        var portrait = monitor.WorkArea.Height > monitor.WorkArea.Width;
         return new MonitorGridState
         {
-            Cols = wide ? 1 : 3,
-            Rows = wide ? 3 : 2,
-            ColDividers = wide ? [] : [1.0d / 3.0d, 2.0d / 3.0d],
-            RowDividers = wide ? [1.0d / 3.0d, 2.0d / 3.0d] : [0.5d]
+            Cols = portrait ? 1 : 3,
+            Rows = portrait ? 3 : 2,
+            ColDividers = portrait ? [] : [1.0d / 3.0d, 2.0d / 3.0d],
+            RowDividers = portrait ? [1.0d / 3.0d, 2.0d / 3.0d] : [0.5d]
         };
     }
 
@@ -259,10 +259,10 @@ public sealed class LayoutStateService
             .ToList() ?? [];
 
         // After sorting, this only fails on duplicates, which would make zero-width cells.
-        var isSorted = values.Zip(values.Skip(1), (a, b) => b > a).All(v => v);
+        var strictlyIncreasing = values.Zip(values.Skip(1), (a, b) => b > a).All(v => v);
         // Any count mismatch or duplicate discards all dividers for even spacing, e.g. 3 cells
         // give 1/3 and 2/3.
-        if (values.Count == expectedDividerCount && isSorted)
+        if (values.Count == expectedDividerCount && strictlyIncreasing)
             return values;
 
         return Enumerable.Range(1, expectedDividerCount)
