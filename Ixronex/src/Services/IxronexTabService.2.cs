@@ -258,13 +258,13 @@ while($true){
       if(Test-Path $pf){$cp=[int](Get-Content $pf -EA 0);$alive=$null -ne (Get-Process -Id $cp -EA 0)}
       @{ok=$true;status=if($alive){'running'}else{'idle'}}
     }elseif($op -eq 'restart'){
-      if(Test-Path $pf){$cp=[int](Get-Content $pf -EA 0);Stop-Process -Id $cp -Force -EA 0}
       $g=if(Test-Path $gf){[int](Get-Content $gf -EA 0)}else{0};Set-Content $gf ($g+1)
+      if(Test-Path $pf){$cp=[int](Get-Content $pf -EA 0);Stop-Process -Id $cp -Force -EA 0}
       @{ok=$true}
     }elseif($op -eq 'resume'){
       Set-Content ""$d\$t.resume"" ""1""
-      if(Test-Path $pf){$cp=[int](Get-Content $pf -EA 0);Stop-Process -Id $cp -Force -EA 0}
       $g=if(Test-Path $gf){[int](Get-Content $gf -EA 0)}else{0};Set-Content $gf ($g+1)
+      if(Test-Path $pf){$cp=[int](Get-Content $pf -EA 0);Stop-Process -Id $cp -Force -EA 0}
       @{ok=$true}
     }elseif($op -eq 'title'){@{ok=$true;title=[Console]::Title}}
     else{@{ok=$false;error=""unknown:$op""}}
@@ -326,13 +326,13 @@ while($true){
       if(Test-Path $pf){$cp=[int](Get-Content $pf -EA 0);$alive=$null -ne (Get-Process -Id $cp -EA 0)}
       @{ok=$true;status=if($alive){'running'}else{'idle'}}
     }elseif($op -eq 'restart'){
-      if(Test-Path $pf){$cp=[int](Get-Content $pf -EA 0);Stop-Process -Id $cp -Force -EA 0}
       $g=if(Test-Path $gf){[int](Get-Content $gf -EA 0)}else{0};Set-Content $gf ($g+1)
+      if(Test-Path $pf){$cp=[int](Get-Content $pf -EA 0);Stop-Process -Id $cp -Force -EA 0}
       @{ok=$true}
     }elseif($op -eq 'resume'){
       Set-Content ""$d\$t.resume"" ""1""
-      if(Test-Path $pf){$cp=[int](Get-Content $pf -EA 0);Stop-Process -Id $cp -Force -EA 0}
       $g=if(Test-Path $gf){[int](Get-Content $gf -EA 0)}else{0};Set-Content $gf ($g+1)
+      if(Test-Path $pf){$cp=[int](Get-Content $pf -EA 0);Stop-Process -Id $cp -Force -EA 0}
       @{ok=$true}
     }elseif($op -eq 'title'){@{ok=$true;title=[Console]::Title}}
     else{@{ok=$false;error=""unknown:$op""}}

@@ -276,8 +276,8 @@ if('__KIND__' -eq 'agent'){
 """;
     /// <summary>
     /// The loop relaunches the tool only when .gen has grown since the last launch. 'restart' and
-    /// 'resume' bump it and kill the tool; a plain exit leaves it, so the loop ends. The RPC server
-    /// starts once, after the first launch.
+    /// 'resume' bump it before they kill the tool, so the woken loop already sees it; a plain exit
+    /// leaves it, so the loop ends. The RPC server starts once, after the first launch.
     /// </summary>
     private const string PsInitTemplate = """
 
@@ -310,13 +310,13 @@ while($true){
       if(Test-Path $pf){$cp=[int](Get-Content $pf -EA 0);$alive=$null -ne (Get-Process -Id $cp -EA 0)}
       @{ok=$true;status=if($alive){'running'}else{'idle'}}
     }elseif($op -eq 'restart'){
-      if(Test-Path $pf){$cp=[int](Get-Content $pf -EA 0);Stop-Process -Id $cp -Force -EA 0}
       $g=if(Test-Path $gf){[int](Get-Content $gf -EA 0)}else{0};Set-Content $gf ($g+1)
+      if(Test-Path $pf){$cp=[int](Get-Content $pf -EA 0);Stop-Process -Id $cp -Force -EA 0}
       @{ok=$true}
     }elseif($op -eq 'resume'){
       Set-Content "$d\$t.resume" "1"
-      if(Test-Path $pf){$cp=[int](Get-Content $pf -EA 0);Stop-Process -Id $cp -Force -EA 0}
       $g=if(Test-Path $gf){[int](Get-Content $gf -EA 0)}else{0};Set-Content $gf ($g+1)
+      if(Test-Path $pf){$cp=[int](Get-Content $pf -EA 0);Stop-Process -Id $cp -Force -EA 0}
       @{ok=$true}
     }elseif($op -eq 'shutdown-server'){
       $live=(Test-Path $pf) -and ($null -ne (Get-Process -Id ([int](Get-Content $pf -EA 0)) -EA 0))
@@ -383,13 +383,13 @@ while($true){
       if(Test-Path $pf){$cp=[int](Get-Content $pf -EA 0);$alive=$null -ne (Get-Process -Id $cp -EA 0)}
       @{ok=$true;status=if($alive){'running'}else{'idle'}}
     }elseif($op -eq 'restart'){
-      if(Test-Path $pf){$cp=[int](Get-Content $pf -EA 0);Stop-Process -Id $cp -Force -EA 0}
       $g=if(Test-Path $gf){[int](Get-Content $gf -EA 0)}else{0};Set-Content $gf ($g+1)
+      if(Test-Path $pf){$cp=[int](Get-Content $pf -EA 0);Stop-Process -Id $cp -Force -EA 0}
       @{ok=$true}
     }elseif($op -eq 'resume'){
       Set-Content "$d\$t.resume" "1"
-      if(Test-Path $pf){$cp=[int](Get-Content $pf -EA 0);Stop-Process -Id $cp -Force -EA 0}
       $g=if(Test-Path $gf){[int](Get-Content $gf -EA 0)}else{0};Set-Content $gf ($g+1)
+      if(Test-Path $pf){$cp=[int](Get-Content $pf -EA 0);Stop-Process -Id $cp -Force -EA 0}
       @{ok=$true}
     }elseif($op -eq 'title'){@{ok=$true;title=[Console]::Title}}
     else{@{ok=$false;error="unknown:$op"}}
