@@ -82,9 +82,8 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
             if (gOldIdx >= 0 && gNewIdx >= 0 && gOldIdx != gNewIdx)
             {
                 _globalScripts.RemoveAt(gOldIdx);
-                // After RemoveAt, items past the old slot shift left by one, so a forward move
-                // lands one index earlier. Example: moving 1 onto 4 inserts at 3.
-                if (gOldIdx < gNewIdx) gNewIdx--;
+                // Inserting at the target's old index puts the script where the list's Move put it:
+                // after the target when moving forward, before it when moving back.
                 _globalScripts.Insert(gNewIdx, movedScript);
                 _config.SaveGlobalScripts(_globalScripts);
             }
@@ -101,8 +100,7 @@ public partial class WorkspaceViewModel : BaseViewModel, IDisposable
             if (pOldIdx >= 0 && pNewIdx >= 0 && pOldIdx != pNewIdx)
             {
                 project.Scripts.RemoveAt(pOldIdx);
-                // Same index shift as the global list after removing the moved item.
-                if (pOldIdx < pNewIdx) pNewIdx--;
+                // Same landing place as the global list.
                 project.Scripts.Insert(pNewIdx, movedScript);
                 SaveProjectsSelf();
             }
