@@ -19,6 +19,7 @@ public partial class SearchPanel : UserControl
     private System.Windows.Threading.DispatcherTimer? _debounce;
     private IReadOnlyList<string> _roots = [];
     private IReadOnlyList<IxronexProject> _allProjects = [];
+    private WorkspaceViewModel? _vm;
     private static readonly Brush s_matchHighlight = new SolidColorBrush(Color.FromArgb(80, 0, 122, 204));
     private static readonly Brush s_matchFg = new SolidColorBrush(Color.FromRgb(255, 215, 0));
 
@@ -49,6 +50,7 @@ public partial class SearchPanel : UserControl
 
     public void Setup(WorkspaceViewModel vm)
     {
+        _vm = vm;
         // The sentinel entry is excluded so scope indices 1..n map exactly onto _allProjects.
         _allProjects = vm.Projects.Where(p => p != WorkspaceViewModel.AllProjectsSentinel).ToList();
 
@@ -61,8 +63,8 @@ public partial class SearchPanel : UserControl
         // The "all projects" entry must stay last: UpdateRootsFromScope treats the final index as
         // the all-projects scope.
         ScopeCombo.Items.Add("전체 프로젝트");
-        // Setting the index raises SelectionChanged, but index 0 leaves _roots untouched, so
-        // RefreshRoots below decides the current-project roots.
+        // Setting the index raises SelectionChanged, which takes the current-project roots for
+        // index 0; RefreshRoots below sets them either way.
         ScopeCombo.SelectedIndex = 0;
 
         RefreshRoots(vm);
@@ -129,8 +131,9 @@ public partial class SearchPanel : UserControl
     {
         // comboIndex 0 = 현재 프로젝트, 1..n = 개별 프로젝트, 마지막 = 전체
         var selectedIdx = ScopeCombo.SelectedIndex;
-        // Index 0 (current project) keeps whatever RefreshRoots set; an empty project list leaves
-        // _roots unchanged for every scope.
+        // Index 0 (current project) takes the current project's roots again; an empty project list
+        // leaves _roots unchanged for every other scope.
+        if (selectedIdx == 0 && _vm is not null) RefreshRoots(_vm);
         if (selectedIdx <= 0 || _allProjects.Count == 0) return;
 
         var isAll = selectedIdx == ScopeCombo.Items.Count - 1;
