@@ -315,9 +315,16 @@ public partial class MainWindow : HandyControl.Controls.Window
                 string raw;
                 try { raw = File.Exists(capturedPath) ? File.ReadAllText(capturedPath) : "(파일을 읽을 수 없습니다)"; }
                 catch (IOException) { return; /* file still being written; a later Changed event rereads it */ }
-                // Keep TextBox in sync regardless of visibility
+                // Keep TextBox in sync regardless of visibility, but never over unsaved edits. The
+                // reload itself is not an edit, as in _EnableEditMode.
+                if (isEditMode && isDirty) return;
                 if (editor.Text != raw)
+                {
                     editor.Text = raw;
+                    autosaveTimer.Stop();
+                    isDirty = false;
+                    if (dirtyDot != null) dirtyDot.Visibility = Visibility.Collapsed;
+                }
 
                 // Only refresh WebView2 when not in edit mode
                 if (!isEditMode)
