@@ -242,8 +242,9 @@ public class ExternalAppService
         File.WriteAllText(tmpFile, prompt, Encoding.UTF8);
         // The temp file is read into $p before the agent command runs, and removed only after the
         // command returns. If the tab is closed early, the file stays behind.
+        // Windows PowerShell passes $p on without escaping its double quotes, so they are escaped here.
         var psCommand = BuildTrackedAgentCommand(repoName,
-            $"$p = Get-Content '{EscapePs(tmpFile)}' -Raw; {commandWithPrompt}; " +
+            $"$p = (Get-Content '{EscapePs(tmpFile)}' -Raw) -replace '(\\\\*)\"', '$1$1\\\"'; {commandWithPrompt}; " +
             $"Remove-Item '{EscapePs(tmpFile)}' -ErrorAction SilentlyContinue");
         LaunchInWT(slug, repoPath, tabTitle, psCommand);
     }
@@ -261,7 +262,7 @@ public class ExternalAppService
             $"ixronex-sync-{tmpPrefix}-{Guid.NewGuid():N}.md");
         File.WriteAllText(tmpFile, prompt, Encoding.UTF8);
         var psCommand = BuildTrackedAgentCommand(repoName,
-            $"$p = Get-Content '{EscapePs(tmpFile)}' -Raw; {commandWithPrompt}; " +
+            $"$p = (Get-Content '{EscapePs(tmpFile)}' -Raw) -replace '(\\\\*)\"', '$1$1\\\"'; {commandWithPrompt}; " +
             $"Remove-Item '{EscapePs(tmpFile)}' -ErrorAction SilentlyContinue");
         LaunchInWT(slug, repoPath, $"Sync · {agentName} · {repoName}",
             psCommand, alwaysNewWindow: true);

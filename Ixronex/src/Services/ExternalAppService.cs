@@ -269,16 +269,18 @@ public class ExternalAppService
         var tabTitle = $"{agentName} · {repoName}";
 
         // The prompt goes through a temp file rather than the command line, so its quotes,
-        // newlines and length never reach the argument string. The GUID name keeps concurrent
-        // dispatches from sharing a file.
+        // newlines and length are never written into the PowerShell command. The GUID name keeps
+        // concurrent dispatches from sharing a file.
         var tmpFile = Path.Combine(Path.GetTempPath(), $"ixronex-{tmpPrefix}-{Guid.NewGuid():N}.md");
         File.WriteAllText(tmpFile, prompt, Encoding.UTF8);
 
         // Get-Content -Raw reads the file as one string, so the prompt keeps its line breaks. The
         // file is removed after the agent command returns. EscapePs doubles single quotes because
-        // the path sits inside a single-quoted PowerShell string.
+        // the path sits inside a single-quoted PowerShell string. Windows PowerShell hands $p to the
+        // native agent without escaping its double quotes, so each becomes \" (backslashes before it
+        // doubled) and the agent reads the prompt as one argument.
         var psCommand =
-            $"$p = Get-Content '{EscapePs(tmpFile)}' -Raw; {commandWithPrompt}; " +
+            $"$p = (Get-Content '{EscapePs(tmpFile)}' -Raw) -replace '(\\\\*)\"', '$1$1\\\"'; {commandWithPrompt}; " +
             $"Remove-Item '{EscapePs(tmpFile)}' -ErrorAction SilentlyContinue";
         var wrapped = BuildTrackedAgentCommand(repoName, psCommand);
         LaunchInWT(slug, repoPath, tabTitle, wrapped);
@@ -297,7 +299,7 @@ public class ExternalAppService
         File.WriteAllText(tmpFile, prompt, Encoding.UTF8);
 
         var psCommand =
-            $"$p = Get-Content '{EscapePs(tmpFile)}' -Raw; {commandWithPrompt}; " +
+            $"$p = (Get-Content '{EscapePs(tmpFile)}' -Raw) -replace '(\\\\*)\"', '$1$1\\\"'; {commandWithPrompt}; " +
             $"Remove-Item '{EscapePs(tmpFile)}' -ErrorAction SilentlyContinue";
         var wrapped = BuildTrackedAgentCommand(repoName, psCommand);
         LaunchInWT(slug, repoPath, $"Sync · {agentName} · {repoName}", wrapped, alwaysNewWindow: true);
